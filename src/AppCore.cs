@@ -31,6 +31,6 @@ namespace RaldaLia.PCBoosterPro {
   /// </summary>
   internal enum BoostProfile { Medium, High, Ultra }
   internal enum AutomationFrequency { Daily, Weekly }
-  internal enum CompletionKind { Success, Information }
+  internal enum CompletionKind { Success, Information, Warning, Recycle, Driver, Notice }
   internal enum AutomationMode { Normal, Deep, Storage }
 }

@@ -390,7 +390,7 @@ namespace RaldaLia.PCBoosterPro
                     key.DeleteValue(RunValueName, false);
                     return;
                 }
-                string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                string exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 // The path is quoted so that spaces in it survive. The --background argument marks
                 // a launch at Windows startup.
                 key.SetValue(RunValueName, "\"" + exe + "\" --background", RegistryValueKind.String);

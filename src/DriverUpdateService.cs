@@ -159,7 +159,7 @@ namespace RaldaLia.PCBoosterPro
                 if (report != null) report("Requesting permission to install the signed driver…");
                 // Relaunches this same executable in worker mode with the update ID, the revision
                 // and the result path. The ID and the path are quoted so that spaces survive.
-                ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
+                ProcessStartInfo info = new ProcessStartInfo(System.Reflection.Assembly.GetExecutingAssembly().Location,
                     "--install-driver " + Quote(update.UpdateId) + " " + update.RevisionNumber + " " + Quote(worker));
                 // The "runas" verb only raises the permission prompt when UseShellExecute is true.
                 info.UseShellExecute = true; info.Verb = "runas"; info.WindowStyle = ProcessWindowStyle.Hidden;

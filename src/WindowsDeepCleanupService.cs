@@ -36,7 +36,7 @@ namespace RaldaLia.PCBoosterPro {
         // The "runas" verb only works with UseShellExecute set to true, and that rules out
         // redirecting output, so the temp file is the only return channel.
         using (Process elevated = Process.Start(new ProcessStartInfo {
-          FileName = Process.GetCurrentProcess().MainModule.FileName,
+          FileName = System.Reflection.Assembly.GetExecutingAssembly().Location,
           Arguments = (analyzeOnly ? "--deep-analyze " : "--deep-cleanup ") + "\"" + outputPath + "\"",
           UseShellExecute = true,
           Verb = "runas",
