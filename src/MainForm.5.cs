@@ -167,7 +167,7 @@ namespace RaldaLia.PCBoosterPro
             ShowCompletion("Restore point saved", "Your current power plan, startup entries and cleanup preferences were saved first.");
             // The boost runs off the UI thread so the window stays responsive. The code after the
             // await resumes on the UI thread, which owns the status and gauge controls.
-            OperationResult result = await Task.Run(() => BoostService.Apply(profile));
+            BoostResult result = await Task.Run(() => BoostService.Apply(profile));
             // The form can be closed while the task runs. Without this check, the control updates
             // below would run against a disposed form.
             if (IsDisposed) return;
@@ -187,7 +187,7 @@ namespace RaldaLia.PCBoosterPro
                 ShowCompletion("Preferences restored", "Preview changed no Windows settings.");
                 return;
             }
-            OperationResult result = await Task.Run(() => BoostService.Restore());
+            BoostResult result = await Task.Run(() => BoostService.Restore());
             if (IsDisposed) return;
             if (result.Success)
             {
@@ -231,9 +231,9 @@ namespace RaldaLia.PCBoosterPro
                 _boostStatus.Text = "✓  Current boost: " + profile.Value + "  •  Remembered across restarts" + time;
                 // Ultra is shown in amber. Every other profile uses the success colour.
                 _boostStatus.ForeColor = profile.Value == BoostProfile.Ultra ? Color.FromArgb(205, 129, 20) : Theme.Success;
-                // Balanced scores 88, High 96, and any other profile 100. With no profile the
+                // Medium scores 88, High 96, and any other profile 100. With no profile the
                 // score is 72.
-                _boostGauge.Score = profile.Value == BoostProfile.Balanced ? 88 : (profile.Value == BoostProfile.High ? 96 : 100);
+                _boostGauge.Score = profile.Value == BoostProfile.Medium ? 88 : (profile.Value == BoostProfile.High ? 96 : 100);
                 _boostGauge.UnitText = "BOOST ACTIVE";
                 _boostGauge.Mode = profile.Value + " boost active";
             }

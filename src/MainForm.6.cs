@@ -549,25 +549,5 @@ namespace RaldaLia.PCBoosterPro
         }
 
         #endregion Deep file scan
-
-        #region Control enumeration
-
-        /// <summary>
-        /// Walks the tree depth first and lazily, yielding each control before its children.
-        /// Recursion depth equals nesting depth.
-        /// </summary>
-        private static IEnumerable<Control> AllDescendants(Control parent)
-        {
-            foreach (Control child in parent.Controls)
-            {
-                yield return child;
-                foreach (Control descendant in AllDescendants(child))
-                {
-                    yield return descendant;
-                }
-            }
-        }
-
-        #endregion Control enumeration
     }
 }

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Globalization;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace RaldaLia.PCBoosterPro
@@ -35,7 +39,94 @@ namespace RaldaLia.PCBoosterPro
                 DriverUpdateService.WriteWorkerResult(args[3], result);
                 return result.Success ? 0 : 1;
             }
-            return 2;
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            if (mode == "--self-test") return RunSelfTest();
+            if (mode == "--capture") return args.Length < 3 ? 2 : Capture(args[1], args[2]);
+            if (mode == "--preview")
+            {
+                Application.Run(new MainForm(true));
+                return 0;
+            }
+            BackgroundCareService.EnsureDefaults();
+            SimpleStartRollbackService.RestoreIfPresent();
+            MainForm form = new MainForm(false);
+            // Started by the Run entry: the window stays in the tray until it is opened.
+            if (mode == "--background") Application.Run();
+            else Application.Run(form);
+            return 0;
+        }
+
+        /// <summary>
+        /// Runs every built-in check, the window's on a shown preview window, and prints one line
+        /// each. Exits 1 when any check fails.
+        /// </summary>
+        private static int RunSelfTest()
+        {
+            List<KeyValuePair<string, Func<string>>> checks = new List<KeyValuePair<string, Func<string>>>();
+            Action<string, Func<bool>> addSelfTest = delegate(string name, Func<bool> test) { checks.Add(new KeyValuePair<string, Func<string>>(name, delegate { return test() ? null : "returned false"; })); };
+            addSelfTest("BackgroundCareService.SelfTest", BackgroundCareService.SelfTest);
+            addSelfTest("BoostService.SelfTest", BoostService.SelfTest);
+            addSelfTest("SimpleStartRollbackService.SelfTest", SimpleStartRollbackService.SelfTest);
+            addSelfTest("StorageMapService.SelfTest", StorageMapService.SelfTest);
+            addSelfTest("WindowsDeepCleanupService.SelfTest", WindowsDeepCleanupService.SelfTest);
+            addSelfTest("OneClickActionButton.SelfTest", OneClickActionButton.SelfTest);
+            int failures = 0;
+            using (MainForm form = new MainForm(true))
+            {
+                form.Show();
+                Application.DoEvents();
+                foreach (string page in new[] { "boost", "care", "health", "clean", "registry", "automation", "reports", "storage", "apps", "startup", "files", "software", "updates", "support" })
+                {
+                    string key = page;
+                    checks.Add(new KeyValuePair<string, Func<string>>("ValidateActionLayout(" + key + ")", delegate { return form.ValidateActionLayout(key); }));
+                }
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateNavigationLayout", form.ValidateNavigationLayout));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateRegistryHealthControls", form.ValidateRegistryHealthControls));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateReviewRouting", form.ValidateReviewRouting));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateHealthCardSpacing", form.ValidateHealthCardSpacing));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateDriverIntegration", form.ValidateDriverIntegration));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateBoostDiscoveryControls", form.ValidateBoostDiscoveryControls));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateBackgroundCareControls", form.ValidateBackgroundCareControls));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateCleanupResultPresentation", form.ValidateCleanupResultPresentation));
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateCompletionLayout", form.ValidateCompletionLayout));
+                foreach (KeyValuePair<string, Func<string>> check in checks)
+                {
+                    string error;
+                    try { error = check.Value(); }
+                    catch (Exception ex) { error = ex.GetType().Name + ": " + ex.Message; }
+                    Application.DoEvents();
+                    if (error != null) failures++;
+                    Console.WriteLine(error == null ? "PASS " + check.Key : "FAIL " + check.Key + ": " + error);
+                }
+            }
+            return failures == 0 ? 0 : 1;
+        }
+
+        /// <summary>
+        /// Fills a preview window through its Populate{name}ForCapture method and saves it as a PNG.
+        /// </summary>
+        private static int Capture(string name, string file)
+        {
+            using (MainForm form = new MainForm(true))
+            {
+                MethodInfo populate = typeof(MainForm).GetMethod("Populate" + name + "ForCapture");
+                if (populate == null)
+                {
+                    Console.Error.WriteLine("No capture named " + name + ".");
+                    return 2;
+                }
+                form.Show();
+                Application.DoEvents();
+                populate.Invoke(form, null);
+                Application.DoEvents();
+                using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
+                {
+                    form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+                    bitmap.Save(file, ImageFormat.Png);
+                }
+            }
+            return 0;
         }
     }
 }
