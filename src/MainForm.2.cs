@@ -257,7 +257,7 @@ namespace RaldaLia.PCBoosterPro
                     CleanupRuleResult privacyReport=cleanup.Rules.FirstOrDefault(delegate(CleanupRuleResult rule){return string.Equals(rule.Rule.Id, BuiltInCleanupRuleIds.ExplorerHistory, StringComparison.OrdinalIgnoreCase);});
                     privacyCopy.Text=privacyReport==null?"Privacy scan unavailable right now.":(privacyReport.ItemCount==0?"Privacy history is clear.":privacyReport.ItemCount + (privacyReport.ItemCount==1?" privacy trace to review":" privacy traces to review"));
                     privacyValue.Text=privacyReport==null?"Unavailable":(privacyReport.ItemCount==0?"Clear":"Review");
-                    spaceValue.Text=Format(cleanup.TotalBytes); spaceCopy.Text=cleanup.TotalBytes==0?"Nothing safe to remove right now.":"Items marked Safe are available."; 
+                    spaceValue.Text=JunkCleanerService.FormatBytes(cleanup.TotalBytes); spaceCopy.Text=cleanup.TotalBytes==0?"Nothing safe to remove right now.":"Items marked Safe are available."; 
                     speedValue.Text=startup.EnabledCount.ToString(); speedCopy.Text=startup.EnabledCount==0?"No startup software is enabled.":startup.EnabledCount + (startup.EnabledCount==1?" item launches":" items launch") + " with Windows.";
                     // The flag adds at most one update to the total. For example, 3 software
                     // updates, the flag set, and 2 driver updates give 6.
