@@ -35,6 +35,15 @@ namespace RaldaLia.PCBoosterPro
                 DriverUpdateService.WriteWorkerResult(args[3], result);
                 return result.Success ? 0 : 1;
             }
+            if (mode == "--ultra-apply" || mode == "--ultra-restore")
+            {
+                if (args.Length < 2) return 2;
+                UltraBoostResult result;
+                try { result = mode == "--ultra-apply" ? UltraBoostService.Apply() : UltraBoostService.Restore(); }
+                catch (Exception ex) { result = new UltraBoostResult { Message = ex.Message }; }
+                UltraBoostService.WriteResult(args[1], result);
+                return result.Success ? 0 : 1;
+            }
             return 2;
         }
     }
