@@ -91,7 +91,7 @@ namespace RaldaLia.PCBoosterPro.Tests
             Assert.Equal(3, clean.Files);
             Assert.Equal(800, clean.Bytes);
             Assert.Equal(0, clean.Errors);
-            Assert.Contains("1 files were already gone", clean.Message);
+            Assert.Contains("1 file was already gone", clean.Message);
             Assert.False(File.Exists(temp) || File.Exists(chrome) || File.Exists(edge));
             Assert.True(File.Exists(cookies));
             Assert.True(File.Exists(Path.Combine(backupRoot, chrome.TrimStart('/'))));
