@@ -60,9 +60,9 @@ namespace RaldaLia.PCBoosterPro
             AddAutomationField(editor, "START TIME", start, 348, 122, 110);
             TextBox targets = new TextBox { Name = "AutomationTargetsInput", Font = Theme.Ui, Multiline = true, ScrollBars = ScrollBars.Vertical };
             AddAutomationField(editor, "STORAGE TARGETS", targets, 22, 186, 500);
-            targets.Height = 64;
-            Label targetsHint = Theme.CreateLabel("Drives, folders or UNC shares, one per line or separated by semicolons. Storage profiles scan each one.", Theme.UiSmall, Theme.Muted, false);
-            targetsHint.SetBounds(22, 254, 500, 36);
+            targets.Height = 52;
+            Label targetsHint = Theme.CreateLabel("Storage targets: one drive, folder or UNC share per line, or separated by semicolons.", Theme.UiSmall, Theme.Muted, false);
+            targetsHint.SetBounds(22, 264, 500, 22);
             editor.Controls.Add(targetsHint);
             CheckBox enabled = new CheckBox { Name = "AutomationEnabledInput", Text = "Run on schedule", Checked = true, AutoSize = true, Location = new Point(22, 294) };
             editor.Controls.Add(enabled);
