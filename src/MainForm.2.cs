@@ -28,15 +28,15 @@ namespace RaldaLia.PCBoosterPro
             hero.Controls.Add(subtitle);
             Button apply = Theme.CreateButton("Apply Medium Boost", Theme.Cyan, Theme.Navy, 170, 48);
             apply.Name = "BoostMediumAction"; apply.Location = new Point(36, 235);
-            apply.Click += delegate { ApplyBoost(BoostProfile.Medium); };
+            apply.Click += delegate { ApplyBoostButton_Click(BoostProfile.Medium); };
             hero.Controls.Add(apply); Theme.Round(apply, 10);
             Button high = Theme.CreateButton("Apply High Boost", Color.White, Theme.Navy, 150, 48);
             high.Name = "BoostHighAction"; high.Location = new Point(218, 235);
-            high.Click += delegate { ApplyBoost(BoostProfile.High); };
+            high.Click += delegate { ApplyBoostButton_Click(BoostProfile.High); };
             hero.Controls.Add(high); Theme.Round(high, 10);
             Button ultra = Theme.CreateButton("Apply Ultra Boost", Color.FromArgb(255, 190, 74), Theme.Navy, 160, 48);
             ultra.Name = "BoostUltraAction"; ultra.Location = new Point(380, 235);
-            ultra.Click += delegate { ApplyBoost(BoostProfile.Ultra); };
+            ultra.Click += delegate { ApplyBoostButton_Click(BoostProfile.Ultra); };
             hero.Controls.Add(ultra); Theme.Round(ultra, 10);
             Label recommended = Theme.CreateLabel("RECOMMENDED", new Font("Segoe UI Semibold", 7.5F), Color.FromArgb(116, 244, 228), true);
             // This sits just above the Medium button, which starts at y = 235, marking it as the
@@ -60,7 +60,7 @@ namespace RaldaLia.PCBoosterPro
             statusStrip.Controls.Add(_boostStatus);
             Button restore = Theme.CreateButton("Restore saved settings", Color.White, Theme.Primary, 178, 38);
             restore.Name="BoostRestoreAction"; restore.FlatAppearance.BorderSize=1; restore.FlatAppearance.BorderColor=Theme.Border;
-            restore.Location=new Point(745,14); restore.Click += delegate { RestoreBoost(); };
+            restore.Location=new Point(745,14); restore.Click += delegate { RestoreButton_Click(); };
             statusStrip.Controls.Add(restore); Theme.Round(restore, 9);
             // The restore button stays right-aligned with a 4 px margin, and is clamped at 0 so it
             // never gets a negative x.

@@ -252,6 +252,12 @@ namespace RaldaLia.PCBoosterPro
                     // AddDeepCleanupRow seeds the re-created row from that field.
                     _deepCleanupSelected = row.Cells[0].Value is bool && (bool)row.Cells[0].Value;
                 }
+                // A file row's check state is written back to its scan item, which the clean reads.
+                JunkFileItem changedItem = row == null || e.ColumnIndex != 0 ? null : row.Tag as JunkFileItem;
+                if (changedItem != null)
+                {
+                    changedItem.Selected = row.Cells[0].Value is bool && (bool)row.Cells[0].Value;
+                }
                 refreshSelection();
             };
             selectAll.LinkClicked += delegate
@@ -309,6 +315,8 @@ namespace RaldaLia.PCBoosterPro
                     // next render.
                     _deepCleanupSelected = _lastDeepCleanupScan != null && _lastDeepCleanupScan.Success && _lastDeepCleanupScan.CleanupNeeded && !_lastDeepCleanupScan.RebootRequired;
                 }
+                // The Deep result, when there is one, is always the first row.
+                AddDeepCleanupRow(grid);
                 if (_lastJunkScan != null)
                 {
                     for (int i = 0; i < _lastJunkScan.Items.Count; i++)
@@ -317,7 +325,6 @@ namespace RaldaLia.PCBoosterPro
                         AddCleanupFileRow(grid, item);
                     }
                 }
-                AddDeepCleanupRow(grid);
                 grid.ResumeLayout();
                 // FirstDisplayedScrollingRowIndex throws when set on an empty grid, so it is
                 // guarded by the row count.
@@ -385,8 +392,15 @@ namespace RaldaLia.PCBoosterPro
                     }, TaskScheduler.FromCurrentSynchronizationContext());
                 }, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
             };
+            // While a scan runs, the scan button is its Stop button.
+            CancellationTokenSource activeScan = null;
             scan.Click += delegate
             {
+                if (activeScan != null)
+                {
+                    activeScan.Cancel();
+                    return;
+                }
                 if (_cleanupOperationRunning)
                 {
                     return;
@@ -407,6 +421,8 @@ namespace RaldaLia.PCBoosterPro
                 detail.Text = "Normal scan model: temp, downloads, shader/image caches plus Chrome/Edge/Firefox/Brave/Opera/Opera GX/Vivaldi/Yandex profiles and app caches. Privacy data stays off.";
                 SetCleanupOperationState(true, scan, deep, clean, grid, selectAll);
                 CancellationTokenSource cts = new CancellationTokenSource();
+                activeScan = cts;
+                scan.Enabled = true;
                 scan.Text = "Stop scan";
                 scan.BackColor = Theme.Danger;
                 scan.ForeColor = Color.White;
@@ -420,10 +436,17 @@ namespace RaldaLia.PCBoosterPro
                     return JunkCleanerService.ScanJunkFiles(delegate(string _) { }, cts.Token, false);
                 }, cts.Token).ContinueWith(delegate(Task<JunkScanResult> t)
                 {
+                    activeScan = null;
                     scan.Text = "Scan again";
                     UseNeutralButton(scan, Theme.Primary, Color.White);
                     if (cts.IsCancellationRequested)
                     {
+                        // The rows found before the stop stay listed.
+                        if (t.Status == TaskStatus.RanToCompletion)
+                        {
+                            _lastJunkScan = t.Result;
+                            renderResults.Invoke();
+                        }
                         status.Close();
                         ShowKillableStatus("Scan stopped", "No files were removed.", "Temporary files remain unchanged on disk while this window is open.", "Cleanup scan").Allow();
                         detail.Text = "Scan stopped.";
@@ -459,6 +482,7 @@ namespace RaldaLia.PCBoosterPro
                 renderResults.Invoke();
                 SetCleanupOperationState(true, scan, deep, clean, grid, selectAll);
                 CancellationTokenSource deepCts = new CancellationTokenSource();
+                activeScan = deepCts;
                 scan.Enabled = true;
                 scan.Text = "Stop scan";
                 scan.BackColor = Theme.Danger;
@@ -479,6 +503,7 @@ namespace RaldaLia.PCBoosterPro
                 }, deepCts.Token);
                 deepTask.ContinueWith(delegate(Task<DeepCleanupResult> t)
                 {
+                    activeScan = null;
                     scan.Text = "Scan again";
                     UseNeutralButton(scan, Theme.Primary, Color.White);
                     if (deepCts.IsCancellationRequested)
@@ -619,7 +644,7 @@ namespace RaldaLia.PCBoosterPro
                         Task<DeepCleanupResult> dependentDeepTask = Task.Factory.StartNew<DeepCleanupResult>(
                             delegate
                             {
-                                return JunkCleanerService.CheckWindowsCleanup();
+                                return WindowsDeepCleanupService.RunElevated(null);
                             }, CancellationToken.None);
                         return dependentDeepTask.ContinueWith<bool>(
                             delegate(Task<DeepCleanupResult> d)
@@ -641,6 +666,7 @@ namespace RaldaLia.PCBoosterPro
                                 {
                                     _lastDeepCleanupScan = d.Result;
                                     renderResults.Invoke();
+                                    ShowDeepCleanupOutcome(d.Result);
                                     return false;
                                 }
 
@@ -656,9 +682,10 @@ namespace RaldaLia.PCBoosterPro
                     // This is reached when no file rows were checked. The read-only Windows check
                     // then runs whether or not the deep row was checked.
                     KillableStatusDialog deepStatus = ShowKillableStatus("Checking Windows cleanup", "Asking Windows Update cleanup tool whether removable component packages are waiting.", "This read-only check does not modify the PC.");
+                    // With the Deep row checked, the Windows component cleanup itself runs.
                     Task<DeepCleanupResult> syncDeepTask = Task.Factory.StartNew<DeepCleanupResult>(delegate
                     {
-                        return JunkCleanerService.CheckWindowsCleanup();
+                        return deepRequested ? WindowsDeepCleanupService.RunElevated(null) : JunkCleanerService.CheckWindowsCleanup();
                     }, CancellationToken.None);
                     return syncDeepTask.ContinueWith<bool>(delegate(Task<DeepCleanupResult> d)
                     {
@@ -681,6 +708,10 @@ namespace RaldaLia.PCBoosterPro
                         deepStatus.Close();
                         _lastDeepCleanupScan = d.Result;
                         renderResults.Invoke();
+                        if (deepRequested)
+                        {
+                            ShowDeepCleanupOutcome(d.Result);
+                        }
                         return false;
                     }, TaskScheduler.FromCurrentSynchronizationContext());
                 }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap().ContinueWith(delegate(Task<bool> res)
@@ -737,6 +768,17 @@ namespace RaldaLia.PCBoosterPro
         /// Clean is always disabled here, and refreshSelection decides afterwards whether it comes
         /// back. IsDisposed checks let continuations finish after the page has been torn down.
         /// </summary>
+        /// <summary>
+        /// Shows the verified outcome of a Deep cleanup; after a success the Deep row is no longer
+        /// selected, so it is not run again by accident.
+        /// </summary>
+        private void ShowDeepCleanupOutcome(DeepCleanupResult result)
+        {
+            if (result == null) return;
+            if (result.Success) _deepCleanupSelected = false;
+            ShowCompletion(result.Success ? "Deep cleanup complete" : "Nothing was removed", result.Message, result.Success ? CompletionKind.Success : CompletionKind.Information);
+        }
+
         private void SetCleanupOperationState(bool running, Button scan, Button deep, Button clean, DataGridView results, LinkLabel selectAll)
         {
             _cleanupOperationRunning = running;
