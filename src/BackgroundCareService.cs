@@ -178,7 +178,7 @@ namespace RaldaLia.PCBoosterPro
             });
 
             // Keep faulted-cancelled scanner work observed. Forcing a scan stop must not create a later unobserved exception warning.
-            foreach (Task task in new[] { junkTask, softwareTask, driverTask, problemTask })
+            foreach (Task task in new Task[] { junkTask, softwareTask, driverTask, problemTask })
             {
                 task.ContinueWith(delegate(Task faulted) { GC.KeepAlive(faulted.Exception); }, TaskContinuationOptions.OnlyOnFaulted);
             }

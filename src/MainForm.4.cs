@@ -99,7 +99,7 @@ namespace RaldaLia.PCBoosterPro
                     toggle.ForeColor = Theme.Muted;
                     return;
                 }
-                bool disabling = selected.IsEnabled;
+                bool disabling = selected.Enabled;
                 selection.Text = selected.Name + "  •  " + selected.Scope;
                 toggle.Text = disabling ? "Disable startup" : "Enable startup";
                 toggle.Enabled = !selected.IsCurrentUnassigned;
@@ -130,7 +130,7 @@ namespace RaldaLia.PCBoosterPro
                 }
                 // Captured before the change. It drives every message below, and the new state
                 // passed to the service is its negation.
-                bool disabling = selected.IsEnabled;
+                bool disabling = selected.Enabled;
                 bool confirmed = await ConfirmActionAsync(
                     disabling ? "Disable startup item?" : "Enable startup item?",
                     disabling

@@ -381,9 +381,9 @@ namespace RaldaLia.PCBoosterPro
                             bytes += item.Size;
                         }
                     }
-                    List<StartupItem> startup = SystemToolsService.GetStartupItems();
+                    List<StartupEntryInfo> startup = SystemToolsService.GetStartupItems();
                     int enabledStartup = 0;
-                    foreach (StartupItem item in startup)
+                    foreach (StartupEntryInfo item in startup)
                     {
                         if (item.Enabled)
                         {

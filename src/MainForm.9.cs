@@ -27,9 +27,9 @@ namespace RaldaLia.PCBoosterPro {
             Action update = delegate {
                 if (updatingStartup || p.IsDisposed) return;
                 grid.Rows.Clear();
-                // Each row's Tag holds its StartupItem, and the toggle handler reads the item back
+                // Each row's Tag holds its StartupEntryInfo, and the toggle handler reads the item back
                 // from there. The status cell's colour follows the same Enabled flag as its text.
-                foreach (StartupItem s in SystemToolsService.GetStartupItems()) { int i = grid.Rows.Add(s.Enabled ? "Enabled" : "Disabled", s.Name, s.Scope, s.Command); grid.Rows[i].Tag = s; grid.Rows[i].Cells[0].Style.ForeColor = s.Enabled ? Theme.Success : Theme.Muted; }
+                foreach (StartupEntryInfo s in SystemToolsService.GetStartupItems()) { int i = grid.Rows.Add(s.Enabled ? "Enabled" : "Disabled", s.Name, s.Scope, s.Command); grid.Rows[i].Tag = s; grid.Rows[i].Cells[0].Style.ForeColor = s.Enabled ? Theme.Success : Theme.Muted; }
                 // Clearing the selection leaves no row chosen at first, so the toggle button
                 // starts in its disabled "Select an item" state.
                 grid.ClearSelection();
@@ -42,7 +42,7 @@ namespace RaldaLia.PCBoosterPro {
                 int width = GetWorkspaceWidth(p); actionBar.Width = width; toggle.Location = new Point(width - toggle.Width - 16, 16); manage.Location = new Point(toggle.Left - manage.Width - 10, 16); selection.Width = Math.Max(180, manage.Left - 44); grid.Size = new Size(width, Math.Max(220, p.ClientSize.Height - 216));
             };
             Action updateStartupAction = delegate {
-                StartupItem selected = grid.SelectedRows.Count == 0 ? null : grid.SelectedRows[0].Tag as StartupItem;
+                StartupEntryInfo selected = grid.SelectedRows.Count == 0 ? null : grid.SelectedRows[0].Tag as StartupEntryInfo;
                 toggle.Enabled = selected != null;
                 toggle.Text = selected == null ? "Select an item" : selected.Enabled ? "Disable selected" : "Enable selected";
                 toggle.BackColor = selected == null ? Color.FromArgb(229, 234, 241) : selected.Enabled ? Theme.Danger : Theme.Primary;
@@ -54,7 +54,7 @@ namespace RaldaLia.PCBoosterPro {
                 if (grid.SelectedRows.Count == 0) return;
                 // The row is captured before the await, so the new status is written to the row
                 // that was clicked even if the selection changes while the call runs.
-                var row = grid.SelectedRows[0]; var item = row.Tag as StartupItem; if (item == null) return;
+                var row = grid.SelectedRows[0]; var item = row.Tag as StartupEntryInfo; if (item == null) return;
                 // The requested state is the opposite of the item's state at the moment of the
                 // click.
                 bool enable = !item.Enabled;

@@ -407,7 +407,7 @@ namespace RaldaLia.PCBoosterPro
         }
     }
 
-    internal sealed class StartupItem
+    internal sealed class StartupEntryInfo
     {
         public string Name { get; set; }
         public string Command { get; set; }
@@ -417,6 +417,10 @@ namespace RaldaLia.PCBoosterPro
         public bool AllUsers { get; set; }
         public string ApprovalPath { get; set; }
         public string ApprovalValueName { get; set; }
+        /// <summary>
+        /// A registration with no command has nothing to enable, so the page leaves it as is.
+        /// </summary>
+        public bool IsCurrentUnassigned { get { return String.IsNullOrWhiteSpace(Command); } }
     }
 
     internal sealed class InstalledApp
@@ -435,6 +439,8 @@ namespace RaldaLia.PCBoosterPro
         public string InstalledVersion { get; set; }
         public string AvailableVersion { get; set; }
         public string Source { get; set; }
+        public string Status { get; set; }
+        public string MachineWide { get; set; }
     }
 
     internal sealed class SoftwareInstallResult

@@ -9,5 +9,14 @@ namespace RaldaLia.PCBoosterPro.Tests
 
         [Fact]
         public void BoostSelfTestPasses() { Assert.True(BoostService.SelfTest()); }
+
+        [Fact]
+        public void SimpleStartRollbackSelfTestPasses() { Assert.True(SimpleStartRollbackService.SelfTest()); }
+
+        [Fact]
+        public void StorageMapSelfTestPasses() { Assert.True(StorageMapService.SelfTest()); }
+
+        [Fact]
+        public void BackgroundCareSelfTestPasses() { Assert.True(BackgroundCareService.SelfTest()); }
     }
 }
