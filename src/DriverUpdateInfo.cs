@@ -17,6 +17,14 @@ namespace RaldaLia.PCBoosterPro
         public string UpdateId { get; set; }
         public int RevisionNumber { get; set; }
         public DateTime? ReleaseDate { get; set; }
+        public string Name { get; set; }
+        public string DeviceClass { get { return DriverClass; } set { DriverClass = value; } }
+        public string Source { get; set; }
+        public string Status { get; set; }
+        public string Notes { get; set; }
+        /// <summary>Where the package installs: "in app" (catalog) or "official site" (vendor).</summary>
+        public string InstalledAt { get; set; }
+        public string MachineWide { get; set; }
     }
 
     /// <summary>
@@ -31,6 +39,7 @@ namespace RaldaLia.PCBoosterPro
         public int ErrorCode { get; set; }
         public string Status { get; set; }
         public string VendorSource { get; set; }
+        public string Issue { get { return Status; } }
     }
 
     internal sealed class DriverInstallResult
@@ -38,6 +47,14 @@ namespace RaldaLia.PCBoosterPro
         public bool Success { get; set; }
         public bool RebootRequired { get; set; }
         public string Message { get; set; }
+        public bool Succeeded { get { return Success; } }
+        public bool RestartRequired { get { return RebootRequired; } }
+        public int Completed { get; set; }
+        public int SelectedCount { get; set; }
+        public int RestartCount { get; set; }
+        public string Detail { get; set; }
+        public string FailedText { get; set; }
+        public string DownloadErrorText { get; set; } = String.Empty;
     }
 
     internal sealed class InstalledDriverSummary

@@ -10,6 +10,7 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -335,6 +336,135 @@ namespace RaldaLia.PCBoosterPro
             if (value.Contains("amd") || value.Contains("advanced micro")) return "AMD official support";
             if (value.Contains("nvidia")) return "NVIDIA official support";
             return "Device manufacturer's official support";
+        }
+
+        private const string CatalogSource = "Microsoft Update Catalog";
+
+        /// <summary>
+        /// The official driver sites the vendor rows open. Intel is the only "OEM" maker that
+        /// GetOfficialVendorSource names without a row of its own.
+        /// </summary>
+        private static readonly Dictionary<string, string> OfficialSites = new Dictionary<string, string>
+        {
+            { "NVIDIA", "https://www.nvidia.com/Download/index.aspx" },
+            { "AMD", "https://www.amd.com/en/support" },
+            { "Original manufacturer (HP)", "https://support.hp.com/drivers" },
+            { "Original manufacturer (Dell)", "https://www.dell.com/support/home" },
+            { "Original manufacturer (Lenovo)", "https://support.lenovo.com" },
+            { "Original manufacturer (ASUS)", "https://www.asus.com/support/" },
+            { "Original manufacturer (Acer)", "https://www.acer.com/support" },
+            { "Original manufacturer (OEM)", "https://www.intel.com/content/www/us/en/support/detect.html" }
+        };
+
+        /// <summary>
+        /// Whether the last driver scan included the OEM sources beyond NVIDIA and AMD.
+        /// </summary>
+        public static bool VendorSourcesEnabled { get; private set; }
+
+        public static string VendorSourceLabel(string source)
+        {
+            if (source == CatalogSource) return "Microsoft signed catalog";
+            // "Original manufacturer (HP)" names its maker in brackets.
+            string maker = (source ?? String.Empty).StartsWith("Original manufacturer (") ? source.Substring(23).TrimEnd(')') : source;
+            return GetOfficialVendorSource(maker);
+        }
+
+        /// <summary>
+        /// Returns null when the maker has no official driver source.
+        /// </summary>
+        private static string VendorSourceOf(string manufacturer)
+        {
+            string official = GetOfficialVendorSource(manufacturer);
+            string value = (manufacturer ?? String.Empty).ToLowerInvariant();
+            if (official.StartsWith("NVIDIA")) return "NVIDIA";
+            if (official.StartsWith("AMD")) return "AMD";
+            if (official.StartsWith("HP")) return "Original manufacturer (HP)";
+            if (official.StartsWith("Dell")) return "Original manufacturer (Dell)";
+            if (official.StartsWith("Lenovo")) return "Original manufacturer (Lenovo)";
+            if (value.Contains("asus")) return "Original manufacturer (ASUS)";
+            if (value.Contains("acer")) return "Original manufacturer (Acer)";
+            return official.StartsWith("Intel") ? "Original manufacturer (OEM)" : null;
+        }
+
+        public static List<DeviceDriverState> ScanDeviceStates()
+        {
+            return ScanDevicesNeedingDrivers(true);
+        }
+
+        public static Task<List<DriverUpdateInfo>> ScanAvailableDriversAsync()
+        {
+            return Task.Run(() => ScanAvailableDriversAsync(ScanDeviceStates(), VendorSourcesEnabled));
+        }
+
+        /// <summary>
+        /// Microsoft catalog packages install in the app. Devices whose maker has an official site
+        /// get a row that opens it: NVIDIA and AMD always, the other makers when vendor sources are
+        /// on. When the catalog cannot be searched, one row says so and the device rows still
+        /// come back.
+        /// </summary>
+        public static Task<List<DriverUpdateInfo>> ScanAvailableDriversAsync(List<DeviceDriverState> states, bool includeVendorSources)
+        {
+            VendorSourcesEnabled = includeVendorSources;
+            return Task.Run(delegate
+            {
+                List<DriverUpdateInfo> drivers = new List<DriverUpdateInfo>();
+                try
+                {
+                    foreach (DriverUpdateInfo update in ScanMicrosoftCatalog())
+                    {
+                        update.Name = String.IsNullOrWhiteSpace(update.Model) ? update.Title : update.Model;
+                        update.Source = CatalogSource; update.Status = "Ready to install"; update.InstalledAt = "in app"; update.MachineWide = "True";
+                        update.Notes = "Signed package from the Microsoft Update Catalog" + (update.ReleaseDate.HasValue ? ", released " + update.ReleaseDate.Value.ToShortDateString() : "") + ".";
+                        drivers.Add(update);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    drivers.Add(new DriverUpdateInfo { Name = "Microsoft Update Catalog unavailable", Manufacturer = "Microsoft", Version = "—", InstalledAt = "not checked", Source = CatalogSource, Status = "Unavailable", MachineWide = "False", Notes = "The Microsoft Update Catalog could not be searched on this PC. " + ex.Message });
+                }
+                foreach (DeviceDriverState state in states)
+                {
+                    string source = VendorSourceOf(state.Manufacturer);
+                    if (source == null || (!includeVendorSources && source != "NVIDIA" && source != "AMD")) continue;
+                    drivers.Add(new DriverUpdateInfo { Name = state.Name, Manufacturer = state.Manufacturer, DeviceClass = state.DeviceClass, Version = "Latest", InstalledAt = "official site", Source = source, Status = state.Status, MachineWide = "False", Notes = state.Status + " (" + state.DeviceId + "). Get the driver from " + OfficialSites[source] });
+                }
+                return drivers;
+            });
+        }
+
+        /// <summary>
+        /// Catalog packages install one by one through InstallElevated; vendor rows open the
+        /// maker's official site. A catalog row that the scan could not fill gives DownloadErrorText.
+        /// </summary>
+        public static Task<DriverInstallResult> InstallDriversAsync(List<DriverUpdateInfo> updates)
+        {
+            return Task.Run(delegate
+            {
+                DriverInstallResult total = new DriverInstallResult { SelectedCount = updates.Count };
+                List<string> failed = new List<string>();
+                List<string> details = new List<string>();
+                foreach (DriverUpdateInfo update in updates)
+                {
+                    if (update.Source != CatalogSource)
+                    {
+                        try { Process.Start(new ProcessStartInfo(OfficialSites[update.Source]) { UseShellExecute = true }); details.Add(update.Name + ": opened " + OfficialSites[update.Source]); }
+                        catch (Exception ex) { failed.Add(update.Name); details.Add(update.Name + ": could not open " + OfficialSites[update.Source] + ". " + ex.Message); }
+                        continue;
+                    }
+                    if (String.IsNullOrWhiteSpace(update.UpdateId)) total.DownloadErrorText = update.Notes;
+                    DriverInstallResult result = InstallElevated(update, null);
+                    details.Add(update.Name + ": " + result.Message);
+                    if (!result.Success) { failed.Add(update.Name); continue; }
+                    total.Completed++;
+                    if (result.RebootRequired) total.RestartCount++;
+                }
+                total.Success = failed.Count == 0;
+                total.RebootRequired = total.RestartCount > 0;
+                total.FailedText = failed.Count == 0 ? "none" : String.Join(", ", failed);
+                total.Detail = String.Join(Environment.NewLine, details);
+                total.Message = total.Completed.ToString("N0") + " of " + updates.Count.ToString("N0") + " driver packages installed";
+                return total;
+            });
         }
 
         /// <summary>
