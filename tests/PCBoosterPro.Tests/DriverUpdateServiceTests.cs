@@ -57,5 +57,22 @@ namespace RaldaLia.PCBoosterPro.Tests
             Assert.Equal("NVIDIA official support", DriverUpdateService.VendorSourceLabel(drivers[1].Source));
             Assert.True(DriverUpdateService.VendorSourcesEnabled);
         }
+        [Fact]
+        public async Task InstallDriversRunsTheWorkerPerCatalogRowAndReportsTheUnavailableCatalog()
+        {
+            Environment.CurrentDirectory = Stubs.NewScratch();
+            DriverUpdateInfo package = new DriverUpdateInfo { Name = "Contoso NIC", Source = "Microsoft Update Catalog", UpdateId = "abc-123", RevisionNumber = 1 };
+            DriverUpdateInfo unavailable = new DriverUpdateInfo { Name = "Microsoft Update Catalog unavailable", Source = "Microsoft Update Catalog", Notes = "agent missing" };
+
+            DriverInstallResult result = await DriverUpdateService.InstallDriversAsync(new List<DriverUpdateInfo> { package, unavailable });
+
+            Assert.False(result.Succeeded);
+            Assert.Equal(0, result.Completed);
+            Assert.Equal(2, result.SelectedCount);
+            Assert.Equal("Contoso NIC, Microsoft Update Catalog unavailable", result.FailedText);
+            Assert.Equal("agent missing", result.DownloadErrorText);
+            // The worker ran (--install-driver) and sent back why the Windows Update Agent failed.
+            Assert.Contains("Contoso NIC: The signed driver could not be installed.", result.Detail);
+        }
     }
 }
