@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace RaldaLia.PCBoosterPro
@@ -242,26 +245,25 @@ namespace RaldaLia.PCBoosterPro
                 analyze.Enabled=false; requirement.Text="Checking privacy, space, startup and updates…";
                 try
                 {
-                    // The permission preflight for the history rule runs before any scan. The four
-                    // scans then run one after another, and an exception in any of them skips the
-                    // rest. No card label is written until all four have returned, so a failed run
-                    // leaves the previous results on screen.
-                    await CleanupHelper.PreflightPermissionAsync(new[] { BuiltInCleanupRuleIds.ExplorerHistory }); CleanupReport cleanup=await CleanupHelper.ScanAsync();
-                    StartupSectionReport startup=await StartupHelper.ScanAsync();
-                    // The progress callbacks do nothing, and the default token means these scans
-                    // cannot be cancelled from this page.
-                    SoftwareUpdateReport software=await SoftwareUpdateHelper.ScanAsync(new ProgressReporter(delegate{}), default(System.Threading.CancellationToken));
-                    DriverUpdateReport drivers=await DriverUpdateHelper.ScanAsync(new ProgressReporter(delegate{}), default(System.Threading.CancellationToken));
-                    // The rule is matched by Id, ignoring case. If the cleanup report has no such
-                    // rule, the privacy card shows "Unavailable" instead of a count.
-                    CleanupRuleResult privacyReport=cleanup.Rules.FirstOrDefault(delegate(CleanupRuleResult rule){return string.Equals(rule.Rule.Id, BuiltInCleanupRuleIds.ExplorerHistory, StringComparison.OrdinalIgnoreCase);});
-                    privacyCopy.Text=privacyReport==null?"Privacy scan unavailable right now.":(privacyReport.ItemCount==0?"Privacy history is clear.":privacyReport.ItemCount + (privacyReport.ItemCount==1?" privacy trace to review":" privacy traces to review"));
-                    privacyValue.Text=privacyReport==null?"Unavailable":(privacyReport.ItemCount==0?"Clear":"Review");
-                    spaceValue.Text=JunkCleanerService.FormatBytes(cleanup.TotalBytes); spaceCopy.Text=cleanup.TotalBytes==0?"Nothing safe to remove right now.":"Items marked Safe are available."; 
-                    speedValue.Text=startup.EnabledCount.ToString(); speedCopy.Text=startup.EnabledCount==0?"No startup software is enabled.":startup.EnabledCount + (startup.EnabledCount==1?" item launches":" items launch") + " with Windows.";
-                    // The flag adds at most one update to the total. For example, 3 software
-                    // updates, the flag set, and 2 driver updates give 6.
-                    int updates=software.Updates.Count + (software.McasUpdateAvailable?1:0) + drivers.Updates.Count;
+                    // The four checks run one after another, and an exception in any of them skips
+                    // the rest. No card label is written until all four have returned, so a failed
+                    // run leaves the previous results on screen. Findings are kept for the Review
+                    // buttons.
+                    JunkScanResult cleanup=await Task.Run(delegate { return JunkCleanerService.Scan(); }); _lastJunkScan=cleanup;
+                    List<StartupEntryInfo> startup=await Task.Run(delegate { return SystemToolsService.GetStartupItems(); });
+                    List<SoftwareUpdateInfo> software=await Task.Run(delegate { return SystemToolsService.HasWinget() ? SystemToolsService.GetSoftwareUpdates(CancellationToken.None, 28000) : new List<SoftwareUpdateInfo>(); }); _lastSoftwareReview=software;
+                    List<DriverUpdateInfo> drivers=await DriverUpdateService.ScanAvailableDriversAsync();
+                    // Privacy items are the ones the scan lists unchecked under a "(privacy)"
+                    // category; reclaimable space counts only the checked items.
+                    int privacyCount=cleanup.Items.Count(delegate(JunkFileItem item){return item.Category.IndexOf("privacy", StringComparison.OrdinalIgnoreCase)>=0;});
+                    long safeBytes=cleanup.Items.Where(delegate(JunkFileItem item){return item.Selected;}).Sum(delegate(JunkFileItem item){return item.Size;});
+                    privacyCopy.Text=privacyCount==0?"Privacy history is clear.":privacyCount + (privacyCount==1?" privacy trace to review":" privacy traces to review");
+                    privacyValue.Text=privacyCount==0?"Clear":"Review";
+                    spaceValue.Text=JunkCleanerService.FormatBytes(safeBytes); spaceCopy.Text=safeBytes==0?"Nothing safe to remove right now.":"Items marked Safe are available."; 
+                    int enabledCount=startup.Count(delegate(StartupEntryInfo item){return item.Enabled;});
+                    speedValue.Text=enabledCount.ToString(); speedCopy.Text=enabledCount==0?"No startup software is enabled.":enabledCount + (enabledCount==1?" item launches":" items launch") + " with Windows.";
+                    // A catalog that could not be searched is reported by a row that is not an update.
+                    int updates=software.Count + drivers.Count(delegate(DriverUpdateInfo driver){return driver.Status!="Unavailable";});
                     securityValue.Text=updates.ToString(); securityCopy.Text=updates==0?"No application or driver updates found.":updates + (updates==1?" update is":" updates are") + " available to review.";
                     requirement.Text="PC health check finished. Use the review button on each result."; ShowCompletion("Health check finished","Privacy analysis is ready. No Windows settings were changed.",CompletionKind.Success);
                 }
