@@ -7,7 +7,8 @@ namespace RaldaLia.PCBoosterPro
     /// <summary>
     /// Entry point. With no arguments it shows the window; the worker arguments are the ones this
     /// program passes to itself when it relaunches for a protected step, and write their result to
-    /// the temporary file that the parent reads back.
+    /// the temporary file that the parent reads back. "--run-automation ID" is what a scheduled
+    /// automation task starts: it runs that profile with no window.
     /// </summary>
     internal static class Program
     {
@@ -34,6 +35,13 @@ namespace RaldaLia.PCBoosterPro
                 catch (Exception ex) { result = new DriverInstallResult { Message = ex.Message }; }
                 DriverUpdateService.WriteWorkerResult(args[3], result);
                 return result.Success ? 0 : 1;
+            }
+            if (mode == AutomationService.RunArgument)
+            {
+                if (args.Length < 2) return 2;
+                AutomationProfile profile = AutomationService.LoadProfiles().Find(item => item.Id == args[1]);
+                if (profile == null) return 2;
+                return AutomationService.RunProfile(profile, System.Threading.CancellationToken.None, null).Success ? 0 : 1;
             }
             return 2;
         }
