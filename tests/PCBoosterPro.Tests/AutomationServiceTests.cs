@@ -203,6 +203,28 @@ namespace RaldaLia.PCBoosterPro.Tests
         }
 
         [Fact]
+        public void DeepProfileWithoutAutoCleanAddsTheComponentAnalysisAndRemovesNothing()
+        {
+            string scratch = Stubs.NewScratch();
+            Directory.CreateDirectory(Path.Combine(scratch, "store"));
+            File.WriteAllBytes(Path.Combine(scratch, "store", "one.cab"), new byte[3000]);
+            File.WriteAllBytes(Path.Combine(scratch, "store", "two.cab"), new byte[5000]);
+            File.Copy(Path.Combine(Stubs.Folder, "dism.exe"), Path.Combine(scratch, "dism.exe"));
+            Environment.CurrentDirectory = scratch;
+            Environment.SetEnvironmentVariable("DISM_STUB_STORE", Path.Combine(scratch, "store"));
+            AutomationProfile profile = new AutomationProfile { Id = "deep", Name = "Deep check", Mode = AutomationMode.Deep, AutoClean = false };
+
+            AutomationOperationResult result = AutomationService.RunProfile(profile, System.Threading.CancellationToken.None, null);
+            Assert.True(result.Success, result.Message);
+            ActivityRecord record = Assert.Single(AutomationService.LoadActivity());
+            Assert.Equal("Deep", record.Mode);
+            Assert.True(record.CandidateBytes >= 8000, record.CandidateBytes.ToString());
+            Assert.Equal(0, record.CleanedBytes);
+            Assert.Contains("Junk scan:", record.Detail);
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(scratch, "store")).Length);
+        }
+
+        [Fact]
         public void RunArgumentRunsTheSavedProfile()
         {
             string scratch = PrepareScheduler();
