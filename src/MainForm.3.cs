@@ -930,8 +930,9 @@ namespace RaldaLia.PCBoosterPro
             Label backupCaption = Theme.CreateLabel("LATEST RESTORE BACKUP", new Font("Segoe UI Semibold", 8F), Theme.Muted, true);
             backupCaption.Location = new Point(454, 55);
             summary.Controls.Add(backupCaption);
-            Label policy = Theme.CreateLabel("✓  Conservative allowlist • exact-value recheck • automatic backup before changes", Theme.UiSmall, Theme.Success, true);
-            policy.Location = new Point(24, 107);
+            Label policy = Theme.CreateLabel("✓  Conservative allowlist • exact-value recheck • automatic backup before changes", Theme.UiSmall, Theme.Success, false);
+            // The line ends before the Scan action; a longer rendering is cut with an ellipsis.
+            policy.SetBounds(24, 107, 400, 20); policy.AutoEllipsis = true;
             summary.Controls.Add(policy);
 
             Button scan = Theme.CreateButton("Scan registry", Theme.Primary, Color.White, 138, 42);

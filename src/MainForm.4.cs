@@ -256,6 +256,8 @@ namespace RaldaLia.PCBoosterPro
                 scan.Location = new Point(choose.Right + 10, 130);
                 results.Width = width;
                 recycle.Location = new Point(Math.Max(300, width - recycle.Width), 606);
+                // The list ends above the recycle action instead of growing under it.
+                results.Height = Math.Max(160, recycle.Top - results.Top - 12);
             };
             // Unchecks items whose entry is already "Recycled", then counts checked items. The
             // recycle button is enabled only for a count above zero. Unchecking an item raises
@@ -479,6 +481,8 @@ namespace RaldaLia.PCBoosterPro
                 scan.Location = new Point(Math.Max(560, width - scan.Width - 24), 29);
                 grid.Width = width;
                 install.Location = new Point(Math.Max(300, width - install.Width), 616);
+                // The grid ends above the install action instead of growing under it.
+                grid.Height = Math.Max(160, install.Top - grid.Top - 12);
             };
             CancellationTokenSource installCancellation = null;
             bool installing = false;
@@ -777,6 +781,8 @@ namespace RaldaLia.PCBoosterPro
             page.Resize += delegate {
                 int width = GetWorkspaceWidth(page);
                 summary.Width = width;
+                // The grid ends above the install action instead of growing under it.
+                grid.Height = Math.Max(160, review.Top - grid.Top - 14);
                 source.Width = Math.Max(130, width - source.Left - 20);
                 vendorSources.Width = 150;
                 scan.Location = new Point(width - scan.Width - 22, 44);

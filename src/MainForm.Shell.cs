@@ -60,7 +60,7 @@ namespace RaldaLia.PCBoosterPro
             Text = AppInfo.ProductName;
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(1280, 800);
+            ClientSize = new Size(1280, 840);
             MinimumSize = new Size(1100, 700);
             BackColor = Theme.Canvas;
             Font = Theme.Ui;
@@ -69,7 +69,7 @@ namespace RaldaLia.PCBoosterPro
 
             // Docking runs from the back of the z-order: the sidebar takes the full height, the
             // top bar the rest of the width, and the content host what is left.
-            _contentHost = new Panel { Name = "ContentHost", Dock = DockStyle.Fill, BackColor = Theme.Canvas, Padding = new Padding(30, 24, 30, 20) };
+            _contentHost = new Panel { Name = "ContentHost", Dock = DockStyle.Fill, BackColor = Theme.Canvas, Padding = new Padding(28, 24, 28, 20) };
             Controls.Add(_contentHost);
             Controls.Add(BuildTopbar());
             Controls.Add(BuildSidebar());

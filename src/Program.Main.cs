@@ -100,12 +100,13 @@ namespace RaldaLia.PCBoosterPro
                 }
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateNavigationLayout", form.ValidateNavigationLayout));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateRegistryHealthControls", form.ValidateRegistryHealthControls));
-                checks.Add(new KeyValuePair<string, Func<string>>("ValidateReviewRouting", form.ValidateReviewRouting));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateHealthCardSpacing", form.ValidateHealthCardSpacing));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateDriverIntegration", form.ValidateDriverIntegration));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateBoostDiscoveryControls", form.ValidateBoostDiscoveryControls));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateBackgroundCareControls", form.ValidateBackgroundCareControls));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateCleanupResultPresentation", form.ValidateCleanupResultPresentation));
+                // Review routing leaves its carried sample findings on the pages, so it runs last.
+                checks.Add(new KeyValuePair<string, Func<string>>("ValidateReviewRouting", form.ValidateReviewRouting));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateCompletionLayout", form.ValidateCompletionLayout));
                 foreach (KeyValuePair<string, Func<string>> check in checks)
                 {
