@@ -15,7 +15,7 @@ using System.Management;
 namespace RaldaLia.PCBoosterPro {
     internal sealed partial class MainForm : Form {
         private Panel startup(CardPanel actionBar, Label selection, Button manage, Button toggle) {
-            Panel p = page(); DataGridView grid = MainForm.grid();
+            Panel p = CreatePage(); DataGridView grid = CreateGrid();
             grid.Columns.Add(MainForm.column("Status", "Status", 95, DataGridViewContentAlignment.MiddleCenter));
             grid.Columns.Add(MainForm.column("Name", "Name", 230, DataGridViewContentAlignment.MiddleLeft));
             grid.Columns.Add(MainForm.column("Scope", "Type", 120, DataGridViewContentAlignment.MiddleLeft));
@@ -78,11 +78,11 @@ namespace RaldaLia.PCBoosterPro {
             // This one flag is shared by fix and restore, so neither can start while the other is
             // running.
             if (_registryOperationRunning) return;
-            var selected = new List<RegistryIssue>();
-            // Only rows that are checked and carry a RegistryIssue tag are collected. A checkbox
+            var selected = new List<RegistryFixTarget>();
+            // Only rows that are checked and carry a RegistryFixTarget tag are collected. A checkbox
             // cell that has never been set holds null, which counts as unchecked.
             foreach (DataGridViewRow row in grid.Rows)
-                if (Convert.ToBoolean(row.Cells[0].Value ?? false) && row.Tag is RegistryIssue) selected.Add((RegistryIssue)row.Tag);
+                if (Convert.ToBoolean(row.Cells[0].Value ?? false) && row.Tag is RegistryFixTarget) selected.Add((RegistryFixTarget)row.Tag);
             if (selected.Count == 0) return;
             if (!ConfirmDialog.Confirm(this, "Registry Health", "Fix the reviewed registry entries?", selected.Count.ToString("N0") + " selected high-confidence orphaned entries will be rechecked against their exact current values. Windows administrator approval is required for the protected backup and reviewed changes.", "Back up and fix", Theme.Cyan, "A protected restorable backup is created before the first change")) return;
             // The flag is set only after confirmation. The grid and all three buttons are disabled
@@ -91,7 +91,7 @@ namespace RaldaLia.PCBoosterPro {
             fix.Text = "Creating backup…"; status.Text = "Rechecking selected values and creating a protected restore backup before changes…";
             // The start time is taken before the work begins and is passed to the activity log.
             DateTime startedAt = DateTime.UtcNow;
-            try { var result = await Task.Run(() => RegistryHealthService.Fix(selected));
+            try { var result = await Task.Run(() => RegistryHealthService.FixSelected(selected, false));
                 // A cancelled fix returns here, but the finally block still clears the flag and
                 // re-enables the controls.
                 if (result.Cancelled) { status.Text = "Registry fix cancelled • no entries were changed."; ShowCompletion("Registry fix cancelled", result.Message, CompletionKind.Information); return; }
@@ -122,7 +122,7 @@ namespace RaldaLia.PCBoosterPro {
             if (!ConfirmDialog.Confirm(this, "Registry Health", "Restore the latest registry backup?", "The values saved before the most recent Registry Health fix will be written back. Existing unrelated registry data is not replaced.", "Restore backup", Theme.Primary, "Only allowlisted Registry Health values from the protected backup are restored")) return;
             _registryOperationRunning = true; scan.Enabled = false; fix.Enabled = false; restore.Enabled = false; grid.Enabled = false;
             restore.Text = "Restoring…"; status.Text = "Restoring the latest protected Registry Health backup…"; DateTime startedAt = DateTime.UtcNow;
-            try { var result = await Task.Run(() => RegistryHealthService.Restore(backupPath));
+            try { var result = await Task.Run(() => RegistryHealthService.RestoreLatestBackup());
                 if (result.Cancelled) { ShowCompletion("Registry restore cancelled", result.Message, CompletionKind.Information); return; }
                 // The registry is rescanned only after a successful restore, so the grid lists
                 // what the restored values now expose.
@@ -140,15 +140,15 @@ namespace RaldaLia.PCBoosterPro {
         }
 
         private Panel registry() {
-            Panel p = page();
-            var banner = new CardPanel { Left = 24, Top = 22, Width = PageWidth(p) - 48, Height = 108, Accent = Theme.Cyan };
-            banner.Controls.Add(new Label { Left = 24, Top = 21, Width = (PageWidth(p) - 48) - 48, Text = "Find safe registry leftovers • five high-confidence groups", ForeColor = Theme.Ink, Font = Theme.BodyFont() });
-            Label status = new Label { Left = 24, Top = 62, Width = (PageWidth(p) - 48) - 48, Text = "• Scan reveals orphaned app paths, app-path references, startup leftovers, obsolete uninstall entries and obsolete file associations.\n• Fix creates a protected backup, then deletes only selected keys whose exact value still matches.", ForeColor = Theme.Success, Font = Theme.SmallFont(), AutoSize = false };
+            Panel p = CreatePage();
+            var banner = new CardPanel { Left = 24, Top = 22, Width = GetWorkspaceWidth(p) - 48, Height = 108, BorderColor = Theme.Cyan };
+            banner.Controls.Add(new Label { Left = 24, Top = 21, Width = (GetWorkspaceWidth(p) - 48) - 48, Text = "Find safe registry leftovers • five high-confidence groups", ForeColor = Theme.Ink, Font = Theme.Ui });
+            Label status = new Label { Left = 24, Top = 62, Width = (GetWorkspaceWidth(p) - 48) - 48, Text = "• Scan reveals orphaned app paths, app-path references, startup leftovers, obsolete uninstall entries and obsolete file associations.\n• Fix creates a protected backup, then deletes only selected keys whose exact value still matches.", ForeColor = Theme.Success, Font = Theme.UiSmall, AutoSize = false };
             banner.Controls.Add(status);
-            var actions = new CardPanel { Left = 24, Top = 131, Width = PageWidth(p) - 48, Height = 66, Accent = Theme.Primary };
-            Label scanMetric = new Label { Left = 150, Top = 22, Width = 82, Height = 28, Text = "—", ForeColor = Theme.Ink, Font = new Font(Theme.HeadingFont().FontFamily, 18, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-            Label backupMetric = new Label { Left = 262, Top = 22, Width = 82, Height = 28, Text = RegistryHealthService.HasBackup() ? "Ready" : "None", ForeColor = RegistryHealthService.HasBackup() ? Theme.Success : Theme.Muted, Font = new Font(Theme.HeadingFont().FontFamily, 18, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-            DataGridView grid = MainForm.grid();
+            var actions = new CardPanel { Left = 24, Top = 131, Width = GetWorkspaceWidth(p) - 48, Height = 66, BorderColor = Theme.Primary };
+            Label scanMetric = new Label { Left = 150, Top = 22, Width = 82, Height = 28, Text = "—", ForeColor = Theme.Ink, Font = new Font(Theme.H2.FontFamily, 18, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
+            Label backupMetric = new Label { Left = 262, Top = 22, Width = 82, Height = 28, Text = RegistryHealthService.LatestBackupPath() != null ? "Ready" : "None", ForeColor = RegistryHealthService.LatestBackupPath() != null ? Theme.Success : Theme.Muted, Font = new Font(Theme.H2.FontFamily, 18, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
+            DataGridView grid = CreateGrid();
             // The checkbox column must stay at index 0, because updateSelection and
             // executeRegistryFix read the selection from Cells[0].
             grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Selected", HeaderText = "Fix", Width = 44 });
@@ -156,7 +156,7 @@ namespace RaldaLia.PCBoosterPro {
             grid.Columns.Add(MainForm.column("Category", "Group", 150, DataGridViewContentAlignment.MiddleLeft));
             grid.Columns.Add(MainForm.column("Reason", "Reason", 260, DataGridViewContentAlignment.MiddleLeft));
             grid.Columns.Add(MainForm.column("BackupScope", "Backup", 160, DataGridViewContentAlignment.MiddleLeft));
-            Label emptyMessage = new Label { Text = "Select Scan registry to review obsolete startup entries, app paths, recent apps and file associations.", ForeColor = Theme.Muted, Font = Theme.SmallFont(), TextAlign = ContentAlignment.MiddleCenter };
+            Label emptyMessage = new Label { Text = "Select Scan registry to review obsolete startup entries, app paths, recent apps and file associations.", ForeColor = Theme.Muted, Font = Theme.UiSmall, TextAlign = ContentAlignment.MiddleCenter };
             grid.Controls.Add(emptyMessage);
             Action resizeRows = delegate {
                 // The location column gets half of the width left after 360 px, but never less
@@ -168,13 +168,13 @@ namespace RaldaLia.PCBoosterPro {
             };
             resizeRows();
             Button scan = ExplorerControls.Primary("Scan registry", Theme.Primary, p, 132, 38);
-            scan.Left = PageWidth(p) - scan.Width - 24; scan.Top = 22;
+            scan.Left = GetWorkspaceWidth(p) - scan.Width - 24; scan.Top = 22;
             Button fix = ExplorerControls.Flat("Fix selected…", Theme.Button, p, 120, 38);
             fix.Left = scan.Left - fix.Width - 10; fix.Top = 22; fix.Enabled = false;
             Button restore = ExplorerControls.Flat("Restore backup", Theme.Button, p, 120, 30);
-            restore.Left = fix.Left - restore.Width - 10; restore.Top = 26; restore.Enabled = RegistryHealthService.HasBackup();
+            restore.Left = fix.Left - restore.Width - 10; restore.Top = 26; restore.Enabled = RegistryHealthService.LatestBackupPath() != null;
             grid.Top = 210;
-            grid.Width = PageWidth(p) - 48; grid.Height = Math.Max(220, p.ClientSize.Height - 222);
+            grid.Width = GetWorkspaceWidth(p) - 48; grid.Height = Math.Max(220, p.ClientSize.Height - 222);
             grid.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
             p.SizeChanged += delegate { int width = p.ClientSize.Width - 48; banner.Width = width; scan.Left = banner.Left + banner.Width - scan.Width - 24; fix.Left = scan.Left - fix.Width - 10; restore.Left = fix.Left - restore.Width - 10; status.Width = banner.Left + banner.Width - status.Left - 24; actions.Width = width; grid.Width = width; resizeRows(); };
             Action updateSelection = delegate { int selectedCount = 0;
@@ -183,18 +183,18 @@ namespace RaldaLia.PCBoosterPro {
                 // is checked.
                 fix.Enabled = !_registryOperationRunning && selectedCount > 0 && grid.Rows.Count > 0;
                 fix.BackColor = fix.Enabled ? Theme.Cyan : Theme.Button; fix.ForeColor = fix.Enabled ? Color.White : Theme.Muted;
-                restore.Enabled = !_registryOperationRunning && RegistryHealthService.HasBackup();
+                restore.Enabled = !_registryOperationRunning && RegistryHealthService.LatestBackupPath() != null;
                 restore.BackColor = restore.Enabled ? Theme.Primary : Theme.Button; restore.ForeColor = restore.Enabled ? Color.White : Theme.Muted;
             };
             Action renderResults = delegate {
                 if (p.IsDisposed) return;
-                grid.Rows.Clear(); scanMetric.Text = _lastRegistryScan == null ? "—" : _lastRegistryScan.ScannedEntries.ToString("N0");
+                grid.Rows.Clear(); scanMetric.Text = _lastRegistryScan == null ? "—" : _lastRegistryScan.CleanupCount.ToString("N0");
                 if (_lastRegistryScan == null) status.Text = "• Scan reveals orphaned app paths, app-path references, startup leftovers, obsolete uninstall entries and obsolete file associations.\n• Fix creates a protected backup, then deletes only selected keys whose exact value still matches.";
-                else if (_lastRegistryScan.Issues.Count == 0) status.Text = "• Scan checked " + _lastRegistryScan.ScannedEntries.ToString("N0") + " entries at " + _lastRegistryScan.CheckedAt.ToString("g") + ".\n• No high-confidence orphaned entries were found in this pass.";
-                else status.Text = "• Scan checked " + _lastRegistryScan.ScannedEntries.ToString("N0") + " entries at " + _lastRegistryScan.CheckedAt.ToString("g") + ".\n• Select the reviewed entries to create a protected backup and remove them safely.";
+                else if (_lastRegistryScan.Findings.Count == 0) status.Text = "• Scan checked " + _lastRegistryScan.CleanupCount.ToString("N0") + " entries at " + _lastRegistryScan.CheckedAt.ToString("g") + ".\n• No high-confidence orphaned entries were found in this pass.";
+                else status.Text = "• Scan checked " + _lastRegistryScan.CleanupCount.ToString("N0") + " entries at " + _lastRegistryScan.CheckedAt.ToString("g") + ".\n• Select the reviewed entries to create a protected backup and remove them safely.";
                 // With no scan result there are no rows, only the empty-state message.
                 if (_lastRegistryScan == null) { grid.Controls.Add(emptyMessage); resizeRows(); updateSelection(); return; }
-                if (_lastRegistryScan.Issues.Count == 0) {
+                if (_lastRegistryScan.Findings.Count == 0) {
                     grid.Controls.Add(emptyMessage); emptyMessage.Text = "No high-confidence orphaned entries were found in this pass.";
                 }
                 else {
@@ -203,7 +203,7 @@ namespace RaldaLia.PCBoosterPro {
                     emptyMessage.Parent = null;
                     // Every issue found starts checked, so the fix applies to all of them unless
                     // the user unchecks some.
-                    foreach (var issue in _lastRegistryScan.Issues) { int i = grid.Rows.Add(true, issue.Location, issue.Category, issue.Reason, issue.BackupScope); grid.Rows[i].Tag = issue; grid.Rows[i].DefaultCellStyle.ForeColor = Theme.Ink; }
+                    foreach (var issue in _lastRegistryScan.Findings) { int i = grid.Rows.Add(true, issue.Item, issue.Category, issue.Detail, issue.Scope); grid.Rows[i].Tag = issue; grid.Rows[i].DefaultCellStyle.ForeColor = Theme.Ink; }
                 }
                 resizeRows(); updateSelection();
             };
@@ -215,15 +215,15 @@ namespace RaldaLia.PCBoosterPro {
         }
 
         private Panel duplicates() {
-            Panel p = page(); int width = GetWorkspaceWidth(p);
-            var banner = new CardPanel { Left = 24, Top = 22, Width = width - 48, Height = 108, Accent = Color.FromArgb(246, 159, 111) };
-            banner.Controls.Add(new Label { Left = 24, Top = 21, Width = (width - 48) - 48, Text = "Find reviewed duplicate-file sets", ForeColor = Theme.Ink, Font = Theme.BodyFont() });
-            banner.Controls.Add(new Label { Left = 24, Top = 61, Width = (width - 48) - 48, Text = "• Scan checks sizes first, then confirms identical content with SHA-256.\n• The first file in every group stays selected; only checked copies are recyclable after you confirm.", ForeColor = Theme.Muted, Font = Theme.SmallFont(), AutoSize = false });
+            Panel p = CreatePage(); int width = GetWorkspaceWidth(p);
+            var banner = new CardPanel { Left = 24, Top = 22, Width = width - 48, Height = 108, BorderColor = Color.FromArgb(246, 159, 111) };
+            banner.Controls.Add(new Label { Left = 24, Top = 21, Width = (width - 48) - 48, Text = "Find reviewed duplicate-file sets", ForeColor = Theme.Ink, Font = Theme.Ui });
+            banner.Controls.Add(new Label { Left = 24, Top = 61, Width = (width - 48) - 48, Text = "• Scan checks sizes first, then confirms identical content with SHA-256.\n• The first file in every group stays selected; only checked copies are recyclable after you confirm.", ForeColor = Theme.Muted, Font = Theme.UiSmall, AutoSize = false });
             TextBox folder = MainForm.path(Theme.Downloads()); Button choose = ExplorerControls.Flat("Browse…", Theme.Button, p, 120, 38); choose.Top = 130; choose.Left = width - 250;
             Button scan = ExplorerControls.Primary("Find duplicates", Theme.Primary, p, 130, 40); scan.Top = 130; scan.Left = width - 130;
             ListView results = MainForm.list(); results.Top = 194; results.CheckBoxes = true; results.Width = width; results.Height = Math.Max(220, p.ClientSize.Height - 280);
             ColumnHeader fileHeader = new ColumnHeader { Text = "File", Width = width - 220 }; results.Columns.Add(fileHeader);
-            Label status = new Label { Left = 2, Top = p.ClientSize.Height - 34, Width = width - 4, Height = 22, ForeColor = Theme.Muted, Font = Theme.SmallFont(), AutoSize = false, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            Label status = new Label { Left = 2, Top = p.ClientSize.Height - 34, Width = width - 4, Height = 22, ForeColor = Theme.Muted, Font = Theme.UiSmall, AutoSize = false, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
             Button recycle = ExplorerControls.Primary("Select duplicate copies", Color.FromArgb(229, 234, 241), p, 300, 38); recycle.Left = Math.Max(0, width - 300); recycle.Top = p.ClientSize.Height - 45; recycle.Enabled = false;
             p.SizeChanged += delegate {
                 int currentWidth = GetWorkspaceWidth(p); scan.Location = new Point(currentWidth - scan.Width, 130); choose.Location = new Point(scan.Left - choose.Width - 10, 130); folder.Width = Math.Max(220, choose.Left - 12);
@@ -312,11 +312,11 @@ namespace RaldaLia.PCBoosterPro {
                 // indexes still to be visited.
                 for (int i = results.Items.Count - 1; i >= 0; i--) if (results.Items[i].Checked) results.Items[i].Remove();
                 foreach (var remaining in remainingCopies) { for (int i = 0; i < results.Items.Count; i++) if (string.Equals(Convert.ToString(results.Items[i].Tag), remaining.Key, StringComparison.OrdinalIgnoreCase)) results.Items[i].SubItems[2].Text = remaining.Value.ToString(); }
-                status.Text = result.Errors == 0 ? "The Recycle Bin now contains the selected duplicate copies." : result.Recycled + " moved • " + result.Errors + " could not be recycled";
+                status.Text = result.Errors.Count == 0 ? "The Recycle Bin now contains the selected duplicate copies." : result.RecycledPaths.Count + " moved • " + result.Errors.Count + " could not be recycled";
                 // Every folder a selected copy came from is refreshed once, because the set holds
                 // each folder only once.
                 foreach (string duplicateFolder in folders) JunkCleanerService.RefreshFolderAfterChange(duplicateFolder);
-                SaveJunkActivity(DateTime.UtcNow, "Recycle duplicate copies", result.Recycled, 0, result.Bytes);
+                SaveJunkActivity(DateTime.UtcNow, "Recycle duplicate copies", result.RecycledPaths.Count, 0, result.Bytes);
                 ShowCompletion("Duplicates recycled", result.Message());
                 // The recycle button is recomputed after the checked rows are gone, which returns
                 // it to "Select duplicate copies".

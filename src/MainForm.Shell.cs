@@ -43,6 +43,7 @@ namespace RaldaLia.PCBoosterPro
         private bool _deepCleanupSelected;
         private bool _cleanupOperationRunning;
         private RegistryScanResult _lastRegistryScan;
+        private bool _registryOperationRunning;
         private CancellationTokenSource _registryScanCancellation;
         private List<SoftwareUpdateInfo> _lastSoftwareReview;
         private List<DriverUpdateInfo> _lastDriverReview;

@@ -464,10 +464,15 @@ namespace RaldaLia.PCBoosterPro
     {
         public System.Collections.Generic.List<string> RecycledPaths { get; private set; }
         public System.Collections.Generic.List<string> Errors { get; private set; }
+        public long Bytes { get; set; }
         public RecycleResult()
         {
             RecycledPaths = new System.Collections.Generic.List<string>();
             Errors = new System.Collections.Generic.List<string>();
+        }
+        public string Message()
+        {
+            return RecycledPaths.Count.ToString("N0") + " files (" + JunkCleanerService.FormatBytes(Bytes) + ") moved to the Recycle Bin" + (Errors.Count == 0 ? "." : "; " + Errors.Count.ToString("N0") + " could not be moved.");
         }
     }
 }

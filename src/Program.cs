@@ -32,7 +32,7 @@ namespace RaldaLia.PCBoosterPro {
    foreach(var group in checkedCount) if(group.Value>=totalCount[group.Key]){sh.ShowError("Leave at least one file unchecked in duplicate group "+group.Key+".");return;}
    if(!ConfirmDialog.Confirm(sh,"Duplicate finder","Recycle selected duplicate copies?",selectedPaths.Count.ToString("N0")+" reviewed files ("+JunkCleanerService.FormatBytes(selectedBytes)+") will be sent to the Windows Recycle Bin. One unchecked copy remains in every group.","Recycle copies",Theme.Danger)) return;
    recycle.Enabled=false;recycle.Text="Recycling copies…";
-   var result=await System.Threading.Tasks.Task.Run(()=>DuplicateFinderService.Recycle(selectedPaths.ToArray()));
+   var result=await System.Threading.Tasks.Task.Run(()=>SystemToolsService.RecycleFiles(selectedPaths));
    // Paths are matched ignoring case, so a returned path that differs only in letter case from the
    // row's Tag still removes that row.
    var removed=new System.Collections.Generic.HashSet<string>(result.RecycledPaths,System.StringComparer.OrdinalIgnoreCase);
@@ -46,21 +46,21 @@ namespace RaldaLia.PCBoosterPro {
    var page=new System.Windows.Forms.Panel{Dock=DockStyle.Fill,BackColor=Theme.Window,AutoScroll=true};
    // Width is measured once here, and the Resize handler recomputes every width-dependent
    // position.
-   int width=GetWorkspaceWidth(page); bool wingetAvailable=SystemToolsService.IsWingetAvailable();
+   int width=GetWorkspaceWidth(page); bool wingetAvailable=SystemToolsService.HasWinget();
    var header=new System.Windows.Forms.Label{Text="Software Updater",Parent=page,Location=new System.Drawing.Point(32,24),Size=new System.Drawing.Size(420,36),ForeColor=Theme.Ink,Font=new System.Drawing.Font("Segoe UI Semibold",24F)};
-   new System.Windows.Forms.Label{Text="Detect outdated desktop apps from Microsoft/vendor winget sources and install the exact same trusted updates without opening another utility.",Parent=page,Location=new System.Drawing.Point(34,66),Size=new System.Drawing.Size(650,25),ForeColor=Theme.Muted,Font=FontNormal};
+   new System.Windows.Forms.Label{Text="Detect outdated desktop apps from Microsoft/vendor winget sources and install the exact same trusted updates without opening another utility.",Parent=page,Location=new System.Drawing.Point(34,66),Size=new System.Drawing.Size(650,25),ForeColor=Theme.Muted,Font=Theme.Ui};
    var summary=new CardPanel{Parent=page,Location=new System.Drawing.Point(0,112),Size=new System.Drawing.Size(width,100)};
-   new System.Windows.Forms.Label{Text="Available updates",Parent=summary,Location=new System.Drawing.Point(24,15),Size=new System.Drawing.Size(250,24),ForeColor=Theme.Ink,Font=FontBold};
+   new System.Windows.Forms.Label{Text="Available updates",Parent=summary,Location=new System.Drawing.Point(24,15),Size=new System.Drawing.Size(250,24),ForeColor=Theme.Ink,Font=Theme.UiSemibold};
    var updateMetric=new System.Windows.Forms.Label{Text=wingetAvailable?"—":"N/A",Parent=summary,Location=new System.Drawing.Point(24,46),Size=new System.Drawing.Size(240,38),ForeColor=Theme.Primary,Font=new System.Drawing.Font("Segoe UI Semibold",23F)};
    // Without winget, scan stays disabled, which also stops VisibleChanged from scanning.
-   var scan=PrimaryButton("Scan applications",Theme.Cyan,170,42);scan.Parent=summary;scan.Location=new System.Drawing.Point(width-194,29);scan.Enabled=wingetAvailable;
+   var scan=Theme.CreateButton("Scan applications",Theme.Cyan,System.Drawing.Color.White,170,42);scan.Parent=summary;scan.Location=new System.Drawing.Point(width-194,29);scan.Enabled=wingetAvailable;
    // The track runs from x=24 to 24 px short of the scan button, and is never narrower than 160
    // px.
    var progressTrack=new System.Windows.Forms.Panel{Parent=summary,Location=new System.Drawing.Point(24,84),Size=new System.Drawing.Size(Math.Max(160,scan.Left-48),2),BackColor=Theme.Line,Visible=false};
    var progressPulse=new System.Windows.Forms.Panel{Parent=progressTrack,Location=new System.Drawing.Point(0,0),Size=new System.Drawing.Size(110,2),BackColor=Theme.Primary};
-   var status=new System.Windows.Forms.Label{Text=wingetAvailable?"Click scan to review outdated apps":"Window Package Manager is not available",Parent=page,Location=new System.Drawing.Point(38,226),Size=new System.Drawing.Size(Math.Max(240,width-280),24),ForeColor=Theme.Muted,Font=FontNormal};
+   var status=new System.Windows.Forms.Label{Text=wingetAvailable?"Click scan to review outdated apps":"Window Package Manager is not available",Parent=page,Location=new System.Drawing.Point(38,226),Size=new System.Drawing.Size(Math.Max(240,width-280),24),ForeColor=Theme.Muted,Font=Theme.Ui};
    // The grid starts at y=250. Its height leaves room for the footer and is never below 140 px.
-   var grid=CreateGrid(width,Math.Max(140,page.ClientSize.Height-330));grid.Parent=page;grid.Location=new System.Drawing.Point(0,250);
+   var grid=CreateGrid();grid.Size=new System.Drawing.Size(width,Math.Max(140,page.ClientSize.Height-330));grid.Parent=page;grid.Location=new System.Drawing.Point(0,250);
    grid.Columns.Add("Name","Application");grid.Columns.Add("Installed","Installed");grid.Columns.Add("Available","Available");grid.Columns.Add("Source","Source");grid.Columns.Add("Status","Status");
    grid.Columns[0].FillWeight=43;grid.Columns[1].FillWeight=14;grid.Columns[2].FillWeight=14;grid.Columns[3].FillWeight=16;grid.Columns[4].FillWeight=13;
    grid.Columns[0].SortMode=DataGridViewColumnSortMode.NotSortable;grid.Columns[1].SortMode=DataGridViewColumnSortMode.NotSortable;grid.Columns[2].SortMode=DataGridViewColumnSortMode.NotSortable;grid.Columns[3].SortMode=DataGridViewColumnSortMode.NotSortable;grid.Columns[4].SortMode=DataGridViewColumnSortMode.NotSortable;
@@ -68,8 +68,8 @@ namespace RaldaLia.PCBoosterPro {
    // clamped between 10 and 72. For example, a 400 px high grid gives (400-118)/2=141, which is
    // clamped to 72.
    var emptyState=new System.Windows.Forms.Label{Text=wingetAvailable?"⌕\n\nScan finds desktop applications with newer trusted winget versions.":"!\n\nWindows Package Manager was not detected.",AutoSize=false,Parent=grid,Location=new System.Drawing.Point(Math.Max(40,(grid.ClientSize.Width-500)/2),Math.Max(10,Math.Min(72,(grid.ClientSize.Height-118)/2))),Size=new System.Drawing.Size(500,118),ForeColor=Theme.Muted,Font=new System.Drawing.Font("Segoe UI Semibold",14.5F),TextAlign=System.Drawing.ContentAlignment.MiddleCenter};
-   var install=PrimaryButton("Select an update",System.Drawing.Color.FromArgb(229,234,241),180,38);install.Parent=page;install.Location=new System.Drawing.Point(width-180,page.ClientSize.Height-45);install.ForeColor=Theme.Muted;install.Enabled=false;
-   var integrationNote=new System.Windows.Forms.LinkLabel{Text="Integrated update engine • no command windows or external updater",Parent=page,Location=new System.Drawing.Point(2,page.ClientSize.Height-35),Size=new System.Drawing.Size(360,24),ForeColor=Theme.Muted,LinkColor=Theme.Primary,Font=FontSmall};
+   var install=Theme.CreateButton("Select an update",System.Drawing.Color.FromArgb(229,234,241),System.Drawing.Color.White,180,38);install.Parent=page;install.Location=new System.Drawing.Point(width-180,page.ClientSize.Height-45);install.ForeColor=Theme.Muted;install.Enabled=false;
+   var integrationNote=new System.Windows.Forms.LinkLabel{Text="Integrated update engine • no command windows or external updater",Parent=page,Location=new System.Drawing.Point(2,page.ClientSize.Height-35),Size=new System.Drawing.Size(360,24),ForeColor=Theme.Muted,LinkColor=Theme.Primary,Font=Theme.UiSmall};
    page.Resize+=delegate{int usable=GetWorkspaceWidth(page);summary.Width=usable;scan.Location=new System.Drawing.Point(usable-scan.Width-22,29);grid.Size=new System.Drawing.Size(usable,Math.Max(140,page.ClientSize.Height-330));install.Location=new System.Drawing.Point(Math.Max(0,usable-install.Width),page.ClientSize.Height-45);progressTrack.Width=Math.Max(160,scan.Left-progressTrack.Left-22);integrationNote.Location=new System.Drawing.Point(2,page.ClientSize.Height-35);int emptyY=Math.Max(10,Math.Min(72,(grid.ClientSize.Height-emptyState.Height)/2));emptyState.Location=new System.Drawing.Point(Math.Max(40,(grid.ClientSize.Width-emptyState.Width)/2),emptyY);};
    System.Threading.CancellationTokenSource installCancellation=null;bool installing=false;int progressPosition=0;var progressTimer=new System.Windows.Forms.Timer{Interval=20};
    // Every 20 ms the pulse moves 9 px. It wraps over the track width plus its own width, so it
@@ -112,7 +112,7 @@ namespace RaldaLia.PCBoosterPro {
     // Stale rows are cleared so they cannot be installed during the scan. The disabled scan button
     // also blocks the VisibleChanged auto-scan.
     scan.Enabled=false;scan.Text="Scanning…";status.Text="Comparing installed apps with the winget catalog…";grid.Rows.Clear();emptyState.Visible=false;
-    try{var updates=await System.Threading.Tasks.Task.Run(()=>SystemToolsService.GetSoftwareUpdates());
+    try{var updates=await System.Threading.Tasks.Task.Run(()=>SystemToolsService.GetSoftwareUpdates(System.Threading.CancellationToken.None,SoftwareScanTimeoutMs));
      // Only a successful scan replaces the cache that VisibleChanged re-renders.
      _lastSoftwareReview=updates;
      renderSoftwareUpdates(updates);
@@ -207,7 +207,7 @@ namespace RaldaLia.PCBoosterPro {
     // Without winget, the link opens the system's own software update view instead of the info
     // message.
     if(wingetAvailable)ShowCompletion("Fully integrated","Scans, downloads, progress and results stay inside PC Booster Pro.",CompletionKind.Information);
-    else {try{SystemToolsService.OpenSoftwareUpdates();}catch(System.Exception error){ShowError(error.Message);}}
+    else {try{OpenUri(SystemToolsService.GetInstalledAppsSettingsUri());}catch(System.Exception error){ShowError(error.Message);}}
    };
    page.VisibleChanged+=delegate{
     // VisibleChanged fires on both show and hide. Nothing happens while an install or scan runs,
@@ -221,11 +221,11 @@ namespace RaldaLia.PCBoosterPro {
   System.Windows.Forms.Panel CreateDriverPage(){
    var page=new System.Windows.Forms.Panel{Dock=DockStyle.Fill,BackColor=Theme.Window,AutoScroll=true};
    // This flag is what the vendor button returns to after every scan or install.
-   int width=GetWorkspaceWidth(page);bool vendorSourcesEnabled=VendorDriverSourceCatalog.IsSupported();
+   int width=GetWorkspaceWidth(page);bool vendorSourcesEnabled=DriverUpdateService.VendorSourcesEnabled;
    var header=new System.Windows.Forms.Label{Text="Driver Manager",Parent=page,Location=new System.Drawing.Point(32,24),Size=new System.Drawing.Size(380,36),ForeColor=Theme.Ink,Font=new System.Drawing.Font("Segoe UI Semibold",24F)};
-   new System.Windows.Forms.Label{Text="Scan for missing hardware drivers and verify signed updates before installing one officially.",Parent=page,Location=new System.Drawing.Point(34,66),Size=new System.Drawing.Size(670,25),ForeColor=Theme.Muted,Font=FontNormal};
+   new System.Windows.Forms.Label{Text="Scan for missing hardware drivers and verify signed updates before installing one officially.",Parent=page,Location=new System.Drawing.Point(34,66),Size=new System.Drawing.Size(670,25),ForeColor=Theme.Muted,Font=Theme.Ui};
    var summary=new CardPanel{Parent=page,Location=new System.Drawing.Point(0,112),Size=new System.Drawing.Size(width,132)};
-   new System.Windows.Forms.Label{Text="Driver health",Parent=summary,Location=new System.Drawing.Point(24,15),Size=new System.Drawing.Size(220,24),ForeColor=Theme.Ink,Font=FontBold};
+   new System.Windows.Forms.Label{Text="Driver health",Parent=summary,Location=new System.Drawing.Point(24,15),Size=new System.Drawing.Size(220,24),ForeColor=Theme.Ink,Font=Theme.UiSemibold};
    SummaryMetric(summary,0,"Signed updates","—",width);SummaryMetric(summary,202,"Device classes","—",width);SummaryMetric(summary,404,"Manufacturers","—",width);SummaryMetric(summary,606,"Missing/problem","—",width);
    // The four value labels are found by position from the end of summary.Controls. This assumes
    // each SummaryMetric call adds exactly one panel whose second child is the value label. These
@@ -233,17 +233,17 @@ namespace RaldaLia.PCBoosterPro {
    // Count-1 would land on them.
    var signedMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-1]).Controls[1] as System.Windows.Forms.Label;var classMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-2]).Controls[1] as System.Windows.Forms.Label;
    var manufacturerMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-3]).Controls[1] as System.Windows.Forms.Label;var missingMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-4]).Controls[1] as System.Windows.Forms.Label;
-   var scan=PrimaryButton("Scan devices",Theme.Cyan,140,42);scan.Parent=summary;scan.Location=new System.Drawing.Point(width-164,29);
+   var scan=Theme.CreateButton("Scan devices",Theme.Cyan,System.Drawing.Color.White,140,42);scan.Parent=summary;scan.Location=new System.Drawing.Point(width-164,29);
    var progressTrack=new System.Windows.Forms.Panel{Parent=summary,Location=new System.Drawing.Point(24,84),Size=new System.Drawing.Size(Math.Max(160,scan.Left-48),2),BackColor=Theme.Line,Visible=false};
    var progressPulse=new System.Windows.Forms.Panel{Parent=progressTrack,Location=new System.Drawing.Point(0,0),Size=new System.Drawing.Size(110,2),BackColor=Theme.Primary};
    var sourceDivider=new System.Windows.Forms.Panel{Parent=page,Location=new System.Drawing.Point(0,245),Size=new System.Drawing.Size(width,1),BackColor=Theme.Line};
-   var sourceCaption=new System.Windows.Forms.Label{Text="Update source",Parent=page,Location=new System.Drawing.Point(38,253),Size=new System.Drawing.Size(115,24),ForeColor=Theme.Ink,Font=FontBold};
-   var source=new System.Windows.Forms.Label{Text=VendorDriverSourceCatalog.Describe(),Parent=page,Location=new System.Drawing.Point(145,253),Size=new System.Drawing.Size(Math.Max(180,width-390),24),ForeColor=Theme.Muted,Font=FontNormal};
-   var vendorSources=new System.Windows.Forms.Button{Text=vendorSourcesEnabled?"Download vendor drivers":"Windows Update only",Parent=page,Location=new System.Drawing.Point(Math.Max(0,width-210),250),Size=new System.Drawing.Size(210,38),FlatStyle=FlatStyle.Flat,Font=FontBold,BackColor=Theme.Primary,ForeColor=System.Drawing.Color.White,Cursor=System.Windows.Forms.Cursors.Hand,UseVisualStyleBackColor=false};
+   var sourceCaption=new System.Windows.Forms.Label{Text="Update source",Parent=page,Location=new System.Drawing.Point(38,253),Size=new System.Drawing.Size(115,24),ForeColor=Theme.Ink,Font=Theme.UiSemibold};
+   var source=new System.Windows.Forms.Label{Text=VendorDriverSourceCatalog.Describe(),Parent=page,Location=new System.Drawing.Point(145,253),Size=new System.Drawing.Size(Math.Max(180,width-390),24),ForeColor=Theme.Muted,Font=Theme.Ui};
+   var vendorSources=new System.Windows.Forms.Button{Text=vendorSourcesEnabled?"Download vendor drivers":"Windows Update only",Parent=page,Location=new System.Drawing.Point(Math.Max(0,width-210),250),Size=new System.Drawing.Size(210,38),FlatStyle=FlatStyle.Flat,Font=Theme.UiSemibold,BackColor=Theme.Primary,ForeColor=System.Drawing.Color.White,Cursor=System.Windows.Forms.Cursors.Hand,UseVisualStyleBackColor=false};
    vendorSources.FlatAppearance.BorderSize=0;vendorSources.FlatAppearance.MouseOverBackColor=System.Drawing.Color.FromArgb(0,137,197);
-   var status=new System.Windows.Forms.Label{Text="Click scan to review missing or updated drivers",Parent=page,Location=new System.Drawing.Point(38,316),Size=new System.Drawing.Size(Math.Max(240,width-280),24),ForeColor=Theme.Muted,Font=FontNormal};
+   var status=new System.Windows.Forms.Label{Text="Click scan to review missing or updated drivers",Parent=page,Location=new System.Drawing.Point(38,316),Size=new System.Drawing.Size(Math.Max(240,width-280),24),ForeColor=Theme.Muted,Font=Theme.Ui};
    // The grid starts at y=350. Its height leaves room for the footer and is never below 150 px.
-   var grid=CreateGrid(width,Math.Max(150,page.ClientSize.Height-376));grid.Parent=page;grid.Location=new System.Drawing.Point(0,350);
+   var grid=CreateGrid();grid.Size=new System.Drawing.Size(width,Math.Max(150,page.ClientSize.Height-376));grid.Parent=page;grid.Location=new System.Drawing.Point(0,350);
    grid.Columns.Add("Device","Device");grid.Columns.Add("Maker","Manufacturer");grid.Columns.Add("Type","Type");grid.Columns.Add("Version","Version");grid.Columns.Add("Signature","Origin");grid.Columns.Add("Status","Status");
    grid.Columns[0].FillWeight=28;grid.Columns[1].FillWeight=15;grid.Columns[2].FillWeight=14;grid.Columns[3].FillWeight=10;grid.Columns[4].FillWeight=14;grid.Columns[5].FillWeight=19;
    foreach(System.Windows.Forms.DataGridViewColumn column in grid.Columns) column.SortMode=DataGridViewColumnSortMode.NotSortable;
@@ -251,7 +251,7 @@ namespace RaldaLia.PCBoosterPro {
    // Setting Handled makes the grid use the comparison result set by SortGridValues instead of its
    // default one.
    grid.SortCompare+=delegate(object sender,System.Windows.Forms.DataGridViewSortCompareEventArgs e){e.Handled=true;SortGridValues(grid,sender,e);};
-   var review=PrimaryButton("Select a driver",System.Drawing.Color.FromArgb(229,234,241),170,38);review.Parent=page;review.Location=new System.Drawing.Point(width-170,page.ClientSize.Height-45);review.ForeColor=Theme.Muted;review.Enabled=false;
+   var review=Theme.CreateButton("Select a driver",System.Drawing.Color.FromArgb(229,234,241),System.Drawing.Color.White,170,38);review.Parent=page;review.Location=new System.Drawing.Point(width-170,page.ClientSize.Height-45);review.ForeColor=Theme.Muted;review.Enabled=false;
    page.Resize+=delegate{int usable=GetWorkspaceWidth(page);summary.Width=usable;scan.Location=new System.Drawing.Point(usable-scan.Width-22,29);grid.Size=new System.Drawing.Size(usable,Math.Max(150,page.ClientSize.Height-376));review.Location=new System.Drawing.Point(Math.Max(0,usable-review.Width),page.ClientSize.Height-45);progressTrack.Width=Math.Max(160,scan.Left-progressTrack.Left-22);sourceDivider.Width=usable;source.Width=Math.Max(180,usable-390);vendorSources.Left=Math.Max(0,usable-vendorSources.Width);int emptyY=Math.Max(10,Math.Min(78,(grid.ClientSize.Height-emptyState.Height)/2));emptyState.Location=new System.Drawing.Point(Math.Max(40,(grid.ClientSize.Width-emptyState.Width)/2),emptyY);};
    WireDataGridKeyboard(grid);
    bool installing=false;int progressPosition=0;var progressTimer=new System.Windows.Forms.Timer{Interval=20};
@@ -285,7 +285,7 @@ namespace RaldaLia.PCBoosterPro {
    scan.Click+=async delegate{
     scan.Enabled=false;scan.Text="Scanning…";status.Text="Checking device health and searching Windows Update…";
     grid.Rows.Clear();source.Text=VendorDriverSourceCatalog.Describe();
-    try{var result=await System.Threading.Tasks.Task.Run(()=>SystemToolsService.GetDriverReview());
+    try{var result=await System.Threading.Tasks.Task.Run(()=>(Updates:DriverUpdateService.ScanMicrosoftCatalog(),DeviceProblems:DriverUpdateService.ScanDevicesNeedingDrivers(vendorSourcesEnabled)));
      renderDriverResults(result.Updates,result.DeviceProblems);
      ShowCompletion("Driver scan complete",result.Updates.Count.ToString("N0")+" updates and "+result.DeviceProblems.Count.ToString("N0")+" missing/problem drivers found.");
     }catch(System.Exception error){emptyState.Visible=true;status.Text="Driver scan unavailable";ShowError(error.Message);}
@@ -297,7 +297,7 @@ namespace RaldaLia.PCBoosterPro {
     // Rows not tagged with DriverUpdateInfo cannot be installed here. Instead, the current status
     // text is shown as an information message.
     var update=row.Tag as DriverUpdateInfo;if(update==null){ShowCompletion("Manual action required",status.Text,CompletionKind.Information);return;}
-    if(!ConfirmDialog.Confirm(this,"Driver manager","Install "+update.Model+"?","This signed driver package will be downloaded from Windows Update, verified and installed with the official Code42 WUA API inside this window. Administrator approval appears only once, at the secure elevation handoff. Progress and the final result stay in PC Booster Pro; no command or PowerShell window is used."))return;
+    if(!ConfirmDialog.Confirm(this,"Driver manager","Install "+update.Model+"?","This signed driver package will be downloaded from Windows Update, verified and installed with the official Code42 WUA API inside this window. Administrator approval appears only once, at the secure elevation handoff. Progress and the final result stay in PC Booster Pro; no command or PowerShell window is used.","Install in app",Theme.Primary))return;
     installing=true;grid.Enabled=false;scan.Enabled=false;vendorSources.Enabled=false;progressTrack.Visible=true;progressPosition=0;progressTimer.Start();
     row.Cells[5].Value="Installing…";row.Cells[5].Style.ForeColor=Theme.Primary;status.Text="Preparing secure driver installation…";refreshInstall();
     // Identical consecutive reports are dropped, so the status label is rewritten only when the
@@ -314,7 +314,7 @@ namespace RaldaLia.PCBoosterPro {
     };
     try{
      // No cancellation token is passed, so a driver install cannot be stopped from this page.
-     var result=await System.Threading.Tasks.Task.Run(()=>SystemToolsService.InstallDriverUpdate(update,report));
+     var result=await System.Threading.Tasks.Task.Run(()=>DriverUpdateService.InstallElevated(update,message=>report(message,0,0)));
      if(!page.IsDisposed&&result.Success){
       row.Cells[5].Value="Installed";row.Cells[5].Style.ForeColor=Theme.Success;
       // Scan is re-enabled in each outcome branch, because the finally block does not touch it.
@@ -323,12 +323,12 @@ namespace RaldaLia.PCBoosterPro {
      } else if(!page.IsDisposed){
       // A failure counts as a cancellation only if the output text contains "cancel" in any letter
       // case. Any other output is shown as an error.
-      bool cancelled=result.Output.IndexOf("cancel",StringComparison.OrdinalIgnoreCase)>=0;
+      bool cancelled=result.Message.IndexOf("cancel",StringComparison.OrdinalIgnoreCase)>=0;
       row.Cells[5].Value=cancelled?"Cancelled":"Failed";row.Cells[5].Style.ForeColor=cancelled?Theme.Muted:Theme.Danger;
       status.Text=cancelled?"Installation was cancelled safely; the in-app driver handoff did not complete.":"The driver handoff did not complete; review the reported error and try again.";
       scan.Enabled=true;
       if(cancelled)ShowCompletion("Installation cancelled",status.Text,CompletionKind.Information);
-      else ShowError("The in-app driver installation did not complete. Try again after checking troubleshooting advice below:\n\n"+result.Output);
+      else ShowError("The in-app driver installation did not complete. Try again after checking troubleshooting advice below:\n\n"+result.Message);
      }
     }catch(System.Exception error){
      if(!page.IsDisposed){
@@ -342,7 +342,7 @@ namespace RaldaLia.PCBoosterPro {
     vendorSources.Enabled=false;status.Text="Checking official vendor catalogues…";
     Action<string,int,int> report=delegate(string message,int completed,int total){status.Text=total>0&&completed>=0?message+" ("+completed+"%)":message;};
     try{
-     var updates=await System.Threading.Tasks.Task.Run(()=>SystemToolsService.GetOfficialVendorDriverUpdates(report));
+     var updates=await System.Threading.Tasks.Task.Run(()=>DriverUpdateService.ScanAvailableDriversAsync(DriverUpdateService.ScanDeviceStates(),true));
      bool hasUpdates=updates!=null&&updates.Count>0;
      grid.Columns[1].HeaderText="Manufacturer";
      if(grid.SortedColumn!=null&&grid.SortedColumn.Index>=2){grid.Sort(grid.Columns[0],System.ComponentModel.ListSortDirection.Ascending);}
@@ -368,7 +368,7 @@ namespace RaldaLia.PCBoosterPro {
    grid.CellDoubleClick+=async delegate(object sender,System.Windows.Forms.DataGridViewCellEventArgs args){if(args.RowIndex>=0)try{await installSelected();}catch(System.Exception error){if(!page.IsDisposed)ShowError(error.Message);}};
    page.VisibleChanged+=delegate{
     if(page.IsDisposed||installing||!scan.Enabled)return;
-    if(_lastDriverResults!=null)renderDriverResults(_lastDriverResults.Updates,_lastDriverResults.DeviceProblems);else scan.PerformClick();
+    if(_lastDriverReview!=null&&_lastDeviceReview!=null)renderDriverResults(_lastDriverReview,_lastDeviceReview);else scan.PerformClick();
    };
    return page;
   }

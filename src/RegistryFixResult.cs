@@ -12,5 +12,6 @@ namespace RaldaLia.PCBoosterPro
         public int Skipped { get; set; }
         public int Errors { get; set; }
         public string BackupPath { get; set; }
+        public bool Cancelled { get; set; }
     }
 }

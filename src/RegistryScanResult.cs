@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace RaldaLia.PCBoosterPro
@@ -10,10 +11,12 @@ namespace RaldaLia.PCBoosterPro
         public RegistryScanResult()
         {
             Findings = new List<RegistryFixTarget>();
+            CheckedAt = DateTime.Now;
         }
 
         public bool Success { get; set; }
         public List<RegistryFixTarget> Findings { get; set; }
         public int CleanupCount { get { return Findings.Count; } }
+        public DateTime CheckedAt { get; private set; }
     }
 }
