@@ -137,10 +137,12 @@ namespace RaldaLia.PCBoosterPro
                 form.Show();
                 Application.DoEvents();
                 populate.Invoke(form, null);
+                form.Refresh();
                 Application.DoEvents();
                 using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
                 {
-                    form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+                    // The screen copy, since Mono's DrawToBitmap paints only the form's background.
+                    using (Graphics graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(form.Location, Point.Empty, form.Size);
                     bitmap.Save(file, ImageFormat.Png);
                 }
             }
