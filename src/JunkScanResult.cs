@@ -5,7 +5,8 @@ namespace RaldaLia.PCBoosterPro
 {
     /// <summary>
     /// Result of a Smart Cleanup scan. Items and Paths are filled together, one path per item;
-    /// Files and Bytes count every item, checked or not.
+    /// Files and Bytes count every item, checked or not. JunkCleanerService.Clean returns one too:
+    /// there Paths, Files and Bytes are what was removed and Errors the files it skipped.
     /// </summary>
     internal sealed class JunkScanResult
     {
@@ -13,10 +14,13 @@ namespace RaldaLia.PCBoosterPro
         public List<string> Paths { get; } = new List<string>();
         public int Files { get; set; }
         public long Bytes { get; set; }
+        public List<string> Errors { get; } = new List<string>();
+        public JunkCleanupOptions Options { get; set; }
     }
 
     /// <summary>
-    /// One file found by the scan. Privacy items start unchecked.
+    /// One file found by the scan. Privacy items start unchecked. After Clean, TotalFiles is 1 when
+    /// the file was there, DeletedBytes what its removal freed, ProtectedItems 1 when it was skipped.
     /// </summary>
     internal sealed class JunkFileItem
     {
@@ -25,6 +29,9 @@ namespace RaldaLia.PCBoosterPro
         public string Path { get; set; }
         public long Size { get; set; }
         public DateTime ModifiedUtc { get; set; }
+        public int TotalFiles { get; set; }
+        public long DeletedBytes { get; set; }
+        public int ProtectedItems { get; set; }
     }
 
     /// <summary>

@@ -419,7 +419,7 @@ namespace RaldaLia.PCBoosterPro
 
         #region Deep file scan
 
-        private sealed partial class af
+        private sealed partial class CleanupPageScope
         {
             public Panel page;
             public CardPanel summary;
@@ -443,7 +443,7 @@ namespace RaldaLia.PCBoosterPro
             public System.Windows.Forms.Timer deepTimer;
             public Action renderResults;
             public Func<bool, bool, CancellationToken, Task<bool>> runFileScan;
-            public MainForm owner;
+            public MainForm mk;
             public void LayoutFilesPage(object sender, EventArgs e)
             {
                 int width = MainForm.GetWorkspaceWidth(page);
@@ -490,10 +490,10 @@ namespace RaldaLia.PCBoosterPro
                     {
                         // The deep-cleanup row counts as selected only while the last deep scan
                         // still needs cleanup. A stale or absent scan can never be left selected.
-                        owner._deepCleanupSelected = check && owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded;
+                        mk._deepCleanupSelected = check && mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.CleanupNeeded;
                     }
                 }
-                bool deepReady = owner._deepCleanupSelected && owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded;
+                bool deepReady = mk._deepCleanupSelected && mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.CleanupNeeded;
                 bool any = count > 0 || deepReady;
                 // With nothing selected and no deep cleanup pending, the button is disabled and
                 // greyed.

@@ -305,23 +305,23 @@ namespace RaldaLia.PCBoosterPro
 
                     // Full success requires a file clean with no failed items and, if requested, a
                     // successful deep clean.
-                    if (cleanupResult != null && cleanupResult.FailedItems == 0 && deepCleanSucceeded)
+                    if (cleanupResult != null && cleanupResult.Errors.Count == 0 && deepCleanSucceeded)
                     {
-                        string reclaimed = cleanupResult == null ? "Selected Windows cleanup completed.  Reclaimed: " + mk._lastDeepCleanupScan.ReclaimedDisplay + "." : JunkCleanerService.FormatBytes(cleanupResult.DeletedBytes) + " reclaimed.";
+                        string reclaimed = cleanupResult == null ? "Selected Windows cleanup completed.  Reclaimed: " + mk._lastDeepCleanupScan.Message + "." : JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.";
                         mk.ShowCompletion(
                             "Cleanup complete",
                             reclaimed + "  Backup was not enabled for cleanup operations."
                         );
                     }
-                    else if (cleanupResult != null && cleanupResult.DeletedBytes > 0 && cleanupResult.FailedItems > 0)
+                    else if (cleanupResult != null && cleanupResult.Bytes > 0 && cleanupResult.Errors.Count > 0)
                     {
-                        mk.ShowCompletion("Cleanup finished with some items skipped", JunkCleanerService.FormatBytes(cleanupResult.DeletedBytes) + " reclaimed.  " + cleanupResult.FailedItems.ToString("N0") + " files were locked or unavailable and were skipped.", CompletionKind.Information);
+                        mk.ShowCompletion("Cleanup finished with some items skipped", JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.  " + cleanupResult.Errors.Count.ToString("N0") + " files were locked or unavailable and were skipped.", CompletionKind.Information);
                     }
                     else if (cleanDeep && deepCleanSucceeded)
                     {
                         mk.ShowCompletion("Deep cleanup complete", deepMessage, CompletionKind.Success);
                     }
-                    else if (cleanupResult != null && cleanupResult.DeletedBytes == 0)
+                    else if (cleanupResult != null && cleanupResult.Bytes == 0)
                     {
                         mk.ShowCompletion("Nothing was removed", "No selected files could be removed.  Review any remaining locked or unavailable items and try again.", CompletionKind.Information);
                     }

@@ -11,212 +11,215 @@ namespace RaldaLia.PCBoosterPro
 {
     internal sealed partial class MainForm : Form
     {
-        /// <summary>
-        /// Runs the reviewed cleanup in two optional stages: the checked file rows first, then the
-        /// Windows component cleanup from the last Deep scan. The stages run one after the other
-        /// and never in parallel. The method is async void, so every failure has to be handled
-        /// inside it.
-        /// </summary>
-        private async void CleanReviewedJunkAsync()
+        private sealed partial class CleanupPageScope
         {
-            if (this._cleanupOperationRunning)
+            /// <summary>
+            /// Runs the reviewed cleanup in two optional stages: the checked file rows first, then the
+            /// Windows component cleanup from the last Deep scan. The stages run one after the other
+            /// and never in parallel. The method is async void, so every failure has to be handled
+            /// inside it.
+            /// </summary>
+            private async void CleanReviewedJunkAsync()
             {
-                return;
-            }
-            List<string> selectedPaths = new List<string>();
-            long selectedBytes = 0L;
-            foreach (DataGridViewRow row in this.results.Rows)
-            {
-                // Only checked rows whose Tag is a JunkFileItem are counted. Checked rows without
-                // an item are ignored.
-                if (Convert.ToBoolean(row.Cells[0].Value) && row.Tag is JunkFileItem item)
-                {
-                    selectedPaths.Add(item.Path);
-                    selectedBytes += item.Size;
-                }
-            }
-            // Component cleanup is included only when Deep cleanup was chosen and the last deep
-            // scan still reports cleanup needed.
-            bool cleanupDetailByArchitecture = this._deepCleanupSelected && this._lastDeepCleanupScan != null && this._lastDeepCleanupScan.CleanupNeeded;
-            // With no files and no component work there is nothing to confirm, so the method
-            // returns.
-            if (selectedPaths.Count == 0 && !cleanupDetailByArchitecture)
-            {
-                return;
-            }
-            // N0 uses the current culture's grouping, so 1200 files show as "1,200" in English
-            // cultures.
-            string selectedSummary = selectedPaths.Count > 0 ? ((selectedPaths.Count.ToString("N0") + " selected temporary, cache and explicitly selected privacy files (" + JunkCleanerService.FormatBytes(selectedBytes)) + ")") : string.Empty;
-            if (cleanupDetailByArchitecture)
-            {
-                if (selectedSummary.Length > 0)
-                {
-                    selectedSummary += ", plus ";
-                }
-                List<string> detail = new List<string>();
-                if (this._lastDeepCleanupScan.ReclaimablePackages > 0)
-                {
-                    detail.Add(this._lastDeepCleanupScan.ReclaimablePackages.ToString("N0") + " superseded compressed Windows component packages");
-                }
-                if (this._lastDeepCleanupScan.OldLogFiles > 0)
-                {
-                    detail.Add(this._lastDeepCleanupScan.OldLogFiles.ToString("N0") + " allowlisted archived Windows diagnostic files");
-                }
-                // Fallback wording for when the deep scan needs cleanup but counted neither
-                // packages nor logs.
-                if (detail.Count == 0)
-                {
-                    detail.Add("the Windows component residue found by Deep scan");
-                }
-                selectedSummary += string.Join(" plus ", detail.ToArray());
-            }
-            if (!ConfirmDialog.Confirm(this, "Reviewed cleanup", "Clean the reviewed items?", "Remove " + selectedSummary + "? Close browsers for the most complete cleanup. Locked files will be skipped. Active Windows Event Logs and current servicing logs are never deleted. Windows components are handled only by DISM—WinSxS is never deleted directly—and administrator approval is required for protected cleanup.", "Clean reviewed items", Theme.Primary))
-            {
-                return;
-            }
-            // Controls are disabled before the first await so the grid and buttons cannot change
-            // while the cleanup runs.
-            this.SetCleanupOperationState(true, this.scan, this.deep, this.clean, this.results, this.selectAll);
-            this.clean.Text = "Cleaning…";
-            this.deepProgress.Visible = true;
-            this.deepProgressPosition = 0;
-            this.deepTimer.Start();
-            JunkScanResult ordinaryResult = null;
-            DeepCleanupResult deepResult = null;
-            try
-            {
-                if (selectedPaths.Count > 0)
-                {
-                    this.detail.Text = "Cleaning reviewed temporary, application and browser items…";
-                    // selectedPaths was built on the UI thread. The worker never reads the grid.
-                    ordinaryResult = await Task.Run(delegate
-                    {
-                        // Uses the options from the last junk scan, or DefaultSafe when there is
-                        // none.
-                        JunkCleanupOptions cleanupOptions = this._lastJunkScan?.Options ?? JunkCleanupOptions.DefaultSafe;
-                        return JunkCleanerService.Clean(selectedPaths, token: default(CancellationToken), options: cleanupOptions);
-                    });
-                    // Every checked row is greyed, including files that were skipped because they
-                    // were locked.
-                    foreach (DataGridViewRow item in this.results.Rows)
-                    {
-                        if (Convert.ToBoolean(item.Cells[0].Value))
-                        {
-                            item.DefaultCellStyle.ForeColor = Theme.Muted;
-                        }
-                    }
-                }
-                if (cleanupDetailByArchitecture)
-                {
-                    this.detail.Text = "Cleaning reviewed Windows Update residue and old archived logs safely…";
-                    // The deep cleanup calls this from a worker thread. BeginInvoke posts the text
-                    // to the UI thread without making the worker wait. Disposal is checked both
-                    // before posting and again when the delegate runs, because the page can close
-                    // in between. Exceptions from posting are swallowed so that a progress update
-                    // can never abort the cleanup.
-                    Action<string> report = delegate (string value)
-                    {
-                        if (!this.page.IsDisposed && this.page.IsHandleCreated)
-                        {
-                            try
-                            {
-                                this.page.BeginInvoke((Action)delegate
-                                {
-                                    if (!this.page.IsDisposed)
-                                    {
-                                        this.detail.Text = value;
-                                    }
-                                });
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        }
-                    };
-                    deepResult = await Task.Run(() => DeepCleanupService.Clean(report));
-                    // The cached deep scan is changed only on success. It keeps the result when
-                    // residue is left and becomes null when nothing is left, which stops the next
-                    // cleanup from offering component work. On failure the previous scan and
-                    // selection stay, so the user can retry.
-                    if (deepResult.Success)
-                    {
-                        this._lastDeepCleanupScan = (deepResult.CleanupNeeded ? deepResult : null);
-                        this._deepCleanupSelected = false;
-                    }
-                }
-                // The page may have closed while the awaits ran. This return still runs the
-                // finally block below, which touches controls only if the page is alive.
-                if (this.page.IsDisposed)
+                if (mk._cleanupOperationRunning)
                 {
                     return;
                 }
-                List<string> messages = new List<string>();
-                if (ordinaryResult != null)
+                List<string> selectedPaths = new List<string>();
+                long selectedBytes = 0L;
+                foreach (DataGridViewRow row in this.results.Rows)
                 {
-                    // Removed paths are pruned from the cached scan case-insensitively, because
-                    // Windows paths are case-insensitive. Files and Bytes are then recomputed from
-                    // the items that remain. Example: items of 10, 20 and 30 bytes with the
-                    // 20-byte one removed give Files 2 and Bytes 40.
-                    if (this._lastJunkScan != null && ordinaryResult.Paths.Count > 0)
+                    // Only checked rows whose Tag is a JunkFileItem are counted. Checked rows without
+                    // an item are ignored.
+                    if (Convert.ToBoolean(row.Cells[0].Value) && row.Tag is JunkFileItem item)
                     {
-                        HashSet<string> removed = new HashSet<string>(ordinaryResult.Paths, StringComparer.OrdinalIgnoreCase);
-                        this._lastJunkScan.Items.RemoveAll((JunkFileItem item) => removed.Contains(item.Path));
-                        this._lastJunkScan.Paths.RemoveAll((string path) => removed.Contains(path));
-                        this._lastJunkScan.Files = this._lastJunkScan.Items.Count;
-                        this._lastJunkScan.Bytes = 0L;
-                        foreach (JunkFileItem item2 in this._lastJunkScan.Items)
+                        selectedPaths.Add(item.Path);
+                        selectedBytes += item.Size;
+                    }
+                }
+                // Component cleanup is included only when Deep cleanup was chosen and the last deep
+                // scan still reports cleanup needed.
+                bool cleanupDetailByArchitecture = mk._deepCleanupSelected && mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.CleanupNeeded;
+                // With no files and no component work there is nothing to confirm, so the method
+                // returns.
+                if (selectedPaths.Count == 0 && !cleanupDetailByArchitecture)
+                {
+                    return;
+                }
+                // N0 uses the current culture's grouping, so 1200 files show as "1,200" in English
+                // cultures.
+                string selectedSummary = selectedPaths.Count > 0 ? ((selectedPaths.Count.ToString("N0") + " selected temporary, cache and explicitly selected privacy files (" + JunkCleanerService.FormatBytes(selectedBytes)) + ")") : string.Empty;
+                if (cleanupDetailByArchitecture)
+                {
+                    if (selectedSummary.Length > 0)
+                    {
+                        selectedSummary += ", plus ";
+                    }
+                    List<string> detail = new List<string>();
+                    if (mk._lastDeepCleanupScan.ReclaimablePackages > 0)
+                    {
+                        detail.Add(mk._lastDeepCleanupScan.ReclaimablePackages.ToString("N0") + " superseded compressed Windows component packages");
+                    }
+                    if (mk._lastDeepCleanupScan.OldLogFiles > 0)
+                    {
+                        detail.Add(mk._lastDeepCleanupScan.OldLogFiles.ToString("N0") + " allowlisted archived Windows diagnostic files");
+                    }
+                    // Fallback wording for when the deep scan needs cleanup but counted neither
+                    // packages nor logs.
+                    if (detail.Count == 0)
+                    {
+                        detail.Add("the Windows component residue found by Deep scan");
+                    }
+                    selectedSummary += string.Join(" plus ", detail.ToArray());
+                }
+                if (!ConfirmDialog.Confirm(mk, "Reviewed cleanup", "Clean the reviewed items?", "Remove " + selectedSummary + "? Close browsers for the most complete cleanup. Locked files will be skipped. Active Windows Event Logs and current servicing logs are never deleted. Windows components are handled only by DISM—WinSxS is never deleted directly—and administrator approval is required for protected cleanup.", "Clean reviewed items", Theme.Primary))
+                {
+                    return;
+                }
+                // Controls are disabled before the first await so the grid and buttons cannot change
+                // while the cleanup runs.
+                mk.SetCleanupOperationState(true, this.scan, this.deep, this.clean, this.results, this.selectAll);
+                this.clean.Text = "Cleaning…";
+                this.deepProgress.Visible = true;
+                this.deepProgressPosition = 0;
+                this.deepTimer.Start();
+                JunkScanResult ordinaryResult = null;
+                DeepCleanupResult deepResult = null;
+                try
+                {
+                    if (selectedPaths.Count > 0)
+                    {
+                        this.detail.Text = "Cleaning reviewed temporary, application and browser items…";
+                        // selectedPaths was built on the UI thread. The worker never reads the grid.
+                        ordinaryResult = await Task.Run(delegate
                         {
-                            this._lastJunkScan.Bytes += item2.Size;
+                            // Uses the options from the last junk scan, or DefaultSafe when there is
+                            // none.
+                            JunkCleanupOptions cleanupOptions = mk._lastJunkScan?.Options ?? JunkCleanupOptions.DefaultSafe;
+                            return JunkCleanerService.Clean(selectedPaths, token: default(CancellationToken), options: cleanupOptions);
+                        });
+                        // Every checked row is greyed, including files that were skipped because they
+                        // were locked.
+                        foreach (DataGridViewRow item in this.results.Rows)
+                        {
+                            if (Convert.ToBoolean(item.Cells[0].Value))
+                            {
+                                item.DefaultCellStyle.ForeColor = Theme.Muted;
+                            }
                         }
                     }
-                    // Example: "12 files removed • <size> reclaimed • 2 locked skipped". The
-                    // skipped part appears only when there were errors.
-                    messages.Add(ordinaryResult.Files.ToString("N0") + " files removed • " + JunkCleanerService.FormatBytes(ordinaryResult.Bytes) + " reclaimed" + ((ordinaryResult.Errors.Count == 0) ? string.Empty : (" • " + ordinaryResult.Errors.Count + " locked skipped")));
-                }
-                if (deepResult != null && deepResult.Success)
-                {
-                    messages.Add(deepResult.Message);
-                }
-                this.renderResults();
-                // Outcomes: the deep stage failed (cancelled or errored), it succeeded with
-                // residue left, or everything finished. When the deep stage fails, messages may
-                // still hold the file-stage summary, and it is shown as partial completion.
-                if (deepResult != null && !deepResult.Success)
-                {
-                    if (deepResult.Cancelled)
+                    if (cleanupDetailByArchitecture)
                     {
-                        this.detail.Text = ((messages.Count > 0) ? "File cleanup complete • Windows component cleanup cancelled" : "Cleanup cancelled • No servicing changes were made");
-                        this.ShowCompletion((messages.Count > 0) ? "Cleanup partly complete" : "Cleanup cancelled", ((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + " • ") : string.Empty) + deepResult.Message, CompletionKind.Information);
+                        this.detail.Text = "Cleaning reviewed Windows Update residue and old archived logs safely…";
+                        // The deep cleanup calls this from a worker thread. BeginInvoke posts the text
+                        // to the UI thread without making the worker wait. Disposal is checked both
+                        // before posting and again when the delegate runs, because the page can close
+                        // in between. Exceptions from posting are swallowed so that a progress update
+                        // can never abort the cleanup.
+                        Action<string> report = delegate (string value)
+                        {
+                            if (!this.page.IsDisposed && this.page.IsHandleCreated)
+                            {
+                                try
+                                {
+                                    this.page.BeginInvoke((Action)delegate
+                                    {
+                                        if (!this.page.IsDisposed)
+                                        {
+                                            this.detail.Text = value;
+                                        }
+                                    });
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            }
+                        };
+                        deepResult = await Task.Run(() => WindowsDeepCleanupService.RunElevated(report));
+                        // The cached deep scan is changed only on success. It keeps the result when
+                        // residue is left and becomes null when nothing is left, which stops the next
+                        // cleanup from offering component work. On failure the previous scan and
+                        // selection stay, so the user can retry.
+                        if (deepResult.Success)
+                        {
+                            mk._lastDeepCleanupScan = (deepResult.CleanupNeeded ? deepResult : null);
+                            mk._deepCleanupSelected = false;
+                        }
+                    }
+                    // The page may have closed while the awaits ran. This return still runs the
+                    // finally block below, which touches controls only if the page is alive.
+                    if (this.page.IsDisposed)
+                    {
+                        return;
+                    }
+                    List<string> messages = new List<string>();
+                    if (ordinaryResult != null)
+                    {
+                        // Removed paths are pruned from the cached scan case-insensitively, because
+                        // Windows paths are case-insensitive. Files and Bytes are then recomputed from
+                        // the items that remain. Example: items of 10, 20 and 30 bytes with the
+                        // 20-byte one removed give Files 2 and Bytes 40.
+                        if (mk._lastJunkScan != null && ordinaryResult.Paths.Count > 0)
+                        {
+                            HashSet<string> removed = new HashSet<string>(ordinaryResult.Paths, StringComparer.OrdinalIgnoreCase);
+                            mk._lastJunkScan.Items.RemoveAll((JunkFileItem item) => removed.Contains(item.Path));
+                            mk._lastJunkScan.Paths.RemoveAll((string path) => removed.Contains(path));
+                            mk._lastJunkScan.Files = mk._lastJunkScan.Items.Count;
+                            mk._lastJunkScan.Bytes = 0L;
+                            foreach (JunkFileItem item2 in mk._lastJunkScan.Items)
+                            {
+                                mk._lastJunkScan.Bytes += item2.Size;
+                            }
+                        }
+                        // Example: "12 files removed • <size> reclaimed • 2 locked skipped". The
+                        // skipped part appears only when there were errors.
+                        messages.Add(ordinaryResult.Files.ToString("N0") + " files removed • " + JunkCleanerService.FormatBytes(ordinaryResult.Bytes) + " reclaimed" + ((ordinaryResult.Errors.Count == 0) ? string.Empty : (" • " + ordinaryResult.Errors.Count + " locked skipped")));
+                    }
+                    if (deepResult != null && deepResult.Success)
+                    {
+                        messages.Add(deepResult.Message);
+                    }
+                    this.renderResults();
+                    // Outcomes: the deep stage failed (cancelled or errored), it succeeded with
+                    // residue left, or everything finished. When the deep stage fails, messages may
+                    // still hold the file-stage summary, and it is shown as partial completion.
+                    if (deepResult != null && !deepResult.Success)
+                    {
+                        if (deepResult.Cancelled)
+                        {
+                            this.detail.Text = ((messages.Count > 0) ? "File cleanup complete • Windows component cleanup cancelled" : "Cleanup cancelled • No servicing changes were made");
+                            mk.ShowCompletion((messages.Count > 0) ? "Cleanup partly complete" : "Cleanup cancelled", ((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + " • ") : string.Empty) + deepResult.Message, CompletionKind.Information);
+                        }
+                        else
+                        {
+                            this.detail.Text = ((messages.Count > 0) ? "File cleanup complete • Windows component cleanup needs attention" : "Windows component cleanup could not complete");
+                            mk.ShowError(((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + Environment.NewLine) : string.Empty) + deepResult.Message);
+                        }
+                    }
+                    else if (deepResult != null && deepResult.Success && deepResult.CleanupNeeded)
+                    {
+                        // The rebooting case asks for a restart before the next Deep scan.
+                        this.detail.Text = (deepResult.RebootRequired ? "Cleanup completed • Restart Windows, then run Deep scan again" : "Cleanup completed • Post-clean verification retained remaining protected or pending residue");
+                        mk.ShowCompletion(deepResult.RebootRequired ? "Restart required to finish" : "Cleanup completed with items remaining", string.Join(" • ", messages.ToArray()), CompletionKind.Information);
                     }
                     else
                     {
-                        this.detail.Text = ((messages.Count > 0) ? "File cleanup complete • Windows component cleanup needs attention" : "Windows component cleanup could not complete");
-                        this.ShowError(((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + Environment.NewLine) : string.Empty) + deepResult.Message);
+                        this.detail.Text = "Cleanup complete • " + string.Join(" • ", messages.ToArray());
+                        mk.ShowCompletion("Cleanup complete", string.Join(" • ", messages.ToArray()));
                     }
                 }
-                else if (deepResult != null && deepResult.Success && deepResult.CleanupNeeded)
+                finally
                 {
-                    // The rebooting case asks for a restart before the next Deep scan.
-                    this.detail.Text = (deepResult.RebootRequired ? "Cleanup completed • Restart Windows, then run Deep scan again" : "Cleanup completed • Post-clean verification retained remaining protected or pending residue");
-                    this.ShowCompletion(deepResult.RebootRequired ? "Restart required to finish" : "Cleanup completed with items remaining", string.Join(" • ", messages.ToArray()), CompletionKind.Information);
-                }
-                else
-                {
-                    this.detail.Text = "Cleanup complete • " + string.Join(" • ", messages.ToArray());
-                    this.ShowCompletion("Cleanup complete", string.Join(" • ", messages.ToArray()));
-                }
-            }
-            finally
-            {
-                // Runs even after the early return for a disposed page, so the operation state is
-                // always reset.
-                this.SetCleanupOperationState(false, this.scan, this.deep, this.clean, this.results, this.selectAll);
-                if (!this.page.IsDisposed)
-                {
-                    this.deepTimer.Stop();
-                    this.deepProgress.Visible = false;
-                    this.deep.Text = "Deep scan";
-                    this.refreshSelection();
+                    // Runs even after the early return for a disposed page, so the operation state is
+                    // always reset.
+                    mk.SetCleanupOperationState(false, this.scan, this.deep, this.clean, this.results, this.selectAll);
+                    if (!this.page.IsDisposed)
+                    {
+                        this.deepTimer.Stop();
+                        this.deepProgress.Visible = false;
+                        this.deep.Text = "Deep scan";
+                        this.refreshSelection();
+                    }
                 }
             }
         }
@@ -250,11 +253,11 @@ namespace RaldaLia.PCBoosterPro
             updateSelection = delegate
             {
                 int selectedCount = 0;
-                RegistryIssue issue;
+                RegistryFixTarget issue;
                 bool selected;
                 foreach (DataGridViewRow row in grid.Rows)
                 {
-                    issue = (row.Tag as RegistryIssue);
+                    issue = (row.Tag as RegistryFixTarget);
                     // A checkbox cell that was never set can hold null, so it counts as unchecked.
                     selected = Convert.ToBoolean(row.Cells[0].Value ?? false);
                     if (issue != null)
@@ -277,11 +280,11 @@ namespace RaldaLia.PCBoosterPro
                 // Rows are rebuilt from the cached scan, and each checkbox comes from
                 // issue.Selected.
                 grid.Rows.Clear();
-                int issueCount = (this._lastRegistryScan == null) ? 0 : this._lastRegistryScan.Issues.Count;
+                int issueCount = (this._lastRegistryScan == null) ? 0 : this._lastRegistryScan.Findings.Count;
                 issuesMetric.Text = issueCount.ToString("N0");
                 if (this._lastRegistryScan != null)
                 {
-                    foreach (RegistryIssue issue in this._lastRegistryScan.Issues)
+                    foreach (RegistryFixTarget issue in this._lastRegistryScan.Findings)
                     {
                         int index = grid.Rows.Add(issue.Selected, issue.Category, issue.Scope, issue.Item, issue.Detail);
                         DataGridViewRow row = grid.Rows[index];
@@ -308,7 +311,7 @@ namespace RaldaLia.PCBoosterPro
                 }
                 else
                 {
-                    status.Text = issueCount.ToString("N0") + " findings across " + this._lastRegistryScan.LocationsScanned.ToString("N0") + " allowlisted registry locations • review every checked row before fixing" + ((this._lastRegistryScan.Errors.Count == 0) ? string.Empty : (" • " + this._lastRegistryScan.Errors.Count.ToString("N0") + " protected locations skipped"));
+                    ShowRegistryScanStatus(status, this._lastRegistryScan);
                 }
             };
             // Sets the running flag before the first await so the fix, restore and scan paths
@@ -343,7 +346,7 @@ namespace RaldaLia.PCBoosterPro
                         // scan leaves the previous results in place.
                         this._lastRegistryScan = registryScanResult;
                         renderResults();
-                        this.ShowCompletion("Registry scan complete", (registryScanResult.Issues.Count == 0) ? "No high-confidence orphaned entries were found. Nothing was changed." : (registryScanResult.Issues.Count.ToString("N0") + " high-confidence findings are ready for review. Nothing has been changed yet."), (registryScanResult.Issues.Count == 0) ? CompletionKind.Success : CompletionKind.Information);
+                        this.ShowCompletion("Registry scan complete", (registryScanResult.Findings.Count == 0) ? "No high-confidence orphaned entries were found. Nothing was changed." : (registryScanResult.Findings.Count.ToString("N0") + " high-confidence findings are ready for review. Nothing has been changed yet."), (registryScanResult.Findings.Count == 0) ? CompletionKind.Success : CompletionKind.Information);
                     }
                     catch (OperationCanceledException)
                     {
@@ -399,10 +402,10 @@ namespace RaldaLia.PCBoosterPro
             {
                 // The selection is read from the grid checkboxes at click time, not from
                 // issue.Selected.
-                List<RegistryIssue> selected = new List<RegistryIssue>();
+                List<RegistryFixTarget> selected = new List<RegistryFixTarget>();
                 foreach (DataGridViewRow row in grid.Rows)
                 {
-                    if (Convert.ToBoolean(row.Cells[0].Value) && row.Tag is RegistryIssue issue)
+                    if (Convert.ToBoolean(row.Cells[0].Value) && row.Tag is RegistryFixTarget issue)
                     {
                         selected.Add(issue);
                     }
@@ -431,7 +434,7 @@ namespace RaldaLia.PCBoosterPro
                 {
                     try
                     {
-                        RegistryFixResult registryFixResult = await Task.Run(() => RegistryHealthService.FixElevated(selected));
+                        RegistryFixResult registryFixResult = await Task.Run(() => RegistryHealthService.FixSelected(selected, true));
                         if (!registryFixResult.Success)
                         {
                             status.Text = "Registry was not changed. Windows approval was cancelled or the fix could not be verified.";
@@ -468,13 +471,13 @@ namespace RaldaLia.PCBoosterPro
                         // Restore availability comes from this result's backup path. The finally
                         // block below does not recompute it.
                         restore.Enabled = !string.IsNullOrWhiteSpace(registryFixResult.BackupPath) && File.Exists(registryFixResult.BackupPath);
-                        this.ShowCompletion("Registry cleanup complete", registryFixResult.Removed.ToString("N0") + " selected stale entries were backed up and removed." + followupNote, CompletionKind.Success);
+                        this.ShowCompletion("Registry cleanup complete", registryFixResult.Fixed.ToString("N0") + " selected stale entries were backed up and removed." + followupNote, CompletionKind.Success);
                         // The follow-up scan cannot be cancelled. The running flag stays set and
                         // the scan button stays disabled until it finishes.
                         RegistryScanResult followup = await Task.Run(() => RegistryHealthService.Scan(CancellationToken.None));
                         this._lastRegistryScan = followup;
                         renderResults();
-                        this.ShowCompletion("Registry verification complete", followup.Issues.Count.ToString("N0") + " remaining high-confidence items remain for review. No additional entries were changed automatically.", (followup.Issues.Count == 0) ? CompletionKind.Success : CompletionKind.Information);
+                        this.ShowCompletion("Registry verification complete", followup.Findings.Count.ToString("N0") + " remaining high-confidence items remain for review. No additional entries were changed automatically.", (followup.Findings.Count == 0) ? CompletionKind.Success : CompletionKind.Information);
                     }
                     catch (Win32Exception exception)
                     {
@@ -524,7 +527,7 @@ namespace RaldaLia.PCBoosterPro
                 {
                     try
                     {
-                        RegistryFixResult registryFixResult = await Task.Run(() => RegistryHealthService.RestoreElevated(backupPath));
+                        RegistryFixResult registryFixResult = await Task.Run(() => RegistryHealthService.RestoreLatestBackup());
                         if (registryFixResult.Success)
                         {
                             // The cached scan is dropped because the restored keys can make its
@@ -566,27 +569,27 @@ namespace RaldaLia.PCBoosterPro
             page = new Panel
             {
                 Dock = DockStyle.Fill,
-                BackColor = Theme.Background,
+                BackColor = Theme.Canvas,
                 AutoScroll = true
             };
             CardPanel heroCard = new CardPanel();
             heroCard.Dock = DockStyle.Top;
             heroCard.Padding = new Padding(24, 86, 24, 24);
             PictureBox heroIcon = new PictureBox();
-            heroIcon.Image = AppIcons.GetRegistryIcon(72);
+            heroIcon.Image = BrandAssets.Logo;
             heroIcon.SizeMode = PictureBoxSizeMode.CenterImage;
             heroIcon.Size = new Size(76, 76);
             heroIcon.Location = new Point(26, 24);
             Label title = new Label();
             title.Text = "Registry Health Scanner & Fixer";
-            title.Font = Theme.Ui(24f, FontStyle.Bold);
+            title.Font = new Font(Theme.Ui.FontFamily, 24f, FontStyle.Bold);
             title.AutoSize = true;
             title.Left = 122;
             title.Top = 26;
             title.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             Label description = new Label();
             description.Text = "Review orphaned uninstall, shared-component, Startup Approved, Winsock and allowlisted per-user startup entries. Protected and ambiguous items are listed with reasons and handled with administrator approval only after your review.";
-            description.Font = Theme.Ui(9.5f);
+            description.Font = new Font(Theme.Ui.FontFamily, 9.5f);
             description.UseCompatibleTextRendering = true;
             description.ForeColor = Theme.Muted;
             description.Left = 122;
@@ -603,7 +606,7 @@ namespace RaldaLia.PCBoosterPro
             learn.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             learn.Click += delegate
             {
-                RegistryHealthInfoDialog.Show(this);
+                MessageBox.Show(this, description.Text, title.Text);
             };
             heroCard.Controls.Add(heroIcon);
             heroCard.Controls.Add(title);
@@ -614,12 +617,12 @@ namespace RaldaLia.PCBoosterPro
             summary.Left = 24;
             summary.Top = 178;
             summary.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            issuesMetric = MetricValue(summary, 24, 0, 150, "found");
-            selectedMetric = MetricValue(summary, 150, 2, Theme.Cyan, "selected");
-            backupMetric = MetricValue(summary, 300, 2, Theme.PrimaryDark, "safety export");
+            issuesMetric = AddDriverMetric(summary, 24, "0", "found");
+            selectedMetric = AddDriverMetric(summary, 150, "0", "selected");
+            backupMetric = AddDriverMetric(summary, 300, "0", "safety export");
             policy = new Label();
             policy.Text = "Ready • no changes made";
-            policy.Font = Theme.Ui(8.25f, FontStyle.Bold);
+            policy.Font = new Font(Theme.Ui.FontFamily, 8.25f, FontStyle.Bold);
             policy.ForeColor = Theme.Cyan;
             policy.Left = 18;
             policy.Top = 18;
@@ -642,14 +645,14 @@ namespace RaldaLia.PCBoosterPro
             CardPanel resultsCard = new CardPanel();
             resultsCard.SetBounds(24, 282, 740, 510);
             resultsCard.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            CardSectionHeader resultsTitle = new CardSectionHeader();
+            Label resultsTitle = new Label();
             resultsTitle.SetBounds(24, 22, 680, 24);
             resultsTitle.Text = "Candidate findings";
-            resultsTitle.Font = Theme.Ui(16f, FontStyle.Bold);
+            resultsTitle.Font = new Font(Theme.Ui.FontFamily, 16f, FontStyle.Bold);
             resultsTitle.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             Label resultsInfo = new Label();
             resultsInfo.Text = "Findings include the registry location, value or subkey, risk level and exact reason. Tooltips show the full key/value path. Backup is saved locally before Windows asks for administrator approval.";
-            resultsInfo.Font = Theme.Ui(8.5f);
+            resultsInfo.Font = new Font(Theme.Ui.FontFamily, 8.5f);
             resultsInfo.UseCompatibleTextRendering = true;
             resultsInfo.ForeColor = Theme.Muted;
             resultsInfo.SetBounds(24, 58, 680, 42);
@@ -677,7 +680,7 @@ namespace RaldaLia.PCBoosterPro
             grid.ColumnHeadersDefaultCellStyle.Padding = new Padding(8, 0, 8, 0);
             grid.DefaultCellStyle.Padding = new Padding(8, 6, 8, 6);
             grid.DefaultCellStyle.SelectionBackColor = Color.White;
-            grid.DefaultCellStyle.SelectionForeColor = Theme.Text;
+            grid.DefaultCellStyle.SelectionForeColor = Theme.Ink;
             DataGridViewCheckBoxColumn selectedColumn = new DataGridViewCheckBoxColumn();
             selectedColumn.HeaderText = "Fix";
             selectedColumn.Width = 64;
@@ -732,7 +735,7 @@ namespace RaldaLia.PCBoosterPro
             };
             status = new Label();
             status.Text = "Run a read-only scan. Nothing is changed until you confirm a fix.";
-            status.Font = Theme.Ui(8.5f);
+            status.Font = new Font(Theme.Ui.FontFamily, 8.5f);
             status.UseCompatibleTextRendering = true;
             status.ForeColor = Theme.Muted;
             status.SetBounds(26, 968, 1508, 24);

@@ -5,13 +5,23 @@ using System.Windows.Forms;
 namespace RaldaLia.PCBoosterPro
 {
     /// <summary>
-    /// Small control factories of the older page versions (Program.cs, MainForm.9).
+    /// Small control factories of the older page versions (Program.cs, MainForm.8, MainForm.9).
     /// </summary>
     internal sealed partial class MainForm : Form
     {
         private Panel CreatePage()
         {
             return new Panel { Dock = DockStyle.Fill, BackColor = Theme.Window, AutoScroll = true };
+        }
+
+        /// <summary>
+        /// A filled 40 px button with white text that runs the handler when clicked.
+        /// </summary>
+        private static Button ActionButton(string text, int width, Color back, EventHandler click)
+        {
+            Button button = Theme.CreateButton(text, back, Color.White, width, 40);
+            button.Click += click;
+            return button;
         }
 
         private static DataGridViewTextBoxColumn column(string name, string header, int width, DataGridViewContentAlignment alignment)

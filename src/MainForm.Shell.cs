@@ -42,6 +42,7 @@ namespace RaldaLia.PCBoosterPro
         private DeepCleanupResult _lastDeepCleanupScan;
         private bool _deepCleanupSelected;
         private bool _cleanupOperationRunning;
+        private CancellationTokenSource _cleanupScanCancellation;
         private RegistryScanResult _lastRegistryScan;
         private bool _registryOperationRunning;
         private CancellationTokenSource _registryScanCancellation;

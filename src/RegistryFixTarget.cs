@@ -14,5 +14,6 @@ namespace RaldaLia.PCBoosterPro
         public string KeyPath { get; set; }
         public string ValueName { get; set; }
         public string Data { get; set; }
+        public bool Selected { get; set; }
     }
 }
