@@ -12,6 +12,7 @@ namespace RaldaLia.PCBoosterPro.Tests
     /// Each page's main jobs, run in the window as a user runs them: open the page from the
     /// sidebar, click its named actions, answer its dialogs and read the result on screen.
     /// </summary>
+    [Collection(WindowDriver.Collection)]
     public class MainFormPageTests : IDisposable
     {
         private const string RunPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
@@ -94,15 +95,6 @@ namespace RaldaLia.PCBoosterPro.Tests
             DriverUpdateServiceTests.WriteWmiData(_scratch);
         }
 
-        private static void Select(DataGridView grid, Func<DataGridViewRow, bool> which)
-        {
-            DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().First(which);
-            grid.ClearSelection();
-            grid.CurrentCell = row.Cells[0];
-            row.Selected = true;
-            Application.DoEvents();
-        }
-
         [Fact]
         public void SmartCleanupScansAndCleansTheCheckedFiles()
         {
@@ -157,7 +149,7 @@ namespace RaldaLia.PCBoosterPro.Tests
             DataGridView grid = _window.OnPage<DataGridView>();
             Func<DataGridViewRow, bool> mine = row => (string)row.Cells[1].Value == _tag + "Sync";
             _window.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(mine), "the startup list");
-            Select(grid, mine);
+            WindowDriver.Select(grid, mine);
             Assert.Equal("Disable startup", _window.Find<Button>("StartupToggleAction").Text);
 
             _window.Answer(DialogResult.OK);
@@ -207,7 +199,7 @@ namespace RaldaLia.PCBoosterPro.Tests
             DataGridView grid = _window.Find<DataGridView>("SoftwareResultsGrid");
             Assert.Equal(new[] { "Contoso Editor", "Tailspin Sync" }, grid.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells[0].Value));
 
-            Select(grid, row => (string)row.Cells[0].Value == "Tailspin Sync");
+            WindowDriver.Select(grid, row => (string)row.Cells[0].Value == "Tailspin Sync");
             _window.Answer(DialogResult.OK);
             _window.Click("SoftwareInstallAction");
             _window.WaitForToast("Update installed");
@@ -325,7 +317,7 @@ namespace RaldaLia.PCBoosterPro.Tests
             }
             _window.Open("apps");
             DataGridView grid = _window.OnPage<DataGridView>();
-            Select(grid, row => (string)row.Cells[0].Value == _tag + " Editor");
+            WindowDriver.Select(grid, row => (string)row.Cells[0].Value == _tag + " Editor");
             Assert.Equal("Uninstall selected", _window.Find<Button>("AppUninstallAction").Text);
 
             _window.Answer(DialogResult.OK);

@@ -15,6 +15,13 @@ namespace RaldaLia.PCBoosterPro.Tests
     /// </summary>
     internal sealed class WindowDriver : IDisposable
     {
+        /// <summary>
+        /// The test collection of every class that opens the window. Mono's WinForms posts the
+        /// window's task continuations to the thread that first made a control; the tests of one
+        /// collection run on one thread, while another collection may run on another thread after
+        /// an async test, where the continuations would never arrive.
+        /// </summary>
+        public const string Collection = "Main window";
         public const string ProductKey = "Software\\raldaLia Clouds\\PC Booster Pro";
         private const string RunPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
         private const string RunValue = "raldaLia PC Booster Pro";
@@ -64,6 +71,18 @@ namespace RaldaLia.PCBoosterPro.Tests
             }
         }
 
+        /// <summary>
+        /// Makes the first row that matches the grid's one selected row, as a click on it does.
+        /// </summary>
+        public static void Select(DataGridView grid, Func<DataGridViewRow, bool> which)
+        {
+            DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().First(which);
+            grid.ClearSelection();
+            grid.CurrentCell = row.Cells[0];
+            row.Selected = true;
+            Application.DoEvents();
+        }
+
         private static object ReadRunEntry()
         {
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunPath))
@@ -96,6 +115,18 @@ namespace RaldaLia.PCBoosterPro.Tests
             {
                 Control toast = Find<Control>("CompletionToast");
                 return toast.Visible ? (string)typeof(CompletionToast).GetField("_title", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(toast) : null;
+            }
+        }
+
+        /// <summary>
+        /// The detail text of the completion card while it shows.
+        /// </summary>
+        public string ToastDetail
+        {
+            get
+            {
+                Control toast = Find<Control>("CompletionToast");
+                return toast.Visible ? (string)typeof(CompletionToast).GetField("_detail", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(toast) : null;
             }
         }
 
