@@ -14,7 +14,7 @@ namespace RaldaLia.PCBoosterPro.Tests
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
         private readonly string _scratch = Stubs.NewScratch();
         // Outside temp, which the junk scan reads as a whole.
-        private readonly string _profile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "care-profile-" + Guid.NewGuid().ToString("N"));
+        private readonly string _profile = Stubs.NewProfile();
 
         public BackgroundCareServiceTests()
         {

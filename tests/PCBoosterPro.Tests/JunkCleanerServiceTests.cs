@@ -11,7 +11,7 @@ namespace RaldaLia.PCBoosterPro.Tests
         private static readonly string[] Variables = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "SystemDrive" };
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
         private readonly string _scratch = Stubs.NewScratch();
-        private readonly string _profile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "junk-profile-" + Guid.NewGuid().ToString("N"));
+        private readonly string _profile = Stubs.NewProfile();
 
         /// <summary>
         /// Mono fixes the temp folder at its first use, so the temp files go into the scratch

@@ -22,6 +22,17 @@ namespace RaldaLia.PCBoosterPro.Tests
             }
         }
 
+        /// <summary>
+        /// A folder outside the temp folder, which the junk scan reads as a whole: under the
+        /// user's home, so it stays outside temp even when the checkout lies in temp.
+        /// </summary>
+        public static string NewProfile()
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".pcbooster-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
         public static string NewScratch()
         {
             string path = Path.Combine(Path.GetTempPath(), "pcbooster-test-" + Guid.NewGuid().ToString("N"));
