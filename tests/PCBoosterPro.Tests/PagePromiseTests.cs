@@ -24,14 +24,13 @@ namespace RaldaLia.PCBoosterPro.Tests
         private readonly string _directory = Environment.CurrentDirectory;
         // The scan reads temp as a whole: the tree to scan goes there, all else outside it.
         private readonly string _scratch = Stubs.NewScratch();
-        private readonly string _profile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "promise-profile-" + Guid.NewGuid().ToString("N"));
+        private readonly string _profile = Stubs.NewProfile();
         private readonly WindowDriver _window;
 
         public PagePromiseTests()
         {
             foreach (string name in Variables) _saved[name] = Environment.GetEnvironmentVariable(name);
             _newKeys = BoostKeys.Where(path => { using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path)) return key == null; }).ToList();
-            Directory.CreateDirectory(_profile);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_profile, "local"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_profile, "roaming"));
             Environment.SetEnvironmentVariable("SystemDrive", Path.Combine(_profile, "drive"));
