@@ -794,6 +794,8 @@ namespace RaldaLia.PCBoosterPro
                 classMetric.Location = new Point(24 + metricGap, 25);
                 manufacturerMetric.Location = new Point(24 + metricGap * 2, 25);
                 missingMetric.Location = new Point(24 + metricGap * 3, 25);
+                // Each caption (kept in Tag) moves with its value, 2 px right of it.
+                foreach (Label metric in new[] { signedMetric, classMetric, manufacturerMetric, missingMetric }) ((Control)metric.Tag).Left = metric.Left + 2;
                 int attentionX = missingMetric.Left + missingMetric.Width;
                 // AddDriverMetric stores each metric's caption in Tag. The caption's right edge is
                 // used because the caption is where the metric block ends.

@@ -59,12 +59,7 @@ namespace RaldaLia.PCBoosterPro
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             if (mode == "--self-test") return RunSelfTest();
-            if (mode == "--capture") return args.Length < 3 ? 2 : Capture(args[1], args[2]);
-            if (mode == "--preview")
-            {
-                Application.Run(new MainForm(true));
-                return 0;
-            }
+            if (mode == "--capture") return args.Length < 4 ? 2 : Capture(args[1], args[2], args[3]);
             BackgroundCareService.EnsureDefaults();
             SimpleStartRollbackService.RestoreIfPresent();
             MainForm form = new MainForm(false);
@@ -122,9 +117,10 @@ namespace RaldaLia.PCBoosterPro
         }
 
         /// <summary>
-        /// Fills a preview window through its Populate{name}ForCapture method and saves it as a PNG.
+        /// Opens the page whose sidebar key is given on a preview window, fills it through its
+        /// Populate{name}ForCapture method and saves the window as a PNG.
         /// </summary>
-        private static int Capture(string name, string file)
+        private static int Capture(string page, string name, string file)
         {
             using (MainForm form = new MainForm(true))
             {
@@ -135,6 +131,7 @@ namespace RaldaLia.PCBoosterPro
                     return 2;
                 }
                 form.Show();
+                form.ShowPage(page);
                 Application.DoEvents();
                 populate.Invoke(form, null);
                 form.Refresh();

@@ -316,7 +316,7 @@ namespace RaldaLia.PCBoosterPro
             _navigation.Add(key, button);
         }
 
-        private void ShowPage(string page)
+        internal void ShowPage(string page)
         {
             // The page is removed but not disposed, so the cached instance in _pages can be
             // attached again later.

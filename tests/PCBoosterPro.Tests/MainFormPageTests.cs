@@ -18,7 +18,7 @@ namespace RaldaLia.PCBoosterPro.Tests
         private const string RunPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
         private const string ApprovedRun = "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run";
         private const string UninstallPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-        private static readonly string[] Variables = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "SystemDrive", "HOME", "PATH", "WINGET_STUB_DATA", "WMI_STUB_DATA", "SCHTASKS_STUB_STATE" };
+        private static readonly string[] Variables = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "SystemDrive", "HOME", "PATH", "WINGET_STUB_DATA", "WMI_STUB_DATA", "SCHTASKS_STUB_STATE", "TASKMGR_STUB_LOG" };
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
         private readonly string _directory = Environment.CurrentDirectory;
         private readonly string _scratch = Stubs.NewScratch();
@@ -167,6 +167,20 @@ namespace RaldaLia.PCBoosterPro.Tests
         }
 
         [Fact]
+        public void StartupTaskManagerButtonOpensTheStartupTab()
+        {
+            File.Copy(Path.Combine(Stubs.Folder, "taskmgr.exe"), Path.Combine(_scratch, "taskmgr.exe"));
+            Environment.CurrentDirectory = _scratch;
+            string log = Path.Combine(_scratch, "taskmgr.log");
+            Environment.SetEnvironmentVariable("TASKMGR_STUB_LOG", log);
+            _window.Open("startup");
+            _window.Click("StartupTaskManagerAction");
+            _window.WaitForToast("Task Manager opened");
+            _window.WaitFor(() => File.Exists(log), "the Task Manager start");
+            Assert.Equal("/0 /startup", File.ReadAllText(log).Trim());
+        }
+
+        [Fact]
         public void DuplicateScanRecyclesTheCheckedCopyAndKeepsTheOriginal()
         {
             Environment.SetEnvironmentVariable("HOME", _profile);
@@ -216,7 +230,9 @@ namespace RaldaLia.PCBoosterPro.Tests
             Label status = _window.Find<Label>("DriverInstallStatus");
             _window.WaitFor(() => status.Text.EndsWith("device(s) need attention"), "the driver scan");
             Assert.Equal("2 update(s) • 2 device(s) need attention", status.Text);
-            Assert.Equal("2", _window.Find<Label>("DriverAttentionMetric").Text);
+            Label attention = _window.Find<Label>("DriverAttentionMetric");
+            Assert.Equal("2", attention.Text);
+            Assert.Equal(attention.Left + 2, ((Control)attention.Tag).Left);
             DataGridView grid = _window.Find<DataGridView>("DriverResultsGrid");
             Assert.Equal("NVIDIA GeForce RTX 3060", grid.Rows[1].Cells[0].Value);
         }

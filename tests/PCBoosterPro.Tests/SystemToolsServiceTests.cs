@@ -26,13 +26,13 @@ namespace RaldaLia.PCBoosterPro.Tests
                     using (RegistryKey key = hive.OpenSubKey(path, true))
                     {
                         if (key == null) continue;
-                        foreach (string name in key.GetValueNames().Where(name => name.StartsWith(_tag))) key.DeleteValue(name);
+                        foreach (string name in key.GetValueNames().Where(name => name.StartsWith(_tag, StringComparison.OrdinalIgnoreCase))) key.DeleteValue(name);
                     }
                 }
                 using (RegistryKey key = hive.OpenSubKey(UninstallPath, true))
                 {
                     if (key == null) continue;
-                    foreach (string name in key.GetSubKeyNames().Where(name => name.StartsWith(_tag))) key.DeleteSubKeyTree(name);
+                    foreach (string name in key.GetSubKeyNames().Where(name => name.StartsWith(_tag, StringComparison.OrdinalIgnoreCase))) key.DeleteSubKeyTree(name);
                 }
             }
             Environment.SetEnvironmentVariable("PATH", _path);
