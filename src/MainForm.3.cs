@@ -367,9 +367,9 @@ namespace RaldaLia.PCBoosterPro
                     ShowKillableStatus("Creating safety backups", "Copying existing cleanup items to C:\\PCBoosterPro\\JunkBackup.", "The scan finished and is waiting for backup confirmation.", "Cleanup backup").Allow();
                     return Task.Factory.StartNew<JunkBackupResult>(delegate { return JunkCleanerService.CreateBackup(t.Result); }, CancellationToken.None).ContinueWith<Task<bool>>(delegate(Task<JunkBackupResult> b)
                     {
-                        if (b.Exception != null)
+                        if (b.Exception != null || !b.Result.Success)
                         {
-                            string message = b.Exception.Flatten().Message;
+                            string message = b.Exception != null ? b.Exception.Flatten().Message : "The safety backup did not complete.";
                             ShowKillableStatus("Backup incomplete", "Unable to create safeties backups. No files were removed.", message, "Cleanup warning").Allow();
                             return Task.FromResult(false);
                         }
@@ -594,17 +594,20 @@ namespace RaldaLia.PCBoosterPro
 
                 backupTask.ContinueWith<Task<bool>>(delegate(Task<JunkBackupResult> b)
                 {
-                    // A failed backup stops the chain before any file is touched.
-                    // WaitForCompletion is reached only after a successful backup.
-                    if (b.Exception != null)
+                    // A failed backup stops the chain before any file is touched, and so does a
+                    // backup notice the user stopped while the backup ran.
+                    if (b.Exception != null || !b.Result.Success)
                     {
                         backupStatus.Close();
-                        string message = b.Exception.Flatten().Message;
+                        string message = b.Exception != null ? b.Exception.Flatten().Message : "The safety backup did not complete.";
                         ShowKillableStatus("Backup incomplete", "Unable to create safeties backups. No files were removed.", message, "Cleanup warning").Allow();
                         return Task.FromResult(false);
                     }
 
-                    backupStatus.WaitForCompletion();
+                    if (!backupStatus.WaitForCompletion())
+                    {
+                        return Task.FromResult(false);
+                    }
                     backupStatus.Close();
 
                     ShowKillableStatus(
@@ -616,67 +619,81 @@ namespace RaldaLia.PCBoosterPro
                     if (selectedNormalItems != null && selectedNormalItems.Count != 0)
                     {
                         KillableStatusDialog cleaningStatus = ShowKillableStatus("Cleaning selected files", "Removing only the checked folder contents reported by the scan.", "Safety backups were created before deletion.");
-                        cleaningStatus.WaitForCompletion();
+                        if (!cleaningStatus.WaitForCompletion())
+                        {
+                            return Task.FromResult(false);
+                        }
                         cleaningStatus.Close();
                         List<JunkFileItem> itemsToClean = selectedNormalItems;
-                        JunkCleanResult result = JunkCleanerService.CleanSelected(_lastJunkScan, itemsToClean);
-                        bool hadNormalFailures = result.Errors > 0 || !result.Success;
-                        // The follow-up deep check runs only when deep was requested, at least one
-                        // file was removed, and the file cleanup reported neither errors nor
-                        // failure.
-                        bool dependentOperationNeeded = deepRequested && result.Files > 0L && !hadNormalFailures;
-
-                        // Rescans after deletion so the grid and metrics reflect what is left on
-                        // disk.
-                        _lastJunkScan = itemsToClean.Count == 0 ? null : JunkCleanerService.ScanJunkFiles(delegate(string _) { }, CancellationToken.None, false);
-                        renderResults.Invoke();
-
-                        bool resultInformational = result.Success && !dependentOperationNeeded;
-                        string resultTitle = resultInformational ? "Cleanup completed" : hadNormalFailures ? "Cleanup finished with warnings" : "Cleanup result";
-                        string dependencyNote = !hadNormalFailures && result.Files == 0L && deepRequested ? " Windows components are still reviewable in Deep scan below." : dependentOperationNeeded ? " Windows components are still reviewable in Deep scan below." : string.Empty;
-                        ShowKillableStatus(resultTitle, result.Files.ToString("N0") + " files and " + JunkCleanerService.FormatBytes(result.Bytes) + " were removed from selected cleanup locations.", "Backup was created first. " + result.Message + dependencyNote + (dependentOperationNeeded ? " Reply to continue with Deep scan, or Stop to leave Windows components unchanged." : string.Empty), resultInformational ? CompletionKind.Information : CompletionKind.Warning).Allow();
-
-                        if (!dependentOperationNeeded)
+                        // The files are deleted and the locations rescanned on the thread pool, so
+                        // the window stays responsive; the results are shown back on the UI thread.
+                        JunkScanResult remaining = null;
+                        return Task.Factory.StartNew<JunkCleanResult>(delegate
                         {
-                            return Task.FromResult(hadNormalFailures);
-                        }
-                        KillableStatusDialog borrowed = ShowKillableStatus("Deep scan required", "The selected folder cleanup finished. Deep scan is next and may remove inactive Windows component/old-log data Windows currently recommends.", "A single DISM analysis will run now. No Windows component or log files are deleted until Deep scan is closed.", "Windows Update cleanup");
-                        Task<DeepCleanupResult> dependentDeepTask = Task.Factory.StartNew<DeepCleanupResult>(
-                            delegate
-                            {
-                                return WindowsDeepCleanupService.RunElevated(null);
-                            }, CancellationToken.None);
-                        return dependentDeepTask.ContinueWith<bool>(
-                            delegate(Task<DeepCleanupResult> d)
-                            {
-                                borrowed.NotifyCompletion();
-                                if (d.Exception != null)
-                                {
-                                    _lastDeepCleanupScan = new DeepCleanupResult();
-                                    _lastDeepCleanupScan.Success = false;
-                                    _lastDeepCleanupScan.Message = "Windows status could not be completed.";
-                                    renderResults.Invoke();
-                                    return false;
-                                }
+                            JunkCleanResult cleaned = JunkCleanerService.CleanSelected(_lastJunkScan, itemsToClean);
+                            // Rescans after deletion so the grid and metrics reflect what is left on
+                            // disk.
+                            remaining = itemsToClean.Count == 0 ? null : JunkCleanerService.ScanJunkFiles(delegate(string _) { }, CancellationToken.None, false);
+                            return cleaned;
+                        }, CancellationToken.None).ContinueWith<Task<bool>>(delegate(Task<JunkCleanResult> c)
+                        {
+                            JunkCleanResult result = c.Result;
+                            bool hadNormalFailures = result.Errors > 0 || !result.Success;
+                            // The follow-up deep check runs only when deep was requested, at least one
+                            // file was removed, and the file cleanup reported neither errors nor
+                            // failure.
+                            bool dependentOperationNeeded = deepRequested && result.Files > 0L && !hadNormalFailures;
 
-                                // An unconfirmed dialog or an unusable result is still stored and
-                                // rendered, so the deep row shows what Windows reported. Only a
-                                // usable result goes on to the completion prompt.
-                                if (!borrowed.WaitForCompletion() || d.Result == null || !d.Result.Success || !d.Result.CleanupNeeded)
+                            _lastJunkScan = remaining;
+                            renderResults.Invoke();
+
+                            bool resultInformational = result.Success && !dependentOperationNeeded;
+                            string resultTitle = resultInformational ? "Cleanup completed" : hadNormalFailures ? "Cleanup finished with warnings" : "Cleanup result";
+                            string dependencyNote = !hadNormalFailures && result.Files == 0L && deepRequested ? " Windows components are still reviewable in Deep scan below." : dependentOperationNeeded ? " Windows components are still reviewable in Deep scan below." : string.Empty;
+                            ShowKillableStatus(resultTitle, result.Files.ToString("N0") + " files and " + JunkCleanerService.FormatBytes(result.Bytes) + " were removed from selected cleanup locations.", "Backup was created first. " + result.Message + dependencyNote + (dependentOperationNeeded ? " Reply to continue with Deep scan, or Stop to leave Windows components unchanged." : string.Empty), resultInformational ? CompletionKind.Information : CompletionKind.Warning).Allow();
+
+                            if (!dependentOperationNeeded)
+                            {
+                                return Task.FromResult(hadNormalFailures);
+                            }
+                            KillableStatusDialog borrowed = ShowKillableStatus("Deep scan required", "The selected folder cleanup finished. Deep scan is next and may remove inactive Windows component/old-log data Windows currently recommends.", "A single DISM analysis will run now. No Windows component or log files are deleted until Deep scan is closed.", "Windows Update cleanup");
+                            Task<DeepCleanupResult> dependentDeepTask = Task.Factory.StartNew<DeepCleanupResult>(
+                                delegate
                                 {
+                                    return WindowsDeepCleanupService.RunElevated(null);
+                                }, CancellationToken.None);
+                            return dependentDeepTask.ContinueWith<bool>(
+                                delegate(Task<DeepCleanupResult> d)
+                                {
+                                    borrowed.NotifyCompletion();
+                                    if (d.Exception != null)
+                                    {
+                                        _lastDeepCleanupScan = new DeepCleanupResult();
+                                        _lastDeepCleanupScan.Success = false;
+                                        _lastDeepCleanupScan.Message = "Windows status could not be completed.";
+                                        renderResults.Invoke();
+                                        return false;
+                                    }
+
+                                    // An unconfirmed dialog or an unusable result is still stored and
+                                    // rendered, so the deep row shows what Windows reported. Only a
+                                    // usable result goes on to the completion prompt.
+                                    if (!borrowed.WaitForCompletion() || d.Result == null || !d.Result.Success || !d.Result.CleanupNeeded)
+                                    {
+                                        _lastDeepCleanupScan = d.Result;
+                                        renderResults.Invoke();
+                                        ShowDeepCleanupOutcome(d.Result);
+                                        return false;
+                                    }
+
                                     _lastDeepCleanupScan = d.Result;
                                     renderResults.Invoke();
-                                    ShowDeepCleanupOutcome(d.Result);
-                                    return false;
-                                }
-
-                                _lastDeepCleanupScan = d.Result;
-                                renderResults.Invoke();
-                                string estimate = d.Result.EstimatedCandidateBytes > 0L ? " Up to " + JunkCleanerService.FormatBytes(d.Result.EstimatedCandidateBytes) + " is requested only from Windows' CBS module." : " Windows reports cleanup possible; the final size is calculated by Windows during cleanup.";
-                                string restartNote = d.Result.RebootRequired ? " A restart is pending before Windows can safely shrink servicing data." : string.Empty;
-                                ShowKillableStatus("Deep scan complete", "Windows can safely release component residue.", "Estimate is approximate and index-adjusted." + estimate + " One-time Microsoft tool prompt is expected." + restartNote, "Windows Update cleanup").Allow();
-                                return d.Result != null && d.Result.Success && d.Result.CleanupNeeded && !d.Result.RebootRequired;
-                            }, TaskScheduler.FromCurrentSynchronizationContext());
+                                    string estimate = d.Result.EstimatedCandidateBytes > 0L ? " Up to " + JunkCleanerService.FormatBytes(d.Result.EstimatedCandidateBytes) + " is requested only from Windows' CBS module." : " Windows reports cleanup possible; the final size is calculated by Windows during cleanup.";
+                                    string restartNote = d.Result.RebootRequired ? " A restart is pending before Windows can safely shrink servicing data." : string.Empty;
+                                    ShowKillableStatus("Deep scan complete", "Windows can safely release component residue.", "Estimate is approximate and index-adjusted." + estimate + " One-time Microsoft tool prompt is expected." + restartNote, "Windows Update cleanup").Allow();
+                                    return d.Result != null && d.Result.Success && d.Result.CleanupNeeded && !d.Result.RebootRequired;
+                                }, TaskScheduler.FromCurrentSynchronizationContext());
+                        }, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
                     }
 
                     // This is reached when no file rows were checked. The read-only Windows check

@@ -42,8 +42,9 @@ namespace RaldaLia.PCBoosterPro
             private async Task<bool> RunCleanupFileScanAsync(bool showCompletion, bool clearDeepOnSuccess, CancellationToken cancellationToken)
             {
                 JunkScanResult result;
-                scan.Enabled = false;
-                scan.Text = "Scanning…";
+                // A scan that can be cancelled keeps its button as Stop.
+                scan.Enabled = cancellationToken.CanBeCanceled;
+                scan.Text = cancellationToken.CanBeCanceled ? "Stop scan" : "Scanning…";
                 detail.Text = "Checking allowlisted Windows, application and browser locations…";
                 results.Rows.Clear();
                 emptyState.Visible = false;
@@ -216,8 +217,8 @@ namespace RaldaLia.PCBoosterPro
 
                 List<string> selectedPaths = new List<string>();
                 foreach (DataGridViewRow row in results.Rows)
-                    if (Convert.ToBoolean(row.Cells[0].Value))
-                        selectedPaths.Add((string)row.Tag);
+                    if (Convert.ToBoolean(row.Cells[0].Value) && row.Tag is JunkFileItem)
+                        selectedPaths.Add(((JunkFileItem)row.Tag).Path);
 
                 bool cleanDeep = false;
                 // The deep row is recognised by reference to the marker object in its Tag, not by
@@ -327,7 +328,8 @@ namespace RaldaLia.PCBoosterPro
                     }
                     else if (cleanDeep && !deepCleanSucceeded)
                     {
-                        mk.ShowCompletion("Nothing was removed", deepMessage, CompletionKind.Information);
+                        // Files the clean removed are reported beside the failed deep clean.
+                        mk.ShowCompletion(cleanupResult != null ? "Cleanup partly complete" : "Nothing was removed", (cleanupResult != null ? JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.  " : "") + deepMessage, CompletionKind.Information);
                     }
                 }
                 catch (Exception ex)

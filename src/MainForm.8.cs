@@ -208,6 +208,10 @@ namespace RaldaLia.PCBoosterPro
                         mk.ShowCompletion("Cleanup complete", string.Join(" • ", messages.ToArray()));
                     }
                 }
+                catch (Exception ex)
+                {
+                    mk.ShowError(ex.Message);
+                }
                 finally
                 {
                     // Runs even after the early return for a disposed page, so the operation state is

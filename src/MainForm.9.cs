@@ -286,6 +286,10 @@ namespace RaldaLia.PCBoosterPro {
         /// </summary>
         private async void recycleDuplicates(Label status, ListView results, Control button, Action updateAction) {
             List<string> selectedPaths = new List<string>(); foreach (ListViewItem item in results.CheckedItems) selectedPaths.Add(Convert.ToString(item.Tag));
+            // Every group keeps one copy: in a group whose files are all checked, the first file
+            // is unchecked and stays.
+            HashSet<string> keptGroups = new HashSet<string>(); foreach (ListViewItem item in results.Items) if (!item.Checked) keptGroups.Add(item.SubItems[2].Text);
+            foreach (ListViewItem item in results.Items) if (item.Checked && keptGroups.Add(item.SubItems[2].Text)) { item.Checked = false; selectedPaths.Remove(Convert.ToString(item.Tag)); }
             if (selectedPaths.Count == 0) return;
             // The comparers ignore case, so paths that differ only in case are treated as the same
             // file.
@@ -309,8 +313,8 @@ namespace RaldaLia.PCBoosterPro {
             button.Enabled = false; Cursor = Cursors.AppStarting;
             try { RecycleResult result = await Task.Run(() => SystemToolsService.RecycleFiles(selectedPaths));
                 // Rows are removed from the end backwards, so removing a row does not shift the
-                // indexes still to be visited.
-                for (int i = results.Items.Count - 1; i >= 0; i--) if (results.Items[i].Checked) results.Items[i].Remove();
+                // indexes still to be visited. A copy that could not be recycled stays listed.
+                for (int i = results.Items.Count - 1; i >= 0; i--) if (results.Items[i].Checked && result.RecycledPaths.Contains(Convert.ToString(results.Items[i].Tag))) results.Items[i].Remove();
                 foreach (var remaining in remainingCopies) { for (int i = 0; i < results.Items.Count; i++) if (string.Equals(Convert.ToString(results.Items[i].Tag), remaining.Key, StringComparison.OrdinalIgnoreCase)) results.Items[i].SubItems[2].Text = remaining.Value.ToString(); }
                 status.Text = result.Errors.Count == 0 ? "The Recycle Bin now contains the selected duplicate copies." : result.RecycledPaths.Count + " moved • " + result.Errors.Count + " could not be recycled";
                 // Every folder a selected copy came from is refreshed once, because the set holds

@@ -560,11 +560,11 @@ namespace RaldaLia.PCBoosterPro
                 }
                 for (int columnIndex = 0; columnIndex < preview.Columns.Count; columnIndex++)
                 {
-                    // With cutOverflow set to true, the rectangle is trimmed to the visible area.
-                    // A left edge below zero or a right edge past the client width therefore means
-                    // the column is clipped.
+                    // With cutOverflow set to true, the rectangle is trimmed to the visible area,
+                    // so a column shown narrower than its width (or not at all) is clipped, as is
+                    // one whose untrimmed edge lies outside the client width.
                     Rectangle cellBounds = preview.GetColumnDisplayRectangle(columnIndex, true);
-                    if (cellBounds.Left < 0 || cellBounds.Right > preview.ClientSize.Width)
+                    if (cellBounds.Width < preview.Columns[columnIndex].Width || cellBounds.Left < 0 || cellBounds.Right > preview.ClientSize.Width)
                     {
                         return "Smart Cleanup column " + preview.Columns[columnIndex].Name + " is clipped at "
                             + ClientSize.Width + "x" + ClientSize.Height + ".";

@@ -286,6 +286,7 @@ namespace RaldaLia.PCBoosterPro
                                 break;
                         }
                     }
+                    catch (OperationCanceledException) { throw; }
                     catch (UnauthorizedAccessException) { AddError(result, current + ": access denied"); }
                     catch (System.IO.IOException ex) { AddError(result, current + ": " + ex.Message); }
                     catch (Exception ex) { AddError(result, current + ": " + ex.Message); }

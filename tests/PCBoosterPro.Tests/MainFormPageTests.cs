@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -106,6 +107,13 @@ namespace RaldaLia.PCBoosterPro.Tests
             Assert.Contains(Rows("CleanupResultsGrid"), row => (string)row.Cells[3].Value == cache && (bool)row.Cells[0].Value);
 
             KeepOwnRows("CleanupResultsGrid", _scratch);
+            // The user stops the safety-backup notice while the backup runs: nothing is deleted.
+            _window.Find<Button>("CleanupCleanAction").PerformClick();
+            typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_window.Find<Control>("CompletionToast"), new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+            _window.WaitFor(() => _window.Find<Button>("CleanupCleanAction").Enabled, "the stopped clean");
+            Assert.True(File.Exists(temp));
+            Directory.Delete(Path.Combine(_profile, "drive", "PCBoosterPro"), true);
+
             _window.Click("CleanupCleanAction");
             _window.WaitForToast("Cleanup completed");
 

@@ -127,6 +127,11 @@ namespace RaldaLia.PCBoosterPro.Tests
             Assert.Subset(new HashSet<string>(partial), new HashSet<string>(top));
             Assert.True(partial.Count < 5 + 1500, partial.Count + " rows: the scan was not stopped");
 
+            // Stop during the deep scan cancels it; the next deep scan runs to its end.
+            _window.Find<Button>("DeepCleanupAction").PerformClick();
+            _window.Find<Button>("CleanupScanAction").PerformClick();
+            _window.WaitFor(() => _window.Find<Control>("CleanupDetail").Text == "Deep scan stopped.", "the stopped deep scan");
+            Assert.Equal("Scan again", _window.Find<Button>("CleanupScanAction").Text);
             _window.Click("DeepCleanupAction");
             _window.WaitFor(() => grid.Rows.Count > 0 && Equals(grid.Rows[0].Cells[1].Value, "Deep scan"), "the deep row");
             Assert.Equal(partial, listed());
