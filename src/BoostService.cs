@@ -165,7 +165,8 @@ namespace RaldaLia.PCBoosterPro
                 {
                     Success = true,
                     Partial = skipped.Count > 0,
-                    ChangedSettings = changed + 15,
+                    // Twelve effects, animation and font smoothing, plus ClearType for Medium.
+                    ChangedSettings = changed + (medium ? 15 : 14),
                     SkippedSettings = skipped.Count,
                     Message = applied + skippedNote
                 };

@@ -27,6 +27,8 @@ namespace RaldaLia.PCBoosterPro
             // eyebrow must not be null because ToUpperInvariant is called on it.
             Label eye = Theme.CreateLabel(eyebrow.ToUpperInvariant(), new Font("Segoe UI Semibold", 8.5f), accent, true);
             eye.Location = new Point(99, 31); Controls.Add(eye);
+            // A label does not dispose its font, so the dialog disposes the one made for it.
+            Disposed += delegate { eye.Font.Dispose(); };
             Label heading = Theme.CreateLabel(title, Theme.H2, Theme.Ink, false);
             heading.SetBounds(97, 49, 385, 36); Controls.Add(heading);
             Label body = Theme.CreateLabel(message, Theme.Ui, Theme.Muted, false);

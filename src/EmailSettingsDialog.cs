@@ -95,9 +95,11 @@ namespace RaldaLia.PCBoosterPro
                 // Disabling the button stops a second send from starting while one is in flight.
                 testButton.Enabled = false; testButton.Text = "Sending…";
                 _status.ForeColor = Theme.Muted; _status.Text = "Connecting securely to the SMTP server…";
-                // The send runs on a pool thread so the form stays responsive. The await resumes
-                // on the UI thread, so the controls below can be updated there.
-                AutomationOperationResult result = await System.Threading.Tasks.Task.Run(() => AutomationService.SendTestEmail(CaptureSettings()));
+                // The settings are read from the controls here, on the UI thread. The send runs on a
+                // pool thread so the form stays responsive. The await resumes on the UI thread, so
+                // the controls below can be updated there.
+                EmailReportSettings testSettings = CaptureSettings();
+                AutomationOperationResult result = await System.Threading.Tasks.Task.Run(() => AutomationService.SendTestEmail(testSettings));
                 testButton.Enabled = true; testButton.Text = "Send test";
                 _status.ForeColor = result.Success ? Theme.Success : Theme.Danger;
                 _status.Text = result.Message;

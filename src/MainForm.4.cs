@@ -172,11 +172,10 @@ namespace RaldaLia.PCBoosterPro
                         result2,
                         disabling ? CompletionKind.Warning : CompletionKind.Success);
                     // The reload replaces the grid rows, so the label and toggle text are then set
-                    // from the captured entry rather than from a reloaded row. After disabling,
-                    // the toggle offers "Enable startup".
+                    // from the reloaded current row. After disabling, the changed entry stays
+                    // current and the toggle offers "Enable startup".
                     await LoadStartupAsync();
-                    selection.Text = selected.Name;
-                    toggle.Text = disabling ? "Enable startup" : "Disable startup";
+                    updateStartupAction();
                 }
                 catch (Exception ex)
                 {
@@ -185,9 +184,9 @@ namespace RaldaLia.PCBoosterPro
                 finally
                 {
                     grid.Enabled = true;
-                    // The toggle is re-enabled only when a current row exists and its entry is not
+                    // The toggle is re-enabled only when a current row carries an entry that is not
                     // IsCurrentUnassigned.
-                    toggle.Enabled = grid.CurrentRow != null && ((StartupEntryInfo)grid.CurrentRow.Tag).IsCurrentUnassigned == false;
+                    toggle.Enabled = grid.CurrentRow != null && grid.CurrentRow.Tag is StartupEntryInfo && ((StartupEntryInfo)grid.CurrentRow.Tag).IsCurrentUnassigned == false;
                 }
             };
             // The "startup" key lets code outside this page reload the list.
@@ -879,7 +878,9 @@ namespace RaldaLia.PCBoosterPro
                 try
                 {
                     DriverInstallResult result = await DriverUpdateService.InstallDriversAsync(selected);
-                    List<DriverUpdateInfo> drivers = await DriverUpdateService.ScanAvailableDriversAsync(); _lastDriverReview = drivers; renderDriverResults(drivers, null);
+                    // The rescan reads the device states and the page's vendor choice, as Scan catalog does.
+                    List<DeviceDriverState> states = DriverUpdateService.ScanDeviceStates();
+                    List<DriverUpdateInfo> drivers = await DriverUpdateService.ScanAvailableDriversAsync(states, vendorSourcesEnabled); _lastDriverReview = drivers; _lastDeviceReview = states; renderDriverResults(drivers, states);
                     // When the catalog download failed and vendor sources are off, only the
                     // unavailability message is shown. The finally block still unlocks the page.
                     if (result.DownloadErrorText.Length > 0 && !vendorSourcesEnabled)

@@ -472,8 +472,8 @@ namespace RaldaLia.PCBoosterPro
                             {
                             }
                         }
-                        // Restore availability comes from this result's backup path. The finally
-                        // block below does not recompute it.
+                        // Restore availability comes from this result's backup path; the finally
+                        // block below reads it again from disk on every path.
                         restore.Enabled = !string.IsNullOrWhiteSpace(registryFixResult.BackupPath) && File.Exists(registryFixResult.BackupPath);
                         this.ShowCompletion("Registry cleanup complete", registryFixResult.Fixed.ToString("N0") + " selected stale entries were backed up and removed." + followupNote, CompletionKind.Success);
                         // The follow-up scan cannot be cancelled. The running flag stays set and
@@ -504,6 +504,7 @@ namespace RaldaLia.PCBoosterPro
                         scan.Text = ((this._lastRegistryScan == null) ? "Scan registry" : "Scan again");
                         scan.Enabled = true;
                         grid.Enabled = true;
+                        restore.Enabled = RegistryHealthService.LatestBackupPath() != null;
                         updateSelection();
                     }
                 }
@@ -535,8 +536,9 @@ namespace RaldaLia.PCBoosterPro
                         if (registryFixResult.Success)
                         {
                             // The cached scan is dropped because the restored keys can make its
-                            // findings stale.
+                            // findings stale, and the grid is emptied with it.
                             this._lastRegistryScan = null;
+                            renderResults();
                             status.Text = "Latest registry backup restored.";
                             this.ShowCompletion("Registry backup restored", registryFixResult.Message + " Scan again for a fresh verification.", CompletionKind.Success);
                         }
@@ -623,7 +625,9 @@ namespace RaldaLia.PCBoosterPro
             summary.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             issuesMetric = AddDriverMetric(summary, 24, "0", "found");
             selectedMetric = AddDriverMetric(summary, 150, "0", "selected");
+            selectedCaption = (Label)selectedMetric.Tag;
             backupMetric = AddDriverMetric(summary, 300, "0", "safety export");
+            backupCaption = (Label)backupMetric.Tag;
             policy = new Label();
             policy.Text = "Ready • no changes made";
             policy.Font = new Font(Theme.Ui.FontFamily, 8.25f, FontStyle.Bold);

@@ -109,7 +109,7 @@ namespace RaldaLia.PCBoosterPro {
                 // The flag is cleared before updateSelection runs, because updateSelection keeps
                 // fix and restore disabled while it is set. Restore is re-enabled only if a backup
                 // file exists, which the fix may have just created.
-                if (!p.IsDisposed) { scan.Enabled = true; scan.Text = "Scan again"; grid.Enabled = true; restore.Enabled = RegistryHealthService.LatestBackupPath() != null; updateSelection(); }
+                if (!p.IsDisposed) { fix.Text = "Fix selected…"; scan.Enabled = true; scan.Text = "Scan again"; grid.Enabled = true; restore.Enabled = RegistryHealthService.LatestBackupPath() != null; updateSelection(); }
             }
         }
 
@@ -206,6 +206,14 @@ namespace RaldaLia.PCBoosterPro {
                     foreach (var issue in _lastRegistryScan.Findings) { int i = grid.Rows.Add(true, issue.Item, issue.Category, issue.Detail, issue.Scope); grid.Rows[i].Tag = issue; grid.Rows[i].DefaultCellStyle.ForeColor = Theme.Ink; }
                 }
                 resizeRows(); updateSelection();
+            };
+            // A scan lists the findings; like fix and restore it holds the shared operation flag.
+            scan.Click += async delegate {
+                if (_registryOperationRunning) return;
+                _registryOperationRunning = true; scan.Enabled = false; fix.Enabled = false; restore.Enabled = false; scan.Text = "Scanning…";
+                try { _lastRegistryScan = await Task.Run(() => RegistryHealthService.Scan(CancellationToken.None)); renderResults(); ShowCompletion("Registry scan complete", _lastRegistryScan.Findings.Count.ToString("N0") + " high-confidence findings are ready for review."); }
+                catch (Exception ex) { ShowError(ex.Message); }
+                finally { _registryOperationRunning = false; if (!p.IsDisposed) { scan.Enabled = true; scan.Text = _lastRegistryScan == null ? "Scan registry" : "Scan again"; updateSelection(); } }
             };
             fix.Click += delegate { executeRegistryFix(p, status, grid, backupMetric, scan, fix, restore, renderResults, updateSelection); };
             restore.Click += delegate { restoreRegistryBackup(p, status, grid, scan, fix, restore, renderResults, updateSelection); };

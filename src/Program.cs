@@ -231,8 +231,8 @@ namespace RaldaLia.PCBoosterPro {
    // each SummaryMetric call adds exactly one panel whose second child is the value label. These
    // lookups must run before the scan button and progress track are parented to summary, or
    // Count-1 would land on them.
-   var signedMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-1]).Controls[1] as System.Windows.Forms.Label;var classMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-2]).Controls[1] as System.Windows.Forms.Label;
-   var manufacturerMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-3]).Controls[1] as System.Windows.Forms.Label;var missingMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-4]).Controls[1] as System.Windows.Forms.Label;
+   var signedMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-4]).Controls[1] as System.Windows.Forms.Label;var classMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-3]).Controls[1] as System.Windows.Forms.Label;
+   var manufacturerMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-2]).Controls[1] as System.Windows.Forms.Label;var missingMetric=((System.Windows.Forms.Panel)summary.Controls[summary.Controls.Count-1]).Controls[1] as System.Windows.Forms.Label;
    var scan=Theme.CreateButton("Scan devices",Theme.Cyan,System.Drawing.Color.White,140,42);scan.Parent=summary;scan.Location=new System.Drawing.Point(width-164,29);
    var progressTrack=new System.Windows.Forms.Panel{Parent=summary,Location=new System.Drawing.Point(24,84),Size=new System.Drawing.Size(Math.Max(160,scan.Left-48),2),BackColor=Theme.Line,Visible=false};
    var progressPulse=new System.Windows.Forms.Panel{Parent=progressTrack,Location=new System.Drawing.Point(0,0),Size=new System.Drawing.Size(110,2),BackColor=Theme.Primary};
@@ -303,14 +303,15 @@ namespace RaldaLia.PCBoosterPro {
     // Identical consecutive reports are dropped, so the status label is rewritten only when the
     // visible text changes.
     string lastProgress="";
+    // The worker reports from its own thread; the label is written on the UI thread.
     Action<string,int,int> report=delegate(string message,int completed,int total){
-     if(page.IsDisposed)return;
+     if(page.IsDisposed||!IsHandleCreated)return;
      // completed is shown as a percentage only when total is positive and completed is not
      // negative. For example, ("Downloading", 40, 100) gives "Downloading (40%)". The value is
      // appended as-is, not divided by total.
      string progress=total>0&&completed>=0?message+" ("+completed+"%)":message;
      if(string.Equals(progress,lastProgress,StringComparison.Ordinal))return;lastProgress=progress;
-     status.Text=progress;
+     BeginInvoke((MethodInvoker)(()=>{if(!page.IsDisposed)status.Text=progress;}));
     };
     try{
      // No cancellation token is passed, so a driver install cannot be stopped from this page.
@@ -340,7 +341,7 @@ namespace RaldaLia.PCBoosterPro {
    // Vendor rows are appended to whatever the last scan left in the grid, without clearing it.
    vendorSources.Click+=async delegate{
     vendorSources.Enabled=false;status.Text="Checking official vendor catalogues…";
-    Action<string,int,int> report=delegate(string message,int completed,int total){status.Text=total>0&&completed>=0?message+" ("+completed+"%)":message;};
+    Action<string,int,int> report=delegate(string message,int completed,int total){if(!page.IsDisposed&&IsHandleCreated)BeginInvoke((MethodInvoker)(()=>{if(!page.IsDisposed)status.Text=total>0&&completed>=0?message+" ("+completed+"%)":message;}));};
     try{
      var updates=await System.Threading.Tasks.Task.Run(()=>DriverUpdateService.ScanAvailableDriversAsync(DriverUpdateService.ScanDeviceStates(),true));
      bool hasUpdates=updates!=null&&updates.Count>0;

@@ -23,7 +23,7 @@ namespace RaldaLia.PCBoosterPro.Tests
                 BoostResult applied = BoostService.Apply(BoostProfile.High);
                 Assert.True(applied.Success, applied.Message);
                 Assert.False(applied.Partial);
-                Assert.Equal(26 + 15, applied.ChangedSettings);
+                Assert.Equal(26 + 14, applied.ChangedSettings);
                 Assert.Equal("80", Read("Control Panel\\Desktop", "MenuShowDelay"));
                 Assert.Equal(1, Read(AdvancedKey, "IconsOnly"));
                 Assert.Equal(0, Read(AdvancedKey, "Start_TrackDocs"));

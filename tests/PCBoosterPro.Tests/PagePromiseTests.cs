@@ -163,6 +163,8 @@ namespace RaldaLia.PCBoosterPro.Tests
             _window.WaitFor(() => (_window.ToastDetail ?? "").StartsWith("Contoso NIC: "), "the worker's result");
             Assert.Equal("0 of 1 driver packages installed", _window.Toast);
             Assert.StartsWith("Contoso NIC: The signed driver could not be installed.", _window.ToastDetail);
+            // The rescan after the install still counts the devices that need attention.
+            Assert.Equal("2", _window.Find<Label>("DriverAttentionMetric").Text);
 
             _window.Click("DriverScanAction");
             Label status = _window.Find<Label>("DriverInstallStatus");
