@@ -631,17 +631,17 @@ namespace RaldaLia.PCBoosterPro
                         return Task.Factory.StartNew<JunkCleanResult>(delegate
                         {
                             JunkCleanResult cleaned = JunkCleanerService.CleanSelected(_lastJunkScan, itemsToClean);
-                            // Rescans after deletion so the grid and metrics reflect what is left on
-                            // disk.
+                            // Rescans after deletion so the grid and metrics reflect what is
+                            // left on disk.
                             remaining = itemsToClean.Count == 0 ? null : JunkCleanerService.ScanJunkFiles(delegate(string _) { }, CancellationToken.None, false);
                             return cleaned;
                         }, CancellationToken.None).ContinueWith<Task<bool>>(delegate(Task<JunkCleanResult> c)
                         {
                             JunkCleanResult result = c.Result;
                             bool hadNormalFailures = result.Errors > 0 || !result.Success;
-                            // The follow-up deep check runs only when deep was requested, at least one
-                            // file was removed, and the file cleanup reported neither errors nor
-                            // failure.
+                            // The follow-up deep check runs only when deep was requested, at
+                            // least one file was removed, and the file cleanup reported neither
+                            // errors nor failure.
                             bool dependentOperationNeeded = deepRequested && result.Files > 0L && !hadNormalFailures;
 
                             _lastJunkScan = remaining;
@@ -675,9 +675,10 @@ namespace RaldaLia.PCBoosterPro
                                         return false;
                                     }
 
-                                    // An unconfirmed dialog or an unusable result is still stored and
-                                    // rendered, so the deep row shows what Windows reported. Only a
-                                    // usable result goes on to the completion prompt.
+                                    // An unconfirmed dialog or an unusable result is still
+                                    // stored and rendered, so the deep row shows what Windows
+                                    // reported. Only a usable result goes on to the completion
+                                    // prompt.
                                     if (!borrowed.WaitForCompletion() || d.Result == null || !d.Result.Success || !d.Result.CleanupNeeded)
                                     {
                                         _lastDeepCleanupScan = d.Result;

@@ -878,7 +878,8 @@ namespace RaldaLia.PCBoosterPro
                 try
                 {
                     DriverInstallResult result = await DriverUpdateService.InstallDriversAsync(selected);
-                    // The rescan reads the device states and the page's vendor choice, as Scan catalog does.
+                    // The rescan reads the device states and the page's vendor choice, as Scan
+                    // catalog does.
                     List<DeviceDriverState> states = DriverUpdateService.ScanDeviceStates();
                     List<DriverUpdateInfo> drivers = await DriverUpdateService.ScanAvailableDriversAsync(states, vendorSourcesEnabled); _lastDriverReview = drivers; _lastDeviceReview = states; renderDriverResults(drivers, states);
                     // When the catalog download failed and vendor sources are off, only the
