@@ -6,7 +6,8 @@ using System.Windows.Forms;
 namespace RaldaLia.PCBoosterPro
 {
     /// <summary>
-    /// The controls and state of the older Driver Center page, whose handlers are in MainForm.10.
+    /// The controls and state of the older Driver Center page, whose handlers are in
+    /// MainForm.DriverCenterHandlers.
     /// </summary>
     internal sealed partial class MainForm : Form
     {

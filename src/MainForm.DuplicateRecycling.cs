@@ -4,7 +4,8 @@ using System.Windows.Forms;
 namespace RaldaLia.PCBoosterPro
 {
     /// <summary>
-    /// The controls the older duplicate recycling step (run, in Program.cs) works on.
+    /// The controls the older duplicate recycling step (run, in MainForm.SoftwareDriverPages)
+    /// works on.
     /// </summary>
     internal sealed partial class MainForm : Form
     {

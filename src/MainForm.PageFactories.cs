@@ -5,7 +5,8 @@ using System.Windows.Forms;
 namespace RaldaLia.PCBoosterPro
 {
     /// <summary>
-    /// Small control factories of the older page versions (Program.cs, MainForm.8, MainForm.9).
+    /// Small control factories of the older page versions (MainForm.SoftwareDriverPages,
+    /// MainForm.ReviewedCleanupAndRegistryPage, MainForm.StartupRegistryDuplicatePages).
     /// </summary>
     internal sealed partial class MainForm : Form
     {
