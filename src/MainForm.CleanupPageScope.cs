@@ -16,7 +16,7 @@ namespace RaldaLia.PCBoosterPro
                 // File rows are always checked; the deep row is checked only when the last deep
                 // scan reported that cleanup is needed.
                 foreach (DataGridViewRow row in results.Rows)
-                    row.Cells[0].Value = !object.ReferenceEquals(row.Tag, DeepCleanupRowMarker) || (mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.CleanupNeeded);
+                    row.Cells[0].Value = !object.ReferenceEquals(row.Tag, DeepCleanupRowMarker) || (owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded);
                 refreshSelection();
             }
 
@@ -26,14 +26,14 @@ namespace RaldaLia.PCBoosterPro
                 // re-render after success, cancellation or failure.
                 results.Rows.Clear();
                 // A failed or cancelled deep result adds no deep row.
-                if (mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.Success)
-                    mk.AddDeepCleanupRow(results);
-                if (mk._lastJunkScan != null)
+                if (owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.Success)
+                    owner.AddDeepCleanupRow(results);
+                if (owner._lastJunkScan != null)
                 {
-                    foreach (JunkFileItem item in mk._lastJunkScan.Items)
+                    foreach (JunkFileItem item in owner._lastJunkScan.Items)
                         AddCleanupFileRow(results, item);
                 }
-                mk.UpdateCleanupMetrics(metric, filesMetric, deepMetric);
+                owner.UpdateCleanupMetrics(metric, filesMetric, deepMetric);
                 // The empty state shows only when neither a deep row nor any file row was added.
                 emptyState.Visible = results.Rows.Count == 0;
                 refreshSelection();
@@ -56,34 +56,34 @@ namespace RaldaLia.PCBoosterPro
                     result = await Task.Run(() => JunkCleanerService.Scan(cancellationToken), cancellationToken);
                     // The cached result is replaced only on success. On cancel or error the
                     // previous scan stays, and the catch blocks re-render it.
-                    mk._lastJunkScan = result;
+                    owner._lastJunkScan = result;
                     // A fresh user scan drops the previous deep result. The deep scan passes false
                     // so its own result is kept alongside the refreshed file list.
                     if (clearDeepOnSuccess)
                     {
-                        mk._lastDeepCleanupScan = null;
-                        mk._deepCleanupSelected = false;
+                        owner._lastDeepCleanupScan = null;
+                        owner._deepCleanupSelected = false;
                     }
                     renderResults();
-                    detail.Text = mk.BuildCleanupResultSummary(false);
+                    detail.Text = owner.BuildCleanupResultSummary(false);
                     success = true;
                     if (showCompletion)
                     {
-                        mk.ShowCompletion("Cleanup scan complete", mk._lastJunkScan.Files.ToString("N0") + " files found • " +
-                            JunkCleanerService.FormatBytes(mk._lastJunkScan.Bytes) + " available to review");
+                        owner.ShowCompletion("Cleanup scan complete", owner._lastJunkScan.Files.ToString("N0") + " files found • " +
+                            JunkCleanerService.FormatBytes(owner._lastJunkScan.Bytes) + " available to review");
                     }
                 }
                 catch (OperationCanceledException)
                 {
                     detail.Text = "Scan stopped • No cleanup was performed • Previous completed results remain available";
                     renderResults();
-                    mk.ShowCompletion("Cleanup scan stopped", "The scan was cancelled safely. No files were removed.", CompletionKind.Information);
+                    owner.ShowCompletion("Cleanup scan stopped", "The scan was cancelled safely. No files were removed.", CompletionKind.Information);
                 }
                 catch (Exception ex)
                 {
                     detail.Text = "Cleanup scan could not finish";
                     renderResults();
-                    mk.ShowError(ex.Message);
+                    owner.ShowError(ex.Message);
                 }
                 finally
                 {
@@ -99,19 +99,19 @@ namespace RaldaLia.PCBoosterPro
             {
                 // While an operation runs, this handler acts as Stop. Only a scan started here has
                 // a cancellation source, so a click during a deep scan or clean does nothing.
-                if (mk._cleanupOperationRunning)
+                if (owner._cleanupOperationRunning)
                 {
-                    if (mk._cleanupScanCancellation != null)
+                    if (owner._cleanupScanCancellation != null)
                     {
-                        mk._cleanupScanCancellation.Cancel();
+                        owner._cleanupScanCancellation.Cancel();
                         scan.Text = "Stopping…";
                         scan.Enabled = false;
                     }
                     return;
                 }
-                mk._cleanupScanCancellation = new CancellationTokenSource();
-                CancellationToken cancellationToken = mk._cleanupScanCancellation.Token;
-                mk.SetCleanupOperationState(true, scan, deep, clean, results, selectAll);
+                owner._cleanupScanCancellation = new CancellationTokenSource();
+                CancellationToken cancellationToken = owner._cleanupScanCancellation.Token;
+                owner.SetCleanupOperationState(true, scan, deep, clean, results, selectAll);
                 // The button stays enabled after the busy state is set, so the same button can
                 // cancel.
                 scan.Enabled = true;
@@ -124,11 +124,11 @@ namespace RaldaLia.PCBoosterPro
                 {
                     // The source is cleared as well as disposed, so the next click's null check
                     // treats the scan as finished.
-                    mk._cleanupScanCancellation.Dispose(); mk._cleanupScanCancellation = null;
-                    mk.SetCleanupOperationState(false, scan, deep, clean, results, selectAll);
+                    owner._cleanupScanCancellation.Dispose(); owner._cleanupScanCancellation = null;
+                    owner.SetCleanupOperationState(false, scan, deep, clean, results, selectAll);
                     if (!page.IsDisposed)
                     {
-                        scan.Text = mk._lastJunkScan == null ? "Scan PC" : "Scan again";
+                        scan.Text = owner._lastJunkScan == null ? "Scan PC" : "Scan again";
                         refreshSelection();
                     }
                 }
@@ -136,10 +136,10 @@ namespace RaldaLia.PCBoosterPro
 
             private async void ScanDeepCleanup(object sender, EventArgs e)
             {
-                if (mk._cleanupOperationRunning)
+                if (owner._cleanupOperationRunning)
                     return;
 
-                mk.SetCleanupOperationState(true, scan, deep, clean, results, selectAll);
+                owner.SetCleanupOperationState(true, scan, deep, clean, results, selectAll);
                 deep.Text = "Deep scanning…";
                 deepProgress.Visible = true;
                 deepProgressPosition = 0;
@@ -171,13 +171,13 @@ namespace RaldaLia.PCBoosterPro
 
                     if (deepResult.Success)
                     {
-                        mk._lastDeepCleanupScan = deepResult;
+                        owner._lastDeepCleanupScan = deepResult;
                         // The deep row starts selected only when there is something to clean.
-                        mk._deepCleanupSelected = deepResult.CleanupNeeded;
+                        owner._deepCleanupSelected = deepResult.CleanupNeeded;
                         renderResults();
-                        string prefix = normalScanSucceeded && mk._lastJunkScan != null ? "Normal scan: " + mk._lastJunkScan.Files.ToString("N0") + " files • Deep scan: " : "";
-                        detail.Text = mk.BuildCleanupResultSummary(false);
-                        mk.ShowCompletion(
+                        string prefix = normalScanSucceeded && owner._lastJunkScan != null ? "Normal scan: " + owner._lastJunkScan.Files.ToString("N0") + " files • Deep scan: " : "";
+                        detail.Text = owner.BuildCleanupResultSummary(false);
+                        owner.ShowCompletion(
                             "Deep scan complete",
                             prefix + deepResult.Message,
                             deepResult.CleanupNeeded ? CompletionKind.Success : CompletionKind.Information
@@ -187,24 +187,24 @@ namespace RaldaLia.PCBoosterPro
                     {
                         detail.Text = "Deep scan cancelled • No Windows servicing changes were made";
                         renderResults();
-                        mk.ShowCompletion("Deep scan cancelled", deepResult.Message, CompletionKind.Information);
+                        owner.ShowCompletion("Deep scan cancelled", deepResult.Message, CompletionKind.Information);
                     }
                     else
                     {
                         detail.Text = "Deep scan could not complete";
                         renderResults();
-                        mk.ShowError(deepResult.Message);
+                        owner.ShowError(deepResult.Message);
                     }
                 }
                 finally
                 {
-                    mk.SetCleanupOperationState(false, scan, deep, clean, results, selectAll);
+                    owner.SetCleanupOperationState(false, scan, deep, clean, results, selectAll);
                     if (!page.IsDisposed)
                     {
                         deepTimer.Stop();
                         deepProgress.Visible = false;
                         deep.Text = "Deep scan";
-                        scan.Text = mk._lastJunkScan == null ? "Scan PC" : "Scan again";
+                        scan.Text = owner._lastJunkScan == null ? "Scan PC" : "Scan again";
                         refreshSelection();
                     }
                 }
@@ -212,7 +212,7 @@ namespace RaldaLia.PCBoosterPro
 
             private async void CleanSelectedCleanupItems(object sender, EventArgs e)
             {
-                if (mk._cleanupOperationRunning)
+                if (owner._cleanupOperationRunning)
                     return;
 
                 List<string> selectedPaths = new List<string>();
@@ -230,11 +230,11 @@ namespace RaldaLia.PCBoosterPro
                 }
                 if (selectedPaths.Count == 0 && !cleanDeep)
                 {
-                    mk.ShowCompletion("Choose something to clean", "Select at least one visible cleanup category first.", CompletionKind.Information);
+                    owner.ShowCompletion("Choose something to clean", "Select at least one visible cleanup category first.", CompletionKind.Information);
                     return;
                 }
 
-                mk.SetCleanupOperationState(true, scan, deep, clean, results, selectAll);
+                owner.SetCleanupOperationState(true, scan, deep, clean, results, selectAll);
                 JunkScanResult cleanupResult = null;
                 // This starts as true when no deep clean was requested, so a files-only clean can
                 // still reach the full success message.
@@ -246,7 +246,7 @@ namespace RaldaLia.PCBoosterPro
                     {
                         Func<JunkScanResult> junkCleanup = delegate { return JunkCleanerService.Clean(selectedPaths); };
                         cleanupResult = await Task.Run(junkCleanup);
-                        mk._lastJunkScan = cleanupResult;
+                        owner._lastJunkScan = cleanupResult;
                     }
                     if (cleanDeep)
                     {
@@ -254,9 +254,9 @@ namespace RaldaLia.PCBoosterPro
                         {
                             // BeginInvoke needs a window handle. The disposal check is repeated
                             // inside because the page can close between queueing and running.
-                            if (page.IsDisposed || !mk.IsHandleCreated)
+                            if (page.IsDisposed || !owner.IsHandleCreated)
                                 return;
-                            mk.BeginInvoke((MethodInvoker)delegate
+                            owner.BeginInvoke((MethodInvoker)delegate
                             {
                                 if (!page.IsDisposed)
                                     detail.Text = message;
@@ -265,11 +265,11 @@ namespace RaldaLia.PCBoosterPro
                         DeepCleanupResult deepResult = await Task.Run(delegate { return WindowsDeepCleanupService.RunElevated(report); });
                         deepCleanSucceeded = deepResult.Success;
                         deepMessage = deepResult.Message;
-                        mk._lastDeepCleanupScan = deepResult;
+                        owner._lastDeepCleanupScan = deepResult;
                         // After a successful deep clean the deep row is unselected, so it is not
                         // run again by accident.
                         if (deepResult.Success)
-                            mk._deepCleanupSelected = false;
+                            owner._deepCleanupSelected = false;
                     }
 
                     if (cleanupResult != null)
@@ -284,7 +284,7 @@ namespace RaldaLia.PCBoosterPro
                         }
                         // This edits the cached scan in place, so the following render shows only
                         // what remains.
-                        mk._lastJunkScan.Items.RemoveAll(delegate(JunkFileItem item)
+                        owner._lastJunkScan.Items.RemoveAll(delegate(JunkFileItem item)
                         {
                             return removedPaths.Contains(item.Path);
                         });
@@ -296,50 +296,50 @@ namespace RaldaLia.PCBoosterPro
                                 selectedPaths.RemoveAt(index);
                         }
                         renderResults();
-                        detail.Text = mk.BuildCleanupResultSummary(false);
+                        detail.Text = owner.BuildCleanupResultSummary(false);
                     }
                     else if (cleanDeep)
                     {
                         renderResults();
-                        detail.Text = mk.BuildCleanupResultSummary(false);
+                        detail.Text = owner.BuildCleanupResultSummary(false);
                     }
 
                     // Full success requires a file clean with no failed items and, if requested, a
                     // successful deep clean.
                     if (cleanupResult != null && cleanupResult.Errors.Count == 0 && deepCleanSucceeded)
                     {
-                        string reclaimed = cleanupResult == null ? "Selected Windows cleanup completed.  Reclaimed: " + mk._lastDeepCleanupScan.Message + "." : JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.";
-                        mk.ShowCompletion(
+                        string reclaimed = cleanupResult == null ? "Selected Windows cleanup completed.  Reclaimed: " + owner._lastDeepCleanupScan.Message + "." : JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.";
+                        owner.ShowCompletion(
                             "Cleanup complete",
                             reclaimed + "  Backup was not enabled for cleanup operations."
                         );
                     }
                     else if (cleanupResult != null && cleanupResult.Bytes > 0 && cleanupResult.Errors.Count > 0)
                     {
-                        mk.ShowCompletion("Cleanup finished with some items skipped", JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.  " + cleanupResult.Errors.Count.ToString("N0") + " files were locked or unavailable and were skipped.", CompletionKind.Information);
+                        owner.ShowCompletion("Cleanup finished with some items skipped", JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.  " + cleanupResult.Errors.Count.ToString("N0") + " files were locked or unavailable and were skipped.", CompletionKind.Information);
                     }
                     else if (cleanDeep && deepCleanSucceeded)
                     {
-                        mk.ShowCompletion("Deep cleanup complete", deepMessage, CompletionKind.Success);
+                        owner.ShowCompletion("Deep cleanup complete", deepMessage, CompletionKind.Success);
                     }
                     else if (cleanupResult != null && cleanupResult.Bytes == 0)
                     {
-                        mk.ShowCompletion("Nothing was removed", "No selected files could be removed.  Review any remaining locked or unavailable items and try again.", CompletionKind.Information);
+                        owner.ShowCompletion("Nothing was removed", "No selected files could be removed.  Review any remaining locked or unavailable items and try again.", CompletionKind.Information);
                     }
                     else if (cleanDeep && !deepCleanSucceeded)
                     {
                         // Files the clean removed are reported beside the failed deep clean.
-                        mk.ShowCompletion(cleanupResult != null ? "Cleanup partly complete" : "Nothing was removed", (cleanupResult != null ? JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.  " : "") + deepMessage, CompletionKind.Information);
+                        owner.ShowCompletion(cleanupResult != null ? "Cleanup partly complete" : "Nothing was removed", (cleanupResult != null ? JunkCleanerService.FormatBytes(cleanupResult.Bytes) + " reclaimed.  " : "") + deepMessage, CompletionKind.Information);
                     }
                 }
                 catch (Exception ex)
                 {
-                    mk.ShowError(ex.Message);
+                    owner.ShowError(ex.Message);
                 }
                 finally
                 {
-                    mk.SetCleanupOperationState(false, scan, deep, clean, results, selectAll);
-                    scan.Text = mk._lastJunkScan == null ? "Scan PC" : "Scan again";
+                    owner.SetCleanupOperationState(false, scan, deep, clean, results, selectAll);
+                    scan.Text = owner._lastJunkScan == null ? "Scan PC" : "Scan again";
                     refreshSelection();
                 }
             }
@@ -348,12 +348,12 @@ namespace RaldaLia.PCBoosterPro
             {
                 // The page does not auto-scan or re-render while another operation holds the busy
                 // state.
-                if (mk._cleanupOperationRunning || page.IsDisposed)
+                if (owner._cleanupOperationRunning || page.IsDisposed)
                     return;
 
                 // On a first visit with no usable results, a scan starts as if the user had
                 // clicked. PerformClick does nothing when the button is disabled.
-                if (mk._lastJunkScan == null && (mk._lastDeepCleanupScan == null || !mk._lastDeepCleanupScan.Success))
+                if (owner._lastJunkScan == null && (owner._lastDeepCleanupScan == null || !owner._lastDeepCleanupScan.Success))
                 {
                     if (scan.Enabled)
                         scan.PerformClick();
@@ -363,17 +363,17 @@ namespace RaldaLia.PCBoosterPro
                 renderResults();
                 // true requests the summary wording used on page activation, as opposed to after a
                 // scan or clean.
-                detail.Text = mk.BuildCleanupResultSummary(true);
-                if (mk._lastJunkScan != null)
+                detail.Text = owner.BuildCleanupResultSummary(true);
+                if (owner._lastJunkScan != null)
                     scan.Text = "Scan again";
             }
 
             private void ReportCleanupProgress(string message)
             {
-                if (page.IsDisposed || !mk.IsHandleCreated)
+                if (page.IsDisposed || !owner.IsHandleCreated)
                     return;
 
-                mk.BeginInvoke((MethodInvoker)delegate
+                owner.BeginInvoke((MethodInvoker)delegate
                 {
                     if (!page.IsDisposed)
                         detail.Text = message;

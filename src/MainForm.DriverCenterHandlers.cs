@@ -55,7 +55,7 @@ namespace RaldaLia.PCBoosterPro
                 vendorSources.BackColor = vendorSourcesEnabled ? Color.FromArgb(232, 248, 244) : Color.White;
                 vendorSources.ForeColor = vendorSourcesEnabled ? Theme.Success : Theme.Primary;
                 source.Text = vendorSourcesEnabled ? "Microsoft + OEM guide" : "Microsoft signed catalog";
-                vl.ShowCompletion(
+                owner.ShowCompletion(
                     vendorSourcesEnabled ? "Official OEM guidance enabled" : "Microsoft-only view restored",
                     vendorSourcesEnabled
                         ? "Problem devices are matched to Dell, HP, Lenovo, Intel and other official support guidance. Installable packages still come only from Microsoft's signed catalog; community mirrors stay blocked."
@@ -80,18 +80,18 @@ namespace RaldaLia.PCBoosterPro
                     List<DriverUpdateInfo> updates = await Task.Run(() => DriverUpdateService.ScanMicrosoftCatalog());
                     // Both lists are cached together because ShowCachedOrScan uses the cache only
                     // when both are set.
-                    vl._lastDriverReview = updates;
-                    vl._lastDeviceReview = devices;
+                    owner._lastDriverReview = updates;
+                    owner._lastDeviceReview = devices;
                     int total = updates.Count + devices.Count;
                     renderDriverResults(updates, devices);
-                    vl.ShowCompletion("Driver scan complete", total == 0
+                    owner.ShowCompletion("Driver scan complete", total == 0
                         ? "Every detected device is up to date."
                         : updates.Count.ToString("N0") + " updates and " + devices.Count.ToString("N0") + " device problems are ready for review.");
                 }
                 catch (Exception error)
                 {
                     status.Text = "Scan unavailable";
-                    vl.ShowError("Windows Update driver scan could not complete.\n\n" + error.Message);
+                    owner.ShowError("Windows Update driver scan could not complete.\n\n" + error.Message);
                 }
                 finally
                 {
@@ -113,12 +113,12 @@ namespace RaldaLia.PCBoosterPro
                 DriverUpdateInfo update = row.Tag as DriverUpdateInfo;
                 if (update == null)
                 {
-                    vl.ShowCompletion("No installable package selected", "This missing or problem device has no signed catalog match yet. Enable official vendor sources or rescan after Windows identifies the device.", CompletionKind.Information);
+                    owner.ShowCompletion("No installable package selected", "This missing or problem device has no signed catalog match yet. Enable official vendor sources or rescan after Windows identifies the device.", CompletionKind.Information);
                     return;
                 }
                 // Fall back to the title when the update has no model name.
                 string model = string.IsNullOrWhiteSpace(update.Model) ? update.Title : update.Model;
-                if (!ConfirmDialog.Confirm(vl, "Driver Center", "Install the selected driver?", "PC Booster Pro will download and install the reviewed Microsoft-signed package for " + model + " inside this app. Windows may show its required administrator permission prompt, but no console or Windows Update window will open.", "Install in app", Theme.Primary, null))
+                if (!ConfirmDialog.Confirm(owner, "Driver Center", "Install the selected driver?", "PC Booster Pro will download and install the reviewed Microsoft-signed package for " + model + " inside this app. Windows may show its required administrator permission prompt, but no console or Windows Update window will open.", "Install in app", Theme.Primary, null))
                     return;
 
                 installing = true;
@@ -140,9 +140,9 @@ namespace RaldaLia.PCBoosterPro
                     // for BeginInvoke.
                     Action<string> report = message =>
                     {
-                        if (page.IsDisposed || !vl.IsHandleCreated)
+                        if (page.IsDisposed || !owner.IsHandleCreated)
                             return;
-                        vl.BeginInvoke(new MethodInvoker(() =>
+                        owner.BeginInvoke(new MethodInvoker(() =>
                         {
                             if (!page.IsDisposed)
                                 status.Text = message;
@@ -158,14 +158,14 @@ namespace RaldaLia.PCBoosterPro
                         row.Cells[5].Value = result.RebootRequired ? "Restart required" : "Installed";
                         row.Cells[5].Style.ForeColor = Theme.Success;
                         status.Text = model + (result.RebootRequired ? " installed • restart Windows to finish" : " installed successfully • device is ready");
-                        vl.ShowCompletion(result.RebootRequired ? "Driver installed — restart required" : "Driver installed", result.Message);
+                        owner.ShowCompletion(result.RebootRequired ? "Driver installed — restart required" : "Driver installed", result.Message);
                     }
                     else
                     {
                         row.Cells[5].Value = "Install failed";
                         row.Cells[5].Style.ForeColor = Theme.Danger;
                         status.Text = "Driver installation could not complete • review the message and try again";
-                        vl.ShowError(result.Message);
+                        owner.ShowError(result.Message);
                     }
                 }
                 catch (Exception error)
@@ -175,7 +175,7 @@ namespace RaldaLia.PCBoosterPro
                         row.Cells[5].Value = "Install failed";
                         row.Cells[5].Style.ForeColor = Theme.Danger;
                         status.Text = "Driver installation could not complete";
-                        vl.ShowError(error.Message);
+                        owner.ShowError(error.Message);
                     }
                 }
                 finally
@@ -212,9 +212,9 @@ namespace RaldaLia.PCBoosterPro
                 // disabled scan button.
                 if (page.IsDisposed || installing || !scan.Enabled)
                     return;
-                if (vl._lastDriverReview != null && vl._lastDeviceReview != null)
+                if (owner._lastDriverReview != null && owner._lastDeviceReview != null)
                 {
-                    renderDriverResults(vl._lastDriverReview, vl._lastDeviceReview);
+                    renderDriverResults(owner._lastDriverReview, owner._lastDeviceReview);
                     return;
                 }
                 scan.PerformClick();

@@ -13,7 +13,7 @@ namespace RaldaLia.PCBoosterPro
     {
         private sealed partial class DriverCenterPage
         {
-            public MainForm vl;
+            public MainForm owner;
             public Panel page;
             public CardPanel summary;
             public Label signedMetric;

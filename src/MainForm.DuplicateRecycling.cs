@@ -11,7 +11,7 @@ namespace RaldaLia.PCBoosterPro
     {
         private sealed partial class duplicateRecycling
         {
-            public MainForm sh;
+            public MainForm owner;
             public ListView results;
             public Button recycle;
             public Label duplicateStatus;

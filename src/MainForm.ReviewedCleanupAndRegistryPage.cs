@@ -21,7 +21,7 @@ namespace RaldaLia.PCBoosterPro
             /// </summary>
             private async void CleanReviewedJunkAsync()
             {
-                if (mk._cleanupOperationRunning)
+                if (owner._cleanupOperationRunning)
                 {
                     return;
                 }
@@ -39,7 +39,7 @@ namespace RaldaLia.PCBoosterPro
                 }
                 // Component cleanup is included only when Deep cleanup was chosen and the last deep
                 // scan still reports cleanup needed.
-                bool cleanupDetailByArchitecture = mk._deepCleanupSelected && mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.CleanupNeeded;
+                bool cleanupDetailByArchitecture = owner._deepCleanupSelected && owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded;
                 // With no files and no component work there is nothing to confirm, so the method
                 // returns.
                 if (selectedPaths.Count == 0 && !cleanupDetailByArchitecture)
@@ -56,13 +56,13 @@ namespace RaldaLia.PCBoosterPro
                         selectedSummary += ", plus ";
                     }
                     List<string> detail = new List<string>();
-                    if (mk._lastDeepCleanupScan.ReclaimablePackages > 0)
+                    if (owner._lastDeepCleanupScan.ReclaimablePackages > 0)
                     {
-                        detail.Add(mk._lastDeepCleanupScan.ReclaimablePackages.ToString("N0") + " superseded compressed Windows component packages");
+                        detail.Add(owner._lastDeepCleanupScan.ReclaimablePackages.ToString("N0") + " superseded compressed Windows component packages");
                     }
-                    if (mk._lastDeepCleanupScan.OldLogFiles > 0)
+                    if (owner._lastDeepCleanupScan.OldLogFiles > 0)
                     {
-                        detail.Add(mk._lastDeepCleanupScan.OldLogFiles.ToString("N0") + " allowlisted archived Windows diagnostic files");
+                        detail.Add(owner._lastDeepCleanupScan.OldLogFiles.ToString("N0") + " allowlisted archived Windows diagnostic files");
                     }
                     // Fallback wording for when the deep scan needs cleanup but counted neither
                     // packages nor logs.
@@ -72,13 +72,13 @@ namespace RaldaLia.PCBoosterPro
                     }
                     selectedSummary += string.Join(" plus ", detail.ToArray());
                 }
-                if (!ConfirmDialog.Confirm(mk, "Reviewed cleanup", "Clean the reviewed items?", "Remove " + selectedSummary + "? Close browsers for the most complete cleanup. Locked files will be skipped. Active Windows Event Logs and current servicing logs are never deleted. Windows components are handled only by DISM—WinSxS is never deleted directly—and administrator approval is required for protected cleanup.", "Clean reviewed items", Theme.Primary))
+                if (!ConfirmDialog.Confirm(owner, "Reviewed cleanup", "Clean the reviewed items?", "Remove " + selectedSummary + "? Close browsers for the most complete cleanup. Locked files will be skipped. Active Windows Event Logs and current servicing logs are never deleted. Windows components are handled only by DISM—WinSxS is never deleted directly—and administrator approval is required for protected cleanup.", "Clean reviewed items", Theme.Primary))
                 {
                     return;
                 }
                 // Controls are disabled before the first await so the grid and buttons cannot change
                 // while the cleanup runs.
-                mk.SetCleanupOperationState(true, this.scan, this.deep, this.clean, this.results, this.selectAll);
+                owner.SetCleanupOperationState(true, this.scan, this.deep, this.clean, this.results, this.selectAll);
                 this.clean.Text = "Cleaning…";
                 this.deepProgress.Visible = true;
                 this.deepProgressPosition = 0;
@@ -95,7 +95,7 @@ namespace RaldaLia.PCBoosterPro
                         {
                             // Uses the options from the last junk scan, or DefaultSafe when there is
                             // none.
-                            JunkCleanupOptions cleanupOptions = mk._lastJunkScan?.Options ?? JunkCleanupOptions.DefaultSafe;
+                            JunkCleanupOptions cleanupOptions = owner._lastJunkScan?.Options ?? JunkCleanupOptions.DefaultSafe;
                             return JunkCleanerService.Clean(selectedPaths, token: default(CancellationToken), options: cleanupOptions);
                         });
                         // Every checked row is greyed, including files that were skipped because they
@@ -142,8 +142,8 @@ namespace RaldaLia.PCBoosterPro
                         // selection stay, so the user can retry.
                         if (deepResult.Success)
                         {
-                            mk._lastDeepCleanupScan = (deepResult.CleanupNeeded ? deepResult : null);
-                            mk._deepCleanupSelected = false;
+                            owner._lastDeepCleanupScan = (deepResult.CleanupNeeded ? deepResult : null);
+                            owner._deepCleanupSelected = false;
                         }
                     }
                     // The page may have closed while the awaits ran. This return still runs the
@@ -159,16 +159,16 @@ namespace RaldaLia.PCBoosterPro
                         // Windows paths are case-insensitive. Files and Bytes are then recomputed from
                         // the items that remain. Example: items of 10, 20 and 30 bytes with the
                         // 20-byte one removed give Files 2 and Bytes 40.
-                        if (mk._lastJunkScan != null && ordinaryResult.Paths.Count > 0)
+                        if (owner._lastJunkScan != null && ordinaryResult.Paths.Count > 0)
                         {
                             HashSet<string> removed = new HashSet<string>(ordinaryResult.Paths, StringComparer.OrdinalIgnoreCase);
-                            mk._lastJunkScan.Items.RemoveAll((JunkFileItem item) => removed.Contains(item.Path));
-                            mk._lastJunkScan.Paths.RemoveAll((string path) => removed.Contains(path));
-                            mk._lastJunkScan.Files = mk._lastJunkScan.Items.Count;
-                            mk._lastJunkScan.Bytes = 0L;
-                            foreach (JunkFileItem item2 in mk._lastJunkScan.Items)
+                            owner._lastJunkScan.Items.RemoveAll((JunkFileItem item) => removed.Contains(item.Path));
+                            owner._lastJunkScan.Paths.RemoveAll((string path) => removed.Contains(path));
+                            owner._lastJunkScan.Files = owner._lastJunkScan.Items.Count;
+                            owner._lastJunkScan.Bytes = 0L;
+                            foreach (JunkFileItem item2 in owner._lastJunkScan.Items)
                             {
-                                mk._lastJunkScan.Bytes += item2.Size;
+                                owner._lastJunkScan.Bytes += item2.Size;
                             }
                         }
                         // Example: "12 files removed • <size> reclaimed • 2 locked skipped". The
@@ -188,35 +188,35 @@ namespace RaldaLia.PCBoosterPro
                         if (deepResult.Cancelled)
                         {
                             this.detail.Text = ((messages.Count > 0) ? "File cleanup complete • Windows component cleanup cancelled" : "Cleanup cancelled • No servicing changes were made");
-                            mk.ShowCompletion((messages.Count > 0) ? "Cleanup partly complete" : "Cleanup cancelled", ((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + " • ") : string.Empty) + deepResult.Message, CompletionKind.Information);
+                            owner.ShowCompletion((messages.Count > 0) ? "Cleanup partly complete" : "Cleanup cancelled", ((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + " • ") : string.Empty) + deepResult.Message, CompletionKind.Information);
                         }
                         else
                         {
                             this.detail.Text = ((messages.Count > 0) ? "File cleanup complete • Windows component cleanup needs attention" : "Windows component cleanup could not complete");
-                            mk.ShowError(((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + Environment.NewLine) : string.Empty) + deepResult.Message);
+                            owner.ShowError(((messages.Count > 0) ? (string.Join(" • ", messages.ToArray()) + Environment.NewLine) : string.Empty) + deepResult.Message);
                         }
                     }
                     else if (deepResult != null && deepResult.Success && deepResult.CleanupNeeded)
                     {
                         // The rebooting case asks for a restart before the next Deep scan.
                         this.detail.Text = (deepResult.RebootRequired ? "Cleanup completed • Restart Windows, then run Deep scan again" : "Cleanup completed • Post-clean verification retained remaining protected or pending residue");
-                        mk.ShowCompletion(deepResult.RebootRequired ? "Restart required to finish" : "Cleanup completed with items remaining", string.Join(" • ", messages.ToArray()), CompletionKind.Information);
+                        owner.ShowCompletion(deepResult.RebootRequired ? "Restart required to finish" : "Cleanup completed with items remaining", string.Join(" • ", messages.ToArray()), CompletionKind.Information);
                     }
                     else
                     {
                         this.detail.Text = "Cleanup complete • " + string.Join(" • ", messages.ToArray());
-                        mk.ShowCompletion("Cleanup complete", string.Join(" • ", messages.ToArray()));
+                        owner.ShowCompletion("Cleanup complete", string.Join(" • ", messages.ToArray()));
                     }
                 }
                 catch (Exception ex)
                 {
-                    mk.ShowError(ex.Message);
+                    owner.ShowError(ex.Message);
                 }
                 finally
                 {
                     // Runs even after the early return for a disposed page, so the operation state is
                     // always reset.
-                    mk.SetCleanupOperationState(false, this.scan, this.deep, this.clean, this.results, this.selectAll);
+                    owner.SetCleanupOperationState(false, this.scan, this.deep, this.clean, this.results, this.selectAll);
                     if (!this.page.IsDisposed)
                     {
                         this.deepTimer.Stop();

@@ -12,7 +12,7 @@ namespace RaldaLia.PCBoosterPro
     {
         #region Storage window
 
-        private sealed partial class i
+        private sealed partial class StorageMapPage
         {
             public void ShowStorageResult(StorageScanResult result)
             {
@@ -43,7 +43,7 @@ namespace RaldaLia.PCBoosterPro
             {
                 using (FolderBrowserDialog dialog = new FolderBrowserDialog())
                 {
-                    if (dialog.ShowDialog(ik) == DialogResult.OK)
+                    if (dialog.ShowDialog(owner) == DialogResult.OK)
                     {
                         target.Text = dialog.SelectedPath;
                     }
@@ -56,22 +56,22 @@ namespace RaldaLia.PCBoosterPro
             /// </summary>
             public async void ScanClick(object sender, EventArgs e)
             {
-                if (ik._storageScanCancellation != null)
+                if (owner._storageScanCancellation != null)
                 {
-                    ik._storageScanCancellation.Cancel();
+                    owner._storageScanCancellation.Cancel();
                     scan.Enabled = false;
                     scan.Text = "Stopping…";
                     return;
                 }
-                if (ik._previewMode)
+                if (owner._previewMode)
                 {
                     display(CreatePreviewStorageScan());
-                    ik.ShowCompletion("Storage scan complete", "Largest folders are ready to review.", CompletionKind.Success, false);
+                    owner.ShowCompletion("Storage scan complete", "Largest folders are ready to review.", CompletionKind.Success, false);
                     return;
                 }
 
-                ik._storageScanCancellation = new CancellationTokenSource();
-                CancellationToken token = ik._storageScanCancellation.Token;
+                owner._storageScanCancellation = new CancellationTokenSource();
+                CancellationToken token = owner._storageScanCancellation.Token;
                 scan.Text = "Stop scan";
                 scan.BackColor = Theme.Danger;
                 browse.Enabled = false;
@@ -89,9 +89,9 @@ namespace RaldaLia.PCBoosterPro
                             // The progress callback runs on the worker thread. It marshals to the
                             // UI with BeginInvoke and skips this once the form is disposed,
                             // because BeginInvoke on a disposed form throws.
-                            if (!ik.IsDisposed)
+                            if (!owner.IsDisposed)
                             {
-                                ik.BeginInvoke(new MethodInvoker(delegate
+                                owner.BeginInvoke(new MethodInvoker(delegate
                                 {
                                     status.Text = message;
                                 }));
@@ -108,10 +108,10 @@ namespace RaldaLia.PCBoosterPro
                     }
                     if (!result.Success)
                     {
-                        ik.ShowError(result.Errors.Count == 0 ? "Storage scan could not finish." : result.Errors[0]);
+                        owner.ShowError(result.Errors.Count == 0 ? "Storage scan could not finish." : result.Errors[0]);
                         return;
                     }
-                    ik._lastStorageScan = result;
+                    owner._lastStorageScan = result;
                     display(result);
                     export.Enabled = true;
                     ActivityRecord activity = new ActivityRecord
@@ -132,8 +132,8 @@ namespace RaldaLia.PCBoosterPro
                     AutomationService.SaveActivity(activity);
                     // The cached reports page is dropped so that it is rebuilt and includes the
                     // activity just saved.
-                    ik.DiscardCachedPage("reports");
-                    ik.ShowCompletion("Storage scan complete", JunkCleanerService.FormatBytes(result.Bytes) + " across " + result.Files.ToString("N0") + " files.");
+                    owner.DiscardCachedPage("reports");
+                    owner.ShowCompletion("Storage scan complete", JunkCleanerService.FormatBytes(result.Bytes) + " across " + result.Files.ToString("N0") + " files.");
                 }
                 catch (OperationCanceledException)
                 {
@@ -141,14 +141,14 @@ namespace RaldaLia.PCBoosterPro
                 }
                 catch (Exception ex)
                 {
-                    ik.ShowError(ex.Message);
+                    owner.ShowError(ex.Message);
                 }
                 finally
                 {
                     // The source is always disposed and cleared, even on failure. The next click
                     // then starts a fresh scan instead of trying to cancel a finished one.
-                    ik._storageScanCancellation.Dispose();
-                    ik._storageScanCancellation = null;
+                    owner._storageScanCancellation.Dispose();
+                    owner._storageScanCancellation = null;
                     scan.Enabled = true;
                     scan.Text = "Scan storage";
                     scan.BackColor = Theme.Primary;
@@ -160,15 +160,15 @@ namespace RaldaLia.PCBoosterPro
             {
                 // The automation page is shown first, because Find searches only the controls
                 // currently under _contentHost.
-                ik.ShowPage("automation");
-                Control[] targets = ik._contentHost.Controls.Find("AutomationTargetsInput", true);
+                owner.ShowPage("automation");
+                Control[] targets = owner._contentHost.Controls.Find("AutomationTargetsInput", true);
                 // The input is filled only when exactly one control matches. Zero or several
                 // matches are left alone.
                 if (targets.Length == 1)
                 {
                     targets[0].Text = target.Text;
                 }
-                Control[] mode = ik._contentHost.Controls.Find("AutomationModeInput", true);
+                Control[] mode = owner._contentHost.Controls.Find("AutomationModeInput", true);
                 if (mode.Length == 1)
                 {
                     ((ComboBox)mode[0]).SelectedItem = AutomationMode.Storage;
@@ -443,7 +443,7 @@ namespace RaldaLia.PCBoosterPro
             public System.Windows.Forms.Timer deepTimer;
             public Action renderResults;
             public Func<bool, bool, CancellationToken, Task<bool>> runFileScan;
-            public MainForm mk;
+            public MainForm owner;
             public void LayoutFilesPage(object sender, EventArgs e)
             {
                 int width = MainForm.GetWorkspaceWidth(page);
@@ -490,10 +490,10 @@ namespace RaldaLia.PCBoosterPro
                     {
                         // The deep-cleanup row counts as selected only while the last deep scan
                         // still needs cleanup. A stale or absent scan can never be left selected.
-                        mk._deepCleanupSelected = check && mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.CleanupNeeded;
+                        owner._deepCleanupSelected = check && owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded;
                     }
                 }
-                bool deepReady = mk._deepCleanupSelected && mk._lastDeepCleanupScan != null && mk._lastDeepCleanupScan.CleanupNeeded;
+                bool deepReady = owner._deepCleanupSelected && owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded;
                 bool any = count > 0 || deepReady;
                 // With nothing selected and no deep cleanup pending, the button is disabled and
                 // greyed.

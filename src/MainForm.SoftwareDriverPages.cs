@@ -29,8 +29,8 @@ namespace RaldaLia.PCBoosterPro {
    // A group is blocked when every one of its rows is checked. With 3 copies, checking 3 stops the
    // whole operation before any confirmation, while checking 2 is allowed. Groups with nothing
    // checked never enter checkedCount.
-   foreach(var group in checkedCount) if(group.Value>=totalCount[group.Key]){sh.ShowError("Leave at least one file unchecked in duplicate group "+group.Key+".");return;}
-   if(!ConfirmDialog.Confirm(sh,"Duplicate finder","Recycle selected duplicate copies?",selectedPaths.Count.ToString("N0")+" reviewed files ("+JunkCleanerService.FormatBytes(selectedBytes)+") will be sent to the Windows Recycle Bin. One unchecked copy remains in every group.","Recycle copies",Theme.Danger)) return;
+   foreach(var group in checkedCount) if(group.Value>=totalCount[group.Key]){owner.ShowError("Leave at least one file unchecked in duplicate group "+group.Key+".");return;}
+   if(!ConfirmDialog.Confirm(owner,"Duplicate finder","Recycle selected duplicate copies?",selectedPaths.Count.ToString("N0")+" reviewed files ("+JunkCleanerService.FormatBytes(selectedBytes)+") will be sent to the Windows Recycle Bin. One unchecked copy remains in every group.","Recycle copies",Theme.Danger)) return;
    recycle.Enabled=false;recycle.Text="Recycling copies…";
    var result=await System.Threading.Tasks.Task.Run(()=>SystemToolsService.RecycleFiles(selectedPaths));
    // Paths are matched ignoring case, so a returned path that differs only in letter case from the
@@ -40,7 +40,7 @@ namespace RaldaLia.PCBoosterPro {
    // whose paths failed to recycle stay in the list.
    for(int i=results.Items.Count-1;i>=0;i--)if(removed.Contains(System.Convert.ToString(results.Items[i].Tag))) results.Items.RemoveAt(i);
    duplicateStatus.Text=result.RecycledPaths.Count.ToString("N0")+" files moved to Recycle Bin"+(result.Errors.Count==0?".":"; "+result.Errors.Count+" could not be moved.");updateRecycleAction();
-   sh.ShowCompletion("Duplicates recycled",result.RecycledPaths.Count.ToString("N0")+" files moved to the Recycle Bin"+(result.Errors.Count==0?".":" • "+result.Errors.Count+" skipped."));
+   owner.ShowCompletion("Duplicates recycled",result.RecycledPaths.Count.ToString("N0")+" files moved to the Recycle Bin"+(result.Errors.Count==0?".":" • "+result.Errors.Count+" skipped."));
   }}
   System.Windows.Forms.Panel CreateSoftwarePage(){
    var page=new System.Windows.Forms.Panel{Dock=DockStyle.Fill,BackColor=Theme.Window,AutoScroll=true};

@@ -8,14 +8,14 @@ using System.Windows.Forms;
 namespace RaldaLia.PCBoosterPro
 {
     /// <summary>
-    /// The Storage Map page: the controls of the storage window (nested class i) and the CSV
-    /// export of the last scan.
+    /// The Storage Map page: the controls of the storage window (nested class StorageMapPage) and
+    /// the CSV export of the last scan.
     /// </summary>
     internal sealed partial class MainForm : Form
     {
-        private sealed partial class i
+        private sealed partial class StorageMapPage
         {
-            public MainForm ik;
+            public MainForm owner;
             public Panel page;
             public TextBox target;
             public Button browse;
@@ -37,8 +37,8 @@ namespace RaldaLia.PCBoosterPro
         /// </summary>
         private Control BuildStorageMapPage()
         {
-            i storage = new i();
-            storage.ik = this;
+            StorageMapPage storage = new StorageMapPage();
+            storage.owner = this;
             storage.page = CreateStandardPage("STORAGE MAP", "See where the space went.", "Measure a local drive, folder or UNC share and list its largest folders. The scan only reads; nothing is moved or deleted.");
             Panel page = storage.page;
             storage.target = new TextBox { Name = "StorageTargetInput", Font = Theme.Ui };
