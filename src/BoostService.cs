@@ -42,7 +42,7 @@ namespace RaldaLia.PCBoosterPro
         /// Medium. SelfTest expects exactly 15 entries, and FriendlySettingName has a label for
         /// each.
         /// </summary>
-        private static readonly ShellPreference[] MediumShellPreferences = new ShellPreference[] {
+        private static readonly ShellPreference[] ShellPreferences = new ShellPreference[] {
             new ShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Search", "SearchboxTaskbarMode", 0),
             new ShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced", "ShowTaskViewButton", 0),
             new ShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced", "TaskbarDa", 0),
@@ -103,7 +103,7 @@ namespace RaldaLia.PCBoosterPro
                 TrySetString(restorable, "Control Panel\\Desktop\\WindowMetrics", "MinAnimate", "0", skipped, ref changed);
                 TrySetString(restorable, "Control Panel\\Desktop", "FontSmoothing", medium ? "2" : "0", skipped, ref changed);
                 TrySetDword(restorable, "Control Panel\\Desktop", "FontSmoothingType", medium ? 2 : 0, skipped, ref changed);
-                foreach (ShellPreference preference in MediumShellPreferences)
+                foreach (ShellPreference preference in ShellPreferences)
                 {
                     TrySetDword(restorable, preference.Path, preference.Name, preference.BoostValue, skipped, ref changed);
                 }
@@ -209,7 +209,7 @@ namespace RaldaLia.PCBoosterPro
                     // per-user effect flags changed through SystemParametersInfo can be put back
                     // as one value.
                     TryRestoreValue(backup, "Control Panel\\Desktop", "UserPreferencesMask", skipped, ref restored);
-                    foreach (ShellPreference preference in MediumShellPreferences)
+                    foreach (ShellPreference preference in ShellPreferences)
                         TryRestoreValue(backup, preference.Path, preference.Name, skipped, ref restored);
                 }
                 UIntPtr ignored;
@@ -341,7 +341,7 @@ namespace RaldaLia.PCBoosterPro
                     // registry write.
                     if (backup == null) return restorable;
                     bool shellCaptured = true;
-                    foreach (ShellPreference preference in MediumShellPreferences)
+                    foreach (ShellPreference preference in ShellPreferences)
                     {
                         if (EnsureBackupValue(backup, preference.Path, preference.Name)) restorable.Add(PreferenceId(preference.Path, preference.Name));
                         else shellCaptured = false;
@@ -457,7 +457,7 @@ namespace RaldaLia.PCBoosterPro
         public static bool SelfTest()
         {
             HashSet<string> identities = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (ShellPreference preference in MediumShellPreferences)
+            foreach (ShellPreference preference in ShellPreferences)
             {
                 // Empty names and duplicate path|name pairs fail the test. The pair uses the same
                 // format as PreferenceId.
@@ -465,7 +465,7 @@ namespace RaldaLia.PCBoosterPro
             }
             // Exactly 15 unique entries are required. Thirteen are checked by name and value; the
             // last two are covered only by the count.
-            return MediumShellPreferences.Length == 15 && HasShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Search", "SearchboxTaskbarMode", 0)
+            return ShellPreferences.Length == 15 && HasShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Search", "SearchboxTaskbarMode", 0)
                 && HasShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced", "ShowTaskViewButton", 0)
                 && HasShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced", "TaskbarDa", 0)
                 && HasShellPreference("Software\\Microsoft\\Windows\\CurrentVersion\\Feeds", "ShellFeedsTaskbarViewMode", 2)
@@ -481,7 +481,7 @@ namespace RaldaLia.PCBoosterPro
         }
         private static bool HasShellPreference(string path, string name, int value)
         {
-            foreach (ShellPreference preference in MediumShellPreferences)
+            foreach (ShellPreference preference in ShellPreferences)
                 if (string.Equals(preference.Path, path, StringComparison.OrdinalIgnoreCase) && string.Equals(preference.Name, name, StringComparison.OrdinalIgnoreCase) && preference.BoostValue == value) return true;
             return false;
         }

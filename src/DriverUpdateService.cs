@@ -154,14 +154,14 @@ namespace RaldaLia.PCBoosterPro
                 return new DriverInstallResult { Message = "The selected row does not contain an installable signed driver package." };
             // Each call gets its own result file name. The elevated process writes the result
             // there, and the finally block deletes it whatever the outcome.
-            string worker = Path.Combine(Path.GetTempPath(), "raldalia-driver-" + Guid.NewGuid().ToString("N") + ".result");
+            string resultPath = Path.Combine(Path.GetTempPath(), "raldalia-driver-" + Guid.NewGuid().ToString("N") + ".result");
             try
             {
                 if (report != null) report("Requesting permission to install the signed driver…");
                 // Relaunches this same executable in worker mode with the update ID, the revision
                 // and the result path. The ID and the path are quoted so that spaces survive.
                 ProcessStartInfo info = new ProcessStartInfo(System.Reflection.Assembly.GetExecutingAssembly().Location,
-                    "--install-driver " + Quote(update.UpdateId) + " " + update.RevisionNumber + " " + Quote(worker));
+                    "--install-driver " + Quote(update.UpdateId) + " " + update.RevisionNumber + " " + Quote(resultPath));
                 // The "runas" verb only raises the permission prompt when UseShellExecute is true.
                 info.UseShellExecute = true; info.Verb = "runas"; info.WindowStyle = ProcessWindowStyle.Hidden;
                 using (Process elevated = Process.Start(info))
@@ -170,10 +170,10 @@ namespace RaldaLia.PCBoosterPro
                     elevated.WaitForExit();
                     // With no result file, the child ended without writing one, so there is
                     // nothing to read.
-                    if (!File.Exists(worker))
+                    if (!File.Exists(resultPath))
                         return new DriverInstallResult { Message = "The driver installer did not return a result. Windows may have cancelled the permission request." };
                 }
-                return ReadWorkerResult(worker);
+                return ReadWorkerResult(resultPath);
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
@@ -184,7 +184,7 @@ namespace RaldaLia.PCBoosterPro
             {
                 return new DriverInstallResult { Message = "Driver installation could not start. " + ex.Message };
             }
-            finally { try { if (File.Exists(worker)) File.Delete(worker); } catch { } }
+            finally { try { if (File.Exists(resultPath)) File.Delete(resultPath); } catch { } }
         }
 
         /// <summary>

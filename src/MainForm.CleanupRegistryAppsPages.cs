@@ -656,7 +656,7 @@ namespace RaldaLia.PCBoosterPro
                             {
                                 return Task.FromResult(hadNormalFailures);
                             }
-                            KillableStatusDialog borrowed = ShowKillableStatus("Deep scan required", "The selected folder cleanup finished. Deep scan is next and may remove inactive Windows component/old-log data Windows currently recommends.", "A single DISM analysis will run now. No Windows component or log files are deleted until Deep scan is closed.", "Windows Update cleanup");
+                            KillableStatusDialog deepScanStatus = ShowKillableStatus("Deep scan required", "The selected folder cleanup finished. Deep scan is next and may remove inactive Windows component/old-log data Windows currently recommends.", "A single DISM analysis will run now. No Windows component or log files are deleted until Deep scan is closed.", "Windows Update cleanup");
                             Task<DeepCleanupResult> dependentDeepTask = Task.Factory.StartNew<DeepCleanupResult>(
                                 delegate
                                 {
@@ -665,7 +665,7 @@ namespace RaldaLia.PCBoosterPro
                             return dependentDeepTask.ContinueWith<bool>(
                                 delegate(Task<DeepCleanupResult> d)
                                 {
-                                    borrowed.NotifyCompletion();
+                                    deepScanStatus.NotifyCompletion();
                                     if (d.Exception != null)
                                     {
                                         _lastDeepCleanupScan = new DeepCleanupResult();
@@ -679,7 +679,7 @@ namespace RaldaLia.PCBoosterPro
                                     // stored and rendered, so the deep row shows what Windows
                                     // reported. Only a usable result goes on to the completion
                                     // prompt.
-                                    if (!borrowed.WaitForCompletion() || d.Result == null || !d.Result.Success || !d.Result.CleanupNeeded)
+                                    if (!deepScanStatus.WaitForCompletion() || d.Result == null || !d.Result.Success || !d.Result.CleanupNeeded)
                                     {
                                         _lastDeepCleanupScan = d.Result;
                                         renderResults.Invoke();

@@ -240,17 +240,17 @@ namespace RaldaLia.PCBoosterPro
             Label brandName = Theme.CreateLabel("PC Booster Pro", Theme.UiSemibold, Theme.Ink, true);
             brandName.Location = new Point(62, 24);
             topbar.Controls.Add(brandName);
-            Label secure = Theme.CreateLabel("✓  Background care active", Theme.UiSemibold, Theme.Success, true); secure.Name = "BackgroundCareBadge"; _backgroundBadge = secure;
-            secure.AutoSize = false;
-            secure.TextAlign = ContentAlignment.MiddleCenter;
-            secure.BackColor = Color.FromArgb(238, 249, 246);
+            Label careBadge = Theme.CreateLabel("✓  Background care active", Theme.UiSemibold, Theme.Success, true); careBadge.Name = "BackgroundCareBadge"; _backgroundBadge = careBadge;
+            careBadge.AutoSize = false;
+            careBadge.TextAlign = ContentAlignment.MiddleCenter;
+            careBadge.BackColor = Color.FromArgb(238, 249, 246);
             // The badge ends at x = 520. The version label below is never placed left of 530.
-            secure.SetBounds(284, 17, 236, 36);
-            topbar.Controls.Add(secure);
-            secure.Resize += delegate { Theme.Round(secure, 13); };
+            careBadge.SetBounds(284, 17, 236, 36);
+            topbar.Controls.Add(careBadge);
+            careBadge.Resize += delegate { Theme.Round(careBadge, 13); };
             // Called directly as well as on Resize, because the bounds were already set before the
             // handler was attached.
-            Theme.Round(secure, 13);
+            Theme.Round(careBadge, 13);
             Label version = Theme.CreateLabel("Version 1.0.28   •   raldaLia Clouds", Theme.UiSmall, Theme.Muted, true);
             version.Location = new Point(820, 25);
             topbar.Controls.Add(version);

@@ -39,17 +39,17 @@ namespace RaldaLia.PCBoosterPro
                 }
                 // Component cleanup is included only when Deep cleanup was chosen and the last deep
                 // scan still reports cleanup needed.
-                bool cleanupDetailByArchitecture = owner._deepCleanupSelected && owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded;
+                bool includeDeepCleanup = owner._deepCleanupSelected && owner._lastDeepCleanupScan != null && owner._lastDeepCleanupScan.CleanupNeeded;
                 // With no files and no component work there is nothing to confirm, so the method
                 // returns.
-                if (selectedPaths.Count == 0 && !cleanupDetailByArchitecture)
+                if (selectedPaths.Count == 0 && !includeDeepCleanup)
                 {
                     return;
                 }
                 // N0 uses the current culture's grouping, so 1200 files show as "1,200" in English
                 // cultures.
                 string selectedSummary = selectedPaths.Count > 0 ? ((selectedPaths.Count.ToString("N0") + " selected temporary, cache and explicitly selected privacy files (" + JunkCleanerService.FormatBytes(selectedBytes)) + ")") : string.Empty;
-                if (cleanupDetailByArchitecture)
+                if (includeDeepCleanup)
                 {
                     if (selectedSummary.Length > 0)
                     {
@@ -108,7 +108,7 @@ namespace RaldaLia.PCBoosterPro
                             }
                         }
                     }
-                    if (cleanupDetailByArchitecture)
+                    if (includeDeepCleanup)
                     {
                         this.detail.Text = "Cleaning reviewed Windows Update residue and old archived logs safely…";
                         // The deep cleanup calls this from a worker thread. BeginInvoke posts the text
@@ -166,9 +166,9 @@ namespace RaldaLia.PCBoosterPro
                             owner._lastJunkScan.Paths.RemoveAll((string path) => removed.Contains(path));
                             owner._lastJunkScan.Files = owner._lastJunkScan.Items.Count;
                             owner._lastJunkScan.Bytes = 0L;
-                            foreach (JunkFileItem item2 in owner._lastJunkScan.Items)
+                            foreach (JunkFileItem remaining in owner._lastJunkScan.Items)
                             {
-                                owner._lastJunkScan.Bytes += item2.Size;
+                                owner._lastJunkScan.Bytes += remaining.Size;
                             }
                         }
                         // Example: "12 files removed • <size> reclaimed • 2 locked skipped". The
@@ -385,7 +385,7 @@ namespace RaldaLia.PCBoosterPro
                     }
                 }
             };
-            EventHandler scanRegistryButton = async delegate (object sender, EventArgs args)
+            EventHandler scanRegistry = async delegate (object sender, EventArgs args)
             {
                 // A live cancellation source means a scan is running, so the same button acts as
                 // Stop. Otherwise it starts a scan.
@@ -636,7 +636,7 @@ namespace RaldaLia.PCBoosterPro
             policy.Top = 18;
             policy.Height = 34;
             policy.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            scan = ActionButton("Scan registry", 114, Theme.Primary, scanRegistryButton);
+            scan = ActionButton("Scan registry", 114, Theme.Primary, scanRegistry);
             scan.Top = 92;
             scan.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             fix = ActionButton("Select findings", 132, Color.FromArgb(229, 234, 241), fixSelectedRegistry);

@@ -162,14 +162,14 @@ namespace RaldaLia.PCBoosterPro
                     // message.
                     string restoredCount = result.RestoredCount == 1 ? "1 entry" : result.RestoredCount.ToString("N0", CultureInfo.CurrentCulture) + " entries";
                     string showColumns = Environment.NewLine + "Task Manager Status, Source and Impact columns reflect this registered setting.";
-                    string result2 = "The startup item has been disabled. " + restoredCount + " can be re-enabled from this page." + showColumns;
+                    string message = "The startup item has been disabled. " + restoredCount + " can be re-enabled from this page." + showColumns;
                     if (!disabling)
                     {
-                        result2 = "The startup item has been enabled.";
+                        message = "The startup item has been enabled.";
                     }
                     ShowCompletion(
                         disabling ? "Startup item disabled" : "Startup item enabled",
-                        result2,
+                        message,
                         disabling ? CompletionKind.Warning : CompletionKind.Success);
                     // The reload replaces the grid rows, so the label and toggle text are then set
                     // from the reloaded current row. After disabling, the changed entry stays
@@ -852,8 +852,8 @@ namespace RaldaLia.PCBoosterPro
                 if (selected.Count == 0) { ShowError("Select one or more drivers to review and install."); return; }
                 // Rows carrying placeholder names or a "Scanning" status are rejected, so only
                 // real scan results can be sent to install.
-                bool settingUp = false; foreach (DriverUpdateInfo item in selected) { if (item.Status == "Scanning" || item.Name == "Scan not run yet" || item.Name == "No matching driver packages found" || item.Name == "Device list is current") { settingUp = true; } }
-                if (settingUp) { ShowError("Run Scan catalog before reviewing driver packages."); return; }
+                bool placeholderSelected = false; foreach (DriverUpdateInfo item in selected) { if (item.Status == "Scanning" || item.Name == "Scan not run yet" || item.Name == "No matching driver packages found" || item.Name == "Device list is current") { placeholderSelected = true; } }
+                if (placeholderSelected) { ShowError("Run Scan catalog before reviewing driver packages."); return; }
                 // Selecting any of the listed vendor sources adds a line to the confirmation
                 // saying those packages open separately.
                 bool vendorSourceSelected = false; foreach (DriverUpdateInfo item in selected) { if (item.Source == "NVIDIA" || item.Source == "AMD" || item.Source == "Original manufacturer (OEM)" || item.Source == "Original manufacturer (HP)" || item.Source == "Original manufacturer (Dell)" || item.Source == "Original manufacturer (Lenovo)" || item.Source == "Original manufacturer (ASUS)" || item.Source == "Original manufacturer (Acer)") { vendorSourceSelected = true; } }
