@@ -16,10 +16,8 @@ namespace RaldaLia.PCBoosterPro {
         public List<DriverUpdateInfo> DriverUpdateItems { get; set; }
         public List<DeviceDriverState> DeviceProblemItems { get; set; }
         public bool HasSuggestions {
-            // The 512 MiB (536,870,912 bytes) junk threshold is repeated in PrimaryPage and
-            // Summary; change all three together or they will disagree. SomeChecksDeferred never
-            // counts as a suggestion.
-            get { return RecommendedJunkBytes >= 512L * 1024L * 1024L || SoftwareUpdates > 0 || DriverUpdates > 0 || DeviceProblems > 0 || BoostSuggested; }
+            // SomeChecksDeferred never counts as a suggestion.
+            get { return RecommendedJunkBytes >= BackgroundCareService.JunkSuggestionBytes || SoftwareUpdates > 0 || DriverUpdates > 0 || DeviceProblems > 0 || BoostSuggested; }
         }
 
         /// <summary>
@@ -28,7 +26,7 @@ namespace RaldaLia.PCBoosterPro {
         /// </summary>
         public string PrimaryPage {
             get {
-                if (RecommendedJunkBytes >= 512L * 1024L * 1024L) return "clean";
+                if (RecommendedJunkBytes >= BackgroundCareService.JunkSuggestionBytes) return "clean";
                 if (SoftwareUpdates > 0) return "software";
                 if (DriverUpdates > 0 || DeviceProblems > 0) return "updates";
                 return "boost";
@@ -38,7 +36,7 @@ namespace RaldaLia.PCBoosterPro {
         public string Summary {
             get {
                 var parts = new List<string>();
-                if (RecommendedJunkBytes >= 512L * 1024L * 1024L) parts.Add(JunkCleanerService.FormatBytes(RecommendedJunkBytes) + " safe cleanup");
+                if (RecommendedJunkBytes >= BackgroundCareService.JunkSuggestionBytes) parts.Add(JunkCleanerService.FormatBytes(RecommendedJunkBytes) + " safe cleanup");
                 if (SoftwareUpdates > 0) parts.Add(SoftwareUpdates.ToString("N0") + (SoftwareUpdates == 1 ? " software update" : " software updates"));
                 // Driver updates and device problems are counted together, matching their shared
                 // "updates" page.

@@ -65,7 +65,7 @@ namespace RaldaLia.PCBoosterPro
             clean.Name = "CleanupCleanAction";
             clean.Location = new Point(730, 91);
             clean.Enabled = false;
-            clean.BackColor = Color.FromArgb(229, 234, 241);
+            clean.BackColor = Theme.Button;
             clean.ForeColor = Theme.Muted;
             summary.Controls.Add(clean);
             Theme.Round(clean, 10);
@@ -188,7 +188,7 @@ namespace RaldaLia.PCBoosterPro
                 // reports the final size itself.
                 clean.Enabled = totalBytes > 0L || deepCount > 0;
                 clean.Text = "Clean selected";
-                clean.BackColor = clean.Enabled ? Theme.Cyan : Color.FromArgb(229, 234, 241);
+                clean.BackColor = clean.Enabled ? Theme.Cyan : Theme.Button;
                 clean.ForeColor = clean.Enabled ? Color.White : Theme.Muted;
                 metric.Text = normalSelected ? JunkCleanerService.FormatBytes(normalBytes) : "—";
                 filesMetric.Text = junkCount.ToString("N0");
@@ -962,7 +962,7 @@ namespace RaldaLia.PCBoosterPro
             fix.Name = "RegistryFixAction";
             fix.Location = new Point(580, 92);
             fix.Enabled = false;
-            fix.BackColor = Color.FromArgb(229, 234, 241);
+            fix.BackColor = Theme.Button;
             fix.ForeColor = Theme.Muted;
             summary.Controls.Add(fix);
             Theme.Round(fix, 9);
@@ -1017,7 +1017,7 @@ namespace RaldaLia.PCBoosterPro
                 bool enabled = selected > 0 && _lastRegistryScan != null && _lastRegistryScan.Success;
                 fix.Enabled = enabled;
                 fix.Text = enabled ? "Fix selected" : "No selection";
-                fix.BackColor = enabled ? Theme.Cyan : Color.FromArgb(229, 234, 241);
+                fix.BackColor = enabled ? Theme.Cyan : Theme.Button;
                 fix.ForeColor = enabled ? Color.White : Theme.Muted;
             });
 
@@ -1175,7 +1175,7 @@ namespace RaldaLia.PCBoosterPro
                     {
                         // Restore follows the repair outcome.
                         restore.Enabled = done.Result.Success;
-                        restore.BackColor = done.Result.Success ? Theme.Primary : Color.FromArgb(229, 234, 241);
+                        restore.BackColor = done.Result.Success ? Theme.Primary : Theme.Button;
                         restore.ForeColor = done.Result.Success ? Color.White : Theme.Muted;
                     }
                 }, TaskScheduler.FromCurrentSynchronizationContext());
@@ -1278,7 +1278,7 @@ namespace RaldaLia.PCBoosterPro
             uninstall.Name = "AppUninstallAction";
             uninstall.Location = new Point(684, 16);
             uninstall.Enabled = false;
-            uninstall.BackColor = Color.FromArgb(229, 234, 241);
+            uninstall.BackColor = Theme.Button;
             uninstall.ForeColor = Theme.Muted;
             actionBar.Controls.Add(uninstall);
             Theme.Round(uninstall, 9);
@@ -1317,7 +1317,7 @@ namespace RaldaLia.PCBoosterPro
                 // label tells "no selection" apart from "no uninstall action".
                 uninstall.Enabled = selected != null && !string.IsNullOrWhiteSpace(selected.UninstallCommand);
                 uninstall.Text = selected == null ? "Select an app" : uninstall.Enabled ? "Uninstall selected" : "No uninstall action";
-                uninstall.BackColor = uninstall.Enabled ? Theme.Danger : Color.FromArgb(229, 234, 241);
+                uninstall.BackColor = uninstall.Enabled ? Theme.Danger : Theme.Button;
                 uninstall.ForeColor = uninstall.Enabled ? Color.White : Theme.Muted;
             });
             Action openUninstaller = new Action(() => {

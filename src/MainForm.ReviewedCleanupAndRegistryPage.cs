@@ -275,7 +275,7 @@ namespace RaldaLia.PCBoosterPro
                 }
                 selectedMetric.Text = selectedCount.ToString("N0");
                 fix.Enabled = selectedCount > 0 && !this._registryOperationRunning;
-                fix.BackColor = (fix.Enabled ? Theme.Cyan : Color.FromArgb(229, 234, 241));
+                fix.BackColor = (fix.Enabled ? Theme.Cyan : Theme.Button);
                 fix.ForeColor = (fix.Enabled ? Color.White : Theme.Muted);
                 fix.Text = ((selectedCount == 0) ? "Select findings" : ("Fix " + selectedCount.ToString("N0") + " selected"));
             };
@@ -639,7 +639,7 @@ namespace RaldaLia.PCBoosterPro
             scan = ActionButton("Scan registry", 114, Theme.Primary, scanRegistry);
             scan.Top = 92;
             scan.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            fix = ActionButton("Select findings", 132, Color.FromArgb(229, 234, 241), fixSelectedRegistry);
+            fix = ActionButton("Select findings", 132, Theme.Button, fixSelectedRegistry);
             fix.Top = 92;
             fix.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             fix.ForeColor = Theme.Muted;

@@ -510,7 +510,7 @@ namespace RaldaLia.PCBoosterPro
                     clean.Text = "Clean " + JunkCleanerService.FormatBytes(selected);
                 }
                 clean.Enabled = any;
-                clean.BackColor = any ? Theme.Cyan : Color.FromArgb(229, 234, 241);
+                clean.BackColor = any ? Theme.Cyan : Theme.Button;
                 clean.ForeColor = any ? Color.White : Theme.Muted;
             }
             public void AdvanceDeepProgress(object sender, EventArgs e)

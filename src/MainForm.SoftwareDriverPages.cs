@@ -68,7 +68,7 @@ namespace RaldaLia.PCBoosterPro {
    // clamped between 10 and 72. For example, a 400 px high grid gives (400-118)/2=141, which is
    // clamped to 72.
    var emptyState=new System.Windows.Forms.Label{Text=wingetAvailable?"⌕\n\nScan finds desktop applications with newer trusted winget versions.":"!\n\nWindows Package Manager was not detected.",AutoSize=false,Parent=grid,Location=new System.Drawing.Point(Math.Max(40,(grid.ClientSize.Width-500)/2),Math.Max(10,Math.Min(72,(grid.ClientSize.Height-118)/2))),Size=new System.Drawing.Size(500,118),ForeColor=Theme.Muted,Font=new System.Drawing.Font("Segoe UI Semibold",14.5F),TextAlign=System.Drawing.ContentAlignment.MiddleCenter};
-   var install=Theme.CreateButton("Select an update",System.Drawing.Color.FromArgb(229,234,241),System.Drawing.Color.White,180,38);install.Parent=page;install.Location=new System.Drawing.Point(width-180,page.ClientSize.Height-45);install.ForeColor=Theme.Muted;install.Enabled=false;
+   var install=Theme.CreateButton("Select an update",Theme.Button,System.Drawing.Color.White,180,38);install.Parent=page;install.Location=new System.Drawing.Point(width-180,page.ClientSize.Height-45);install.ForeColor=Theme.Muted;install.Enabled=false;
    var integrationNote=new System.Windows.Forms.LinkLabel{Text="Integrated update engine • no command windows or external updater",Parent=page,Location=new System.Drawing.Point(2,page.ClientSize.Height-35),Size=new System.Drawing.Size(360,24),ForeColor=Theme.Muted,LinkColor=Theme.Primary,Font=Theme.UiSmall};
    page.Resize+=delegate{int usable=GetWorkspaceWidth(page);summary.Width=usable;scan.Location=new System.Drawing.Point(usable-scan.Width-22,29);grid.Size=new System.Drawing.Size(usable,Math.Max(140,page.ClientSize.Height-330));install.Location=new System.Drawing.Point(Math.Max(0,usable-install.Width),page.ClientSize.Height-45);progressTrack.Width=Math.Max(160,scan.Left-progressTrack.Left-22);integrationNote.Location=new System.Drawing.Point(2,page.ClientSize.Height-35);int emptyY=Math.Max(10,Math.Min(72,(grid.ClientSize.Height-emptyState.Height)/2));emptyState.Location=new System.Drawing.Point(Math.Max(40,(grid.ClientSize.Width-emptyState.Width)/2),emptyY);};
    System.Threading.CancellationTokenSource installCancellation=null;bool installing=false;int progressPosition=0;var progressTimer=new System.Windows.Forms.Timer{Interval=20};
@@ -88,7 +88,7 @@ namespace RaldaLia.PCBoosterPro {
     // A selected row without a SoftwareUpdateInfo tag counts as no selection.
     var selected=grid.SelectedRows.Count==0?null:grid.SelectedRows[0].Tag as SoftwareUpdateInfo;
     install.Enabled=selected!=null;install.Text=selected==null?"Select an update":"Install selected";
-    install.BackColor=selected==null?System.Drawing.Color.FromArgb(229,234,241):Theme.Cyan;
+    install.BackColor=selected==null?Theme.Button:Theme.Cyan;
     install.ForeColor=selected==null?Theme.Muted:System.Drawing.Color.White;
    };
    grid.SelectionChanged+=delegate{refreshInstall();};
@@ -251,7 +251,7 @@ namespace RaldaLia.PCBoosterPro {
    // Setting Handled makes the grid use the comparison result set by SortGridValues instead of its
    // default one.
    grid.SortCompare+=delegate(object sender,System.Windows.Forms.DataGridViewSortCompareEventArgs e){e.Handled=true;SortGridValues(grid,sender,e);};
-   var review=Theme.CreateButton("Select a driver",System.Drawing.Color.FromArgb(229,234,241),System.Drawing.Color.White,170,38);review.Parent=page;review.Location=new System.Drawing.Point(width-170,page.ClientSize.Height-45);review.ForeColor=Theme.Muted;review.Enabled=false;
+   var review=Theme.CreateButton("Select a driver",Theme.Button,System.Drawing.Color.White,170,38);review.Parent=page;review.Location=new System.Drawing.Point(width-170,page.ClientSize.Height-45);review.ForeColor=Theme.Muted;review.Enabled=false;
    page.Resize+=delegate{int usable=GetWorkspaceWidth(page);summary.Width=usable;scan.Location=new System.Drawing.Point(usable-scan.Width-22,29);grid.Size=new System.Drawing.Size(usable,Math.Max(150,page.ClientSize.Height-376));review.Location=new System.Drawing.Point(Math.Max(0,usable-review.Width),page.ClientSize.Height-45);progressTrack.Width=Math.Max(160,scan.Left-progressTrack.Left-22);sourceDivider.Width=usable;source.Width=Math.Max(180,usable-390);vendorSources.Left=Math.Max(0,usable-vendorSources.Width);int emptyY=Math.Max(10,Math.Min(78,(grid.ClientSize.Height-emptyState.Height)/2));emptyState.Location=new System.Drawing.Point(Math.Max(40,(grid.ClientSize.Width-emptyState.Width)/2),emptyY);};
    WireDataGridKeyboard(grid);
    bool installing=false;int progressPosition=0;var progressTimer=new System.Windows.Forms.Timer{Interval=20};
@@ -259,7 +259,7 @@ namespace RaldaLia.PCBoosterPro {
    page.Disposed+=delegate{progressTimer.Stop();progressTimer.Dispose();};
    // The button is enabled only for rows tagged with DriverUpdateInfo. During an install it stays
    // disabled but keeps the accent colour and the "Installing selected…" text.
-   Action refreshInstall=delegate{var selected=grid.SelectedRows.Count==0?null:grid.SelectedRows[0].Tag as DriverUpdateInfo;review.Enabled=!installing&&selected!=null;review.Text=installing?"Installing selected…":selected==null?"Select a driver":"Install selected in app";review.BackColor=review.Enabled||installing?Theme.Cyan:System.Drawing.Color.FromArgb(229,234,241);review.ForeColor=review.Enabled||installing?System.Drawing.Color.White:Theme.Muted;};
+   Action refreshInstall=delegate{var selected=grid.SelectedRows.Count==0?null:grid.SelectedRows[0].Tag as DriverUpdateInfo;review.Enabled=!installing&&selected!=null;review.Text=installing?"Installing selected…":selected==null?"Select a driver":"Install selected in app";review.BackColor=review.Enabled||installing?Theme.Cyan:Theme.Button;review.ForeColor=review.Enabled||installing?System.Drawing.Color.White:Theme.Muted;};
    grid.SelectionChanged+=delegate{refreshInstall();};
    // Windows Update rows come first, with an accent status, followed by device problem rows in
    // red. The row Tag type decides whether a row can be installed.

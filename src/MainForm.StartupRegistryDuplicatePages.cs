@@ -45,7 +45,7 @@ namespace RaldaLia.PCBoosterPro {
                 StartupEntryInfo selected = grid.SelectedRows.Count == 0 ? null : grid.SelectedRows[0].Tag as StartupEntryInfo;
                 toggle.Enabled = selected != null;
                 toggle.Text = selected == null ? "Select an item" : selected.Enabled ? "Disable selected" : "Enable selected";
-                toggle.BackColor = selected == null ? Color.FromArgb(229, 234, 241) : selected.Enabled ? Theme.Danger : Theme.Primary;
+                toggle.BackColor = selected == null ? Theme.Button : selected.Enabled ? Theme.Danger : Theme.Primary;
                 toggle.ForeColor = selected == null ? Theme.Muted : Color.White;
                 selection.Text = selected == null ? "Select a startup item to enable or disable it" : selected.Name + "  •  " + (selected.Enabled ? "Starts with Windows" : "Currently disabled");
             };
@@ -232,7 +232,7 @@ namespace RaldaLia.PCBoosterPro {
             ListView results = MainForm.list(); results.Top = 194; results.CheckBoxes = true; results.Width = width; results.Height = Math.Max(220, p.ClientSize.Height - 280);
             ColumnHeader fileHeader = new ColumnHeader { Text = "File", Width = width - 220 }; results.Columns.Add(fileHeader);
             Label status = new Label { Left = 2, Top = p.ClientSize.Height - 34, Width = width - 4, Height = 22, ForeColor = Theme.Muted, Font = Theme.UiSmall, AutoSize = false, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
-            Button recycle = ExplorerControls.Primary("Select duplicate copies", Color.FromArgb(229, 234, 241), p, 300, 38); recycle.Left = Math.Max(0, width - 300); recycle.Top = p.ClientSize.Height - 45; recycle.Enabled = false;
+            Button recycle = ExplorerControls.Primary("Select duplicate copies", Theme.Button, p, 300, 38); recycle.Left = Math.Max(0, width - 300); recycle.Top = p.ClientSize.Height - 45; recycle.Enabled = false;
             p.SizeChanged += delegate {
                 int currentWidth = GetWorkspaceWidth(p); scan.Location = new Point(currentWidth - scan.Width, 130); choose.Location = new Point(scan.Left - choose.Width - 10, 130); folder.Width = Math.Max(220, choose.Left - 12);
                 results.Size = new Size(currentWidth, Math.Max(220, p.ClientSize.Height - 280)); results.Columns[0].Width = Math.Max(260, results.ClientSize.Width - 220);
@@ -243,7 +243,7 @@ namespace RaldaLia.PCBoosterPro {
             Action updateRecycleAction = delegate { long total = 0; foreach (ListViewItem item in results.CheckedItems) { try { total += new FileInfo(Convert.ToString(item.Tag)).Length; } catch { } }
                 recycle.Enabled = results.CheckedItems.Count > 0;
                 recycle.Text = results.CheckedItems.Count == 0 ? "Select duplicate copies" : "Recycle " + results.CheckedItems.Count + " • " + JunkCleanerService.FormatBytes(total);
-                recycle.BackColor = results.CheckedItems.Count == 0 ? Color.FromArgb(229, 234, 241) : Theme.Danger; recycle.ForeColor = results.CheckedItems.Count == 0 ? Theme.Muted : Color.White; };
+                recycle.BackColor = results.CheckedItems.Count == 0 ? Theme.Button : Theme.Danger; recycle.ForeColor = results.CheckedItems.Count == 0 ? Theme.Muted : Color.White; };
             // The recount is posted with BeginInvoke, so it runs after this check event has been
             // handled rather than inside it.
             Action<object, ItemCheckedEventArgs> rowCheckedHandler = delegate { this.BeginInvoke((MethodInvoker)delegate { updateRecycleAction(); }); };

@@ -45,7 +45,7 @@ namespace RaldaLia.PCBoosterPro
             toggle.Name = "StartupToggleAction";
             toggle.Location = new Point(706, 16);
             toggle.Enabled = false;
-            toggle.BackColor = Color.FromArgb(229, 234, 241);
+            toggle.BackColor = Theme.Button;
             toggle.ForeColor = Theme.Muted;
             actionBar.Controls.Add(toggle);
             Theme.Round(toggle, 9);
@@ -95,7 +95,7 @@ namespace RaldaLia.PCBoosterPro
                     selection.Text = "Select a startup item to enable or disable it";
                     toggle.Text = "Select an item";
                     toggle.Enabled = false;
-                    toggle.BackColor = Color.FromArgb(229, 234, 241);
+                    toggle.BackColor = Theme.Button;
                     toggle.ForeColor = Theme.Muted;
                     return;
                 }
@@ -241,7 +241,7 @@ namespace RaldaLia.PCBoosterPro
             recycle.Name = "DuplicateRecycleAction";
             recycle.Location = new Point(682, 606);
             recycle.Enabled = false;
-            recycle.BackColor = Color.FromArgb(229, 234, 241);
+            recycle.BackColor = Theme.Button;
             recycle.ForeColor = Theme.Muted;
             page.Controls.Add(recycle);
             Theme.Round(recycle, 9);
@@ -274,7 +274,7 @@ namespace RaldaLia.PCBoosterPro
                 }
                 recycle.Enabled = checkedCount > 0;
                 recycle.Text = checkedCount > 0 ? "Recycle selected copies" : "Select duplicate copies";
-                recycle.BackColor = checkedCount > 0 ? Theme.Danger : Color.FromArgb(229, 234, 241);
+                recycle.BackColor = checkedCount > 0 ? Theme.Danger : Theme.Button;
                 recycle.ForeColor = checkedCount > 0 ? Color.White : Theme.Muted;
             };
             results.ItemChecked += delegate { updateRecycleAction(); };
@@ -311,7 +311,7 @@ namespace RaldaLia.PCBoosterPro
                 duplicateCancellation = new CancellationTokenSource();
                 // Controls are locked and old results cleared before hashing begins, so stale rows
                 // cannot be recycled during a new scan.
-                scan.Enabled = false; choose.Enabled = false; recycle.Enabled = false; recycle.BackColor = Color.FromArgb(229, 234, 241); recycle.ForeColor = Theme.Muted; results.Items.Clear(); duplicateStatus.Text = "Hashing files. Large folders can take a moment.";
+                scan.Enabled = false; choose.Enabled = false; recycle.Enabled = false; recycle.BackColor = Theme.Button; recycle.ForeColor = Theme.Muted; results.Items.Clear(); duplicateStatus.Text = "Hashing files. Large folders can take a moment.";
                 try
                 {
                     List<DuplicateFileEntry> entries = await SystemToolsService.FindDuplicatesAsync(folder.Text, duplicateCancellation.Token);
@@ -351,7 +351,7 @@ namespace RaldaLia.PCBoosterPro
                 if (!confirmed) { return; }
                 // Scan, choose and the list are unlocked in finally. The recycle button's state is
                 // recomputed by updateRecycleAction after a report arrives.
-                scan.Enabled = false; choose.Enabled = false; recycle.Enabled = false; recycle.Text = "Recycling selected copies..."; recycle.BackColor = Color.FromArgb(229, 234, 241); recycle.ForeColor = Theme.Muted; results.Enabled = false; duplicateStatus.Text = "Moving selected copies to Recycle Bin without deleting originals...";
+                scan.Enabled = false; choose.Enabled = false; recycle.Enabled = false; recycle.Text = "Recycling selected copies..."; recycle.BackColor = Theme.Button; recycle.ForeColor = Theme.Muted; results.Enabled = false; duplicateStatus.Text = "Moving selected copies to Recycle Bin without deleting originals...";
                 int successfulCount = 0; int failedCount = 0; string bytesText = "0 B"; string recoveryScriptPath = "";
                 // Writes kind into the third column for every row whose entry Path appears in
                 // paths. A null list is ignored. Matching uses List.Contains, an exact,
@@ -413,7 +413,7 @@ namespace RaldaLia.PCBoosterPro
             scan.Enabled = wingetAvailable;
             if (!wingetAvailable)
             {
-                scan.BackColor = Color.FromArgb(229, 234, 241);
+                scan.BackColor = Theme.Button;
                 scan.ForeColor = Theme.Muted;
             }
             summary.Controls.Add(scan);
@@ -464,7 +464,7 @@ namespace RaldaLia.PCBoosterPro
             install.Name = "SoftwareInstallAction";
             install.Location = new Point(692, 616);
             install.Enabled = false;
-            install.BackColor = Color.FromArgb(229, 234, 241);
+            install.BackColor = Theme.Button;
             install.ForeColor = Theme.Muted;
             page.Controls.Add(install);
             Theme.Round(install, 9);
@@ -532,7 +532,7 @@ namespace RaldaLia.PCBoosterPro
                 {
                     install.Text = "Choose an update";
                 }
-                install.BackColor = install.Enabled ? Theme.Cyan : Color.FromArgb(229, 234, 241);
+                install.BackColor = install.Enabled ? Theme.Cyan : Theme.Button;
                 install.ForeColor = install.Enabled ? Color.White : Theme.Muted;
             };
             grid.SelectionChanged += delegate
@@ -688,7 +688,7 @@ namespace RaldaLia.PCBoosterPro
             review.Name = "DriverInstallAction";
             review.Location = new Point(675, 616);
             review.Enabled = false;
-            review.BackColor = Color.FromArgb(229, 234, 241);
+            review.BackColor = Theme.Button;
             review.ForeColor = Theme.Muted;
             page.Controls.Add(review);
             Theme.Round(review, 9);
@@ -732,7 +732,7 @@ namespace RaldaLia.PCBoosterPro
                 {
                     review.Text = "Choose a driver";
                 }
-                review.BackColor = review.Enabled ? Theme.Cyan : Color.FromArgb(229, 234, 241);
+                review.BackColor = review.Enabled ? Theme.Cyan : Theme.Button;
                 review.ForeColor = review.Enabled ? Color.White : Theme.Muted;
             };
             Action<IList<DriverUpdateInfo>, IList<DeviceDriverState>> renderDriverResults = delegate(IList<DriverUpdateInfo> drivers, IList<DeviceDriverState> devices) {
@@ -868,7 +868,7 @@ namespace RaldaLia.PCBoosterPro
                 // Set before the timer starts, because a tick that sees installing as false stops
                 // the timer and hides the track.
                 installing = true;
-                review.Text = "Installing driver packages..."; review.BackColor = Color.FromArgb(229, 234, 241); review.ForeColor = Theme.Muted;
+                review.Text = "Installing driver packages..."; review.BackColor = Theme.Button; review.ForeColor = Theme.Muted;
                 // The pulse starts one pulse-width left of the track, so it slides in from the
                 // left edge.
                 progressPosition = -progressPulse.Width; progressPulse.Location = new Point(progressPosition, 0); progressTrack.Visible = true; progressTimer.Start();
