@@ -216,7 +216,7 @@ namespace RaldaLia.PCBoosterPro
                     object candidate = found.Updates.Item(index);
                     string id = SafeString(() => ((dynamic)candidate).Identity.UpdateID);
                     int revision;
-                    try { revision = Convert.ToInt32(((dynamic)((dynamic)candidate).Identity).RevisionNumber); }
+                    try { revision = Convert.ToInt32(((dynamic)candidate).Identity.RevisionNumber); }
                     catch { revision = 0; }
                     // A requested revision of 0 matches any revision, because the scan stores 0
                     // when it cannot read one. Otherwise the revision must match exactly. The ID

@@ -160,10 +160,9 @@ namespace RaldaLia.PCBoosterPro
                     }
                     detail.Text = "Analyzing compressed Windows Update component residue…";
 
-                    Action<string> report = delegate(string message) { ReportCleanupProgress(message); };
                     // The elevated analysis reports from a background thread, and
                     // ReportCleanupProgress marshals each message to the UI.
-                    DeepCleanupResult deepResult = await Task.Run(() => WindowsDeepCleanupService.AnalyzeElevated(report));
+                    DeepCleanupResult deepResult = await Task.Run(() => WindowsDeepCleanupService.AnalyzeElevated(ReportCleanupProgress));
                     // The page may have been closed during the analysis, so no controls are
                     // touched after that.
                     if (page.IsDisposed)
@@ -244,8 +243,7 @@ namespace RaldaLia.PCBoosterPro
                 {
                     if (selectedPaths.Count > 0)
                     {
-                        Func<JunkScanResult> junkCleanup = delegate { return JunkCleanerService.Clean(selectedPaths); };
-                        cleanupResult = await Task.Run(junkCleanup);
+                        cleanupResult = await Task.Run(() => JunkCleanerService.Clean(selectedPaths));
                         owner._lastJunkScan = cleanupResult;
                     }
                     if (cleanDeep)

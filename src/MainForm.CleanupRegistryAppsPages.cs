@@ -321,8 +321,7 @@ namespace RaldaLia.PCBoosterPro
                 {
                     for (int i = 0; i < _lastJunkScan.Items.Count; i++)
                     {
-                        JunkFileItem item = _lastJunkScan.Items[i];
-                        AddCleanupFileRow(grid, item);
+                        AddCleanupFileRow(grid, _lastJunkScan.Items[i]);
                     }
                 }
                 grid.ResumeLayout();
@@ -1028,8 +1027,7 @@ namespace RaldaLia.PCBoosterPro
                 {
                     for (int i = 0; i < _lastRegistryScan.Findings.Count; i++)
                     {
-                        RegistryFixTarget finding = _lastRegistryScan.Findings[i];
-                        AddRegistryHealthRow(grid, finding);
+                        AddRegistryHealthRow(grid, _lastRegistryScan.Findings[i]);
                     }
                 }
                 if (grid.Rows.Count > 0)

@@ -747,8 +747,7 @@ namespace RaldaLia.PCBoosterPro
                 CompletionKind.Success,
                 false);
             PerformLayout();
-            Rectangle clientRectangle = ClientRectangle;
-            if (!_completionToast.Visible || !clientRectangle.Contains(_completionToast.Bounds))
+            if (!_completionToast.Visible || !ClientRectangle.Contains(_completionToast.Bounds))
             {
                 return "completion feedback is outside the visible application window.";
             }

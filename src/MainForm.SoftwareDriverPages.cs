@@ -47,7 +47,7 @@ namespace RaldaLia.PCBoosterPro {
    // Width is measured once here, and the Resize handler recomputes every width-dependent
    // position.
    int width=GetWorkspaceWidth(page); bool wingetAvailable=SystemToolsService.HasWinget();
-   var header=new System.Windows.Forms.Label{Text="Software Updater",Parent=page,Location=new System.Drawing.Point(32,24),Size=new System.Drawing.Size(420,36),ForeColor=Theme.Ink,Font=new System.Drawing.Font("Segoe UI Semibold",24F)};
+   new System.Windows.Forms.Label{Text="Software Updater",Parent=page,Location=new System.Drawing.Point(32,24),Size=new System.Drawing.Size(420,36),ForeColor=Theme.Ink,Font=new System.Drawing.Font("Segoe UI Semibold",24F)};
    new System.Windows.Forms.Label{Text="Detect outdated desktop apps from Microsoft/vendor winget sources and install the exact same trusted updates without opening another utility.",Parent=page,Location=new System.Drawing.Point(34,66),Size=new System.Drawing.Size(650,25),ForeColor=Theme.Muted,Font=Theme.Ui};
    var summary=new CardPanel{Parent=page,Location=new System.Drawing.Point(0,112),Size=new System.Drawing.Size(width,100)};
    new System.Windows.Forms.Label{Text="Available updates",Parent=summary,Location=new System.Drawing.Point(24,15),Size=new System.Drawing.Size(250,24),ForeColor=Theme.Ink,Font=Theme.UiSemibold};
@@ -222,7 +222,7 @@ namespace RaldaLia.PCBoosterPro {
    var page=new System.Windows.Forms.Panel{Dock=DockStyle.Fill,BackColor=Theme.Window,AutoScroll=true};
    // This flag is what the vendor button returns to after every scan or install.
    int width=GetWorkspaceWidth(page);bool vendorSourcesEnabled=DriverUpdateService.VendorSourcesEnabled;
-   var header=new System.Windows.Forms.Label{Text="Driver Manager",Parent=page,Location=new System.Drawing.Point(32,24),Size=new System.Drawing.Size(380,36),ForeColor=Theme.Ink,Font=new System.Drawing.Font("Segoe UI Semibold",24F)};
+   new System.Windows.Forms.Label{Text="Driver Manager",Parent=page,Location=new System.Drawing.Point(32,24),Size=new System.Drawing.Size(380,36),ForeColor=Theme.Ink,Font=new System.Drawing.Font("Segoe UI Semibold",24F)};
    new System.Windows.Forms.Label{Text="Scan for missing hardware drivers and verify signed updates before installing one officially.",Parent=page,Location=new System.Drawing.Point(34,66),Size=new System.Drawing.Size(670,25),ForeColor=Theme.Muted,Font=Theme.Ui};
    var summary=new CardPanel{Parent=page,Location=new System.Drawing.Point(0,112),Size=new System.Drawing.Size(width,132)};
    new System.Windows.Forms.Label{Text="Driver health",Parent=summary,Location=new System.Drawing.Point(24,15),Size=new System.Drawing.Size(220,24),ForeColor=Theme.Ink,Font=Theme.UiSemibold};

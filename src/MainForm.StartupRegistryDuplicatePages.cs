@@ -246,15 +246,13 @@ namespace RaldaLia.PCBoosterPro {
                 recycle.BackColor = results.CheckedItems.Count == 0 ? Theme.Button : Theme.Danger; recycle.ForeColor = results.CheckedItems.Count == 0 ? Theme.Muted : Color.White; };
             // The recount is posted with BeginInvoke, so it runs after this check event has been
             // handled rather than inside it.
-            Action<object, ItemCheckedEventArgs> rowCheckedHandler = delegate { this.BeginInvoke((MethodInvoker)delegate { updateRecycleAction(); }); };
-            results.ItemChecked += new ItemCheckedEventHandler(rowCheckedHandler);
+            results.ItemChecked += delegate { this.BeginInvoke((MethodInvoker)delegate { updateRecycleAction(); }); };
             // A one-element array lets every handler share and replace the same token source. A
             // null entry means no scan is running.
             CancellationTokenSource[] cancellation = new CancellationTokenSource[] { null };
             EventHandler folderHandler = delegate {
                 using (FolderBrowserDialog dialog = new FolderBrowserDialog()) if (dialog.ShowDialog(this) == DialogResult.OK) folder.Text = dialog.SelectedPath;
             };
-            EventHandler stopHandler = delegate { if (cancellation[0] != null) cancellation[0].Cancel(); };
             choose.Click += folderHandler;
             EventHandler scanHandler = async delegate {
                 // A click while a scan is running acts as Stop. The button stays disabled until

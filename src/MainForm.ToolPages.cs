@@ -483,7 +483,6 @@ namespace RaldaLia.PCBoosterPro
                 // The grid ends above the install action instead of growing under it.
                 grid.Height = Math.Max(160, install.Top - grid.Top - 12);
             };
-            CancellationTokenSource installCancellation = null;
             bool installing = false;
             int progressPosition = 0;
             // The timer ticks every 22 ms and moves the pulse 7 px per tick. Starting from -112 on
@@ -505,7 +504,7 @@ namespace RaldaLia.PCBoosterPro
                 if (progressPosition > progressTrack.Width) { progressPosition = -progressPulse.Width; }
                 progressPulse.Location = new Point(progressPosition, 0);
             };
-            page.Disposed += delegate { progressTimer.Stop(); progressTimer.Dispose(); if (installCancellation != null) { installCancellation.Dispose(); } };
+            page.Disposed += delegate { progressTimer.Stop(); progressTimer.Dispose(); };
             // Counts selected rows that carry a SoftwareUpdateInfo. Install is enabled only when
             // winget is available, no install is running and that count is above zero. The button
             // text reflects one, several or no selected updates.
@@ -580,12 +579,11 @@ namespace RaldaLia.PCBoosterPro
                     ShowCompletion(selected.Name, "Installed: " + selected.InstalledVersion + Environment.NewLine + "Available: " + selected.AvailableVersion + Environment.NewLine + "Status: " + selected.Status + Environment.NewLine + "Source: " + selected.Source, CompletionKind.Information);
                 }
             };
-            Func<Task> installSelected = async delegate { await InstallSelectedSoftwareAsync(); };
             install.Click += async delegate {
                 // The elevation flag is recomputed from the current selection right before
                 // installing, not only when the selection changes.
                 SoftwareUpdateInfo selected = grid.SelectedRows.Count == 0 ? null : grid.SelectedRows[0].Tag as SoftwareUpdateInfo; Uac.EnableRequired(selected != null && !string.IsNullOrWhiteSpace(selected.MachineWide) && selected.MachineWide != "no" && selected.MachineWide != "False");
-                await installSelected();
+                await InstallSelectedSoftwareAsync();
             };
             integrationNote.LinkClicked += delegate(object sender, LinkLabelLinkClickedEventArgs e) { OpenUri(SystemToolsService.GetInstalledAppsSettingsUri()); if (!wingetAvailable) { ShowCompletion("Installed apps opened", "Use Windows' own installed-applications list to update an app safely.", CompletionKind.Information); } };
             // Without winget, a refresh request opens the Windows installed-apps settings instead

@@ -90,8 +90,7 @@ namespace RaldaLia.PCBoosterPro
                 Application.DoEvents();
                 foreach (string page in new[] { "boost", "care", "health", "clean", "registry", "automation", "reports", "storage", "apps", "startup", "files", "software", "updates", "support" })
                 {
-                    string key = page;
-                    checks.Add(new KeyValuePair<string, Func<string>>("ValidateActionLayout(" + key + ")", delegate { return form.ValidateActionLayout(key); }));
+                    checks.Add(new KeyValuePair<string, Func<string>>("ValidateActionLayout(" + page + ")", delegate { return form.ValidateActionLayout(page); }));
                 }
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateNavigationLayout", form.ValidateNavigationLayout));
                 checks.Add(new KeyValuePair<string, Func<string>>("ValidateRegistryHealthControls", form.ValidateRegistryHealthControls));
