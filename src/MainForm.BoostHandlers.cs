@@ -241,7 +241,7 @@ namespace RaldaLia.PCBoosterPro
         }
     }
 
-    // Explicit compatibility with the clean toolkit's TextBox placeholder method.
+    // Explicit compatibility with TextBox.PlaceholderText, which .NET Framework 4.8 lacks.
     internal static class TextBoxCompatibility
     {
         /// <summary>
