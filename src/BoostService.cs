@@ -33,6 +33,7 @@ namespace RaldaLia.PCBoosterPro
         private const uint SpiSetFontSmoothingType = 0x200B;
         private const uint ClearType = 2;
         private const uint WmSettingChange = 0x001A;
+        private const uint AbortIfHung = 0x0002;
         /// <summary>
         /// Sending to this handle reaches all top-level windows.
         /// </summary>
@@ -138,9 +139,9 @@ namespace RaldaLia.PCBoosterPro
                 // WM_SETTINGCHANGE is broadcast for each affected section so that running windows
                 // reload the new values. The 1500 ms timeout stops an unresponsive window from
                 // blocking the call, and the result is ignored.
-                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "WindowMetrics", SendChange, 1500, out ignored);
-                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "ShellState", SendChange, 1500, out ignored);
-                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "TraySettings", SendChange, 1500, out ignored);
+                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "WindowMetrics", AbortIfHung, 1500, out ignored);
+                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "ShellState", AbortIfHung, 1500, out ignored);
+                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "TraySettings", AbortIfHung, 1500, out ignored);
 
                 try
                 {
@@ -213,9 +214,9 @@ namespace RaldaLia.PCBoosterPro
                         TryRestoreValue(backup, preference.Path, preference.Name, skipped, ref restored);
                 }
                 UIntPtr ignored;
-                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "WindowMetrics", SendChange, 1500, out ignored);
-                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "ShellState", SendChange, 1500, out ignored);
-                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "TraySettings", SendChange, 1500, out ignored);
+                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "WindowMetrics", AbortIfHung, 1500, out ignored);
+                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "ShellState", AbortIfHung, 1500, out ignored);
+                SendMessageTimeout(Broadcast, WmSettingChange, UIntPtr.Zero, "TraySettings", AbortIfHung, 1500, out ignored);
                 // The remembered boost status is cleared only after a complete restore of at least
                 // one value. Otherwise it stays, so the suggestion stays suppressed and the
                 // current profile is still reported.
